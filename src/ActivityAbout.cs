@@ -33,7 +33,7 @@ namespace SOLRANOR
     [Activity(MainLauncher = false, Icon = "@drawable/Icon", NoHistory = false, Theme = "@style/MyTheme",ConfigurationChanges = Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.ScreenSize)]
     public class ActivityAbout : AppCompatActivity
     {
-        private static String db_file = "db_connectwellnesshub.db";
+        private static String db_file = "db_dalleno.db";
         ExpandableListAdapter listAdapter;
         ExpandableListView expListView;
         List<String> listDataHeader;

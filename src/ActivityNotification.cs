@@ -26,7 +26,7 @@ namespace SOLRANOR
     public class ActivityNotification : AppCompatActivity
     {
         #region LocalVariablesAndResources
-        static string db_file = "db_connectwellnesshub.db";
+        static string db_file = "db_dalleno.db";
         SH101Settings _SH101Settings = new SH101Settings();
         List<string> listDataHeader;
         Dictionary<string, List<string>> listDataChild;

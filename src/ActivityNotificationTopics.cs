@@ -34,7 +34,7 @@ namespace SOLRANOR
         LinearLayout ll, llLoader, llNavigationPanel;
         ImageView imgClientPortalLogo;
         protected static LinearLayout llLoaderWebView;
-        private static string db_file = "db_cydenexhub.db";
+        private static string db_file = "db_dalleno.db";
         private ProgressDialog _progressDialog;
         Button btnSave;
         public static string _DeviceId;

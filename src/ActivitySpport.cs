@@ -27,7 +27,7 @@ namespace SOLRANOR
     {
         private int previousGroup = -1;
 		 SH101Settings _SH101Settings = new SH101Settings();
-        private static string db_file = "db_connectwellnesshub.db";
+        private static string db_file = "db_dalleno.db";
         private string SchoolUrl = "";
         private string DisplayTextSize = "0";
         private string IsAutoRefresh = "0";

@@ -16,7 +16,7 @@ namespace SOLRANOR
     [IntentFilter(new[] { "com.google.android.c2dm.intent.RECEIVE" })]
     public class GcmBroadcastReceiver : WakefulBroadcastReceiver
     {
-        static string db_file = "db_connectwellnesshub.db";
+        static string db_file = "db_dalleno.db";
         private string dbPath;
         public override void OnReceive(Context context, Intent intent)
         {

@@ -2958,9 +2958,9 @@ namespace SOLRANOR
                             _check = _SH101Settings.isCheck();
                             if (_check)
                             {
-                                // Reverse-geocoding request to the Google Maps Geocoding API for
+                                // Reverse-geocoding request to the geocoder of the settings for
                                 // the current coordinates.
-                                string addressUrl = "https://maps.googleapis.com/maps/api/geocode/json?latlng=" + LocationCoordinates + "&key=YOUR_GOOGLE_MAPS_API_KEY";
+                                string addressUrl = _SH101Settings.GeocodeUrl + LocationCoordinates + "&key=YOUR_GOOGLE_MAPS_API_KEY";
 
                                 _strZipCodeAndSchools = GetSchools(addressUrl);
                             }

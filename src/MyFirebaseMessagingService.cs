@@ -21,7 +21,7 @@ namespace SOLRANOR
 
         const string TAG = "MyFirebaseMsgService";
         private string dbPath;
-        private static string db_file = "db_connectwellnesshub.db";
+        private static string db_file = "db_dalleno.db";
 
         public override void OnMessageReceived(RemoteMessage message)
         {

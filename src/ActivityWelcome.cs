@@ -1,0 +1,15 @@
+namespace SOLRANOR
+{
+    using Android.App;
+    using Android.OS;
+    using Android.Support.V7.App;
+
+    [Activity(MainLauncher = false, Theme = "@style/MyTheme")]
+    public class ActivityWelcome : AppCompatActivity
+    {
+        protected override void OnCreate(Bundle bundle)
+        {
+            base.OnCreate(bundle);
+        }
+    }
+}
