@@ -326,9 +326,6 @@ namespace SOLRANOR
 			// aapt resource value: 0x7F08000C
 			public const int displayLinear = 2131230732;
 			
-			// aapt resource value: 0x7F08000D
-			public const int Home = 2131230733;
-			
 			// aapt resource value: 0x7F08000E
 			public const int imgClientPortalLogo = 2131230734;
 			
