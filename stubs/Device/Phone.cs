@@ -171,52 +171,54 @@ namespace SOLRANOR.Device
             (v is TextView t && string.Equals(t.Text?.Trim(), key, c)) ||
             string.Equals(v.ContentDescription, key, c);
 
-        static View Search(View v, string key, StringComparison c)
+        static View Search(View v, string key, StringComparison c, Func<View, bool> take)
         {
             if (!v.IsShown) return null;
             if (v is ViewGroup g)
                 foreach (var child in g.Children)
                 {
-                    var r = Search(child, key, c);
+                    var r = Search(child, key, c, take);
                     if (r != null) return r;
                 }
-            return Matches(v, key, c) ? v : null;
+            return Matches(v, key, c) && take(v) ? v : null;
         }
 
-        static View Find(string key)
+        static View Find(string key, Func<View, bool> take = null)
         {
             foreach (var c in new[] { StringComparison.Ordinal, StringComparison.OrdinalIgnoreCase })
                 foreach (var root in Roots())
                 {
-                    var v = Search(root, key, c);
+                    var v = Search(root, key, c, take ?? (x => true));
                     if (v != null) return v;
                 }
             return null;
         }
 
-        static View Need(string key, bool _) => Find(key) ?? throw new PhoneException("no visible view \"" + key + "\"" +
+        /// <summary>The first view from v upwards that reacts to a tap.</summary>
+        static View Clickable(View v)
+        {
+            for (var x = v; x != null; x = x.Parent as View)
+                if (x.HasClick || x is CompoundButton || x.RowClick != null) return x;
+            return null;
+        }
+
+        static View NeedView(string key, bool tap = false) => (tap ? Find(key, v => Clickable(v) != null) ?? Find(key) : Find(key)) ?? throw new PhoneException("no visible view \"" + key + "\"" +
             (Roots().Any() && Host.Dialogs.Any(d => d.IsShowing && d.Owner == Host.Top) ? " (a dialog is open)" : ""));
 
         // ---- actions ----
 
         static void Tap(string key)
         {
-            var v = Need(key, true);
-            for (var x = v; x != null; x = x.Parent as View)
-            {
-                if (!(x.HasClick || x is CompoundButton || x.RowClick != null)) continue;
-                if (!x.Enabled) throw new PhoneException("\"" + key + "\" is disabled");
-                if (x.HasClick || x is CompoundButton) x.PerformClick(); else x.RowClick();
-                return;
-            }
-            throw new PhoneException("\"" + key + "\" does not react to a tap");
+            var x = Clickable(NeedView(key, true)) ?? throw new PhoneException("\"" + key + "\" does not react to a tap");
+            if (!x.Enabled) throw new PhoneException("\"" + key + "\" is disabled");
+            if (x.HasClick || x is CompoundButton) x.PerformClick(); else x.RowClick();
         }
 
         static void Type(string arg)
         {
             var sp = arg.IndexOf(' ');
             var key = sp < 0 ? arg : arg.Substring(0, sp);
-            if (!(Need(key, true) is EditText e)) throw new PhoneException("\"" + key + "\" is not a text field");
+            if (!(NeedView(key) is EditText e)) throw new PhoneException("\"" + key + "\" is not a text field");
             e.Text = sp < 0 ? "" : arg.Substring(sp + 1);
         }
 
@@ -224,14 +226,14 @@ namespace SOLRANOR.Device
         {
             var parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 2 || !int.TryParse(parts[1], out var pos)) throw new PhoneException("usage: seek <id> <position>");
-            if (!(Need(parts[0], true) is SeekBar s)) throw new PhoneException("\"" + parts[0] + "\" is not a seek bar");
+            if (!(NeedView(parts[0]) is SeekBar s)) throw new PhoneException("\"" + parts[0] + "\" is not a seek bar");
             if (!s.Enabled) throw new PhoneException("\"" + parts[0] + "\" is disabled");
             s.SetProgress(pos, true);
         }
 
         static void Check(string key)
         {
-            if (!(Need(key, true) is CompoundButton b)) throw new PhoneException("\"" + key + "\" is not a switch or check box");
+            if (!(NeedView(key) is CompoundButton b)) throw new PhoneException("\"" + key + "\" is not a switch or check box");
             if (!b.Enabled) throw new PhoneException("\"" + key + "\" is disabled");
             b.PerformClick();
         }

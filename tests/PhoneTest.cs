@@ -1,0 +1,90 @@
+// Base of the tests that drive the app: the server replacement on a free loopback port, the app's
+// settings pointed at it, and a phone with a fresh data folder. The phone's host is one per process,
+// so the tests run one at a time.
+using System.Data;
+using Mono.Data.Sqlite;
+using SOLRANOR.Device;
+using SOLRANOR.Server;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SOLRANOR.Tests
+{
+    public abstract class PhoneTest : IDisposable
+    {
+        protected readonly SchoolServer Server;
+        protected readonly string DataDir;
+        protected Phone Phone;
+
+        protected PhoneTest()
+        {
+            Server = SchoolServer.Start("http://127.0.0.1:0/");
+            SH101Settings.ServerAddress = Server.Url;
+            DataDir = Path.Combine(Path.GetTempPath(), "solranor-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(DataDir);
+        }
+
+        protected string Aldenmoor => Server.Url + "schools/aldenmoor-high";
+
+        /// <summary>Starts (or restarts) the app on the same data folder and waits for it to settle.</summary>
+        protected string Start()
+        {
+            Phone?.Quit();
+            Phone = new Phone(DataDir);
+            Phone.WaitIdle();
+            return Phone.Screen();
+        }
+
+        /// <summary>Runs the actions in turn, waiting for the app after each; returns the last screen.</summary>
+        protected string Do(params string[] actions)
+        {
+            foreach (var a in actions)
+            {
+                Phone.Do(a);
+                Phone.WaitIdle();
+            }
+            return Phone.Screen();
+        }
+
+        protected string Current => Phone.Activity?.GetType().Name;
+
+        /// <summary>A first start near Aldenmoor, location granted: the welcome screen.</summary>
+        protected string FirstStart()
+        {
+            Start();
+            return Do("location 52.1 10.0", "grant");
+        }
+
+        /// <summary>A new user who registers Aldenmoor High School from the finder: ActivityNotification.</summary>
+        protected string Register()
+        {
+            FirstStart();
+            return Do("tap Get started", "tap Aldenmoor High School");
+        }
+
+        /// <summary>A registered device started again: the reading screen at the school's home.</summary>
+        protected string Reading()
+        {
+            Register();
+            return Start();
+        }
+
+        /// <summary>Runs a query on the app's database.</summary>
+        protected DataTable Query(string sql)
+        {
+            var ds = new DataSet();
+            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(DataDir, "Documents", "db_dalleno.db")))
+            using (var cmd = new SqliteCommand(sql, conn))
+                new SqliteDataAdapter(cmd).Fill(ds);
+            return ds.Tables[0];
+        }
+
+        public void Dispose()
+        {
+            Phone?.Quit();
+            Server.Dispose();
+            try { Directory.Delete(DataDir, true); } catch (IOException) { }
+        }
+    }
+}
