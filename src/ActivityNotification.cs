@@ -2050,13 +2050,13 @@ namespace SOLRANOR
                                             try
                                             {
                                                 string MyData = SchoolUrl;
-                                                Intent _Intent = new Intent(this, typeof(ActivityWebView));
+                                                Intent _Intent = new Intent(this, typeof(ActivityNotificationTopics));
                                                 _Intent.PutExtra("DisplayTextSize", DisplayTextSize);
                                                 _Intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
                                                 _Intent.PutExtra("SchoolUrlData", MyData);
                                                 _Intent.PutExtra("MyData", MyData);
-                                                string CategoryId = "0";
-                                                _Intent.PutExtra("CategoryId", CategoryId);
+                                                string MobUserNotificationId = ds.Tables[0].Rows[0]["MobUserNotification_ID"].ToString();
+                                                _Intent.PutExtra("MobUserNotification_ID", MobUserNotificationId);
                                                 StartActivity(_Intent);
                                             }
                                             catch (Exception _x)

@@ -231,9 +231,12 @@ namespace SOLRANOR.Device
             s.SetProgress(pos, true);
         }
 
+        /// <summary>Flips the switch or check box with this id or text, or the one in the same row as this label.</summary>
         static void Check(string key)
         {
-            if (!(NeedView(key) is CompoundButton b)) throw new PhoneException("\"" + key + "\" is not a switch or check box");
+            var v = NeedView(key);
+            var b = v as CompoundButton ?? (v.Parent as ViewGroup)?.Children.OfType<CompoundButton>().FirstOrDefault(x => x.IsShown);
+            if (b == null) throw new PhoneException("\"" + key + "\" is not a switch or check box");
             if (!b.Enabled) throw new PhoneException("\"" + key + "\" is disabled");
             b.PerformClick();
         }
