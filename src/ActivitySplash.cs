@@ -91,9 +91,9 @@ namespace SOLRANOR
 
         static string db_file = "db_dalleno.db";
 
-        public override void OnCreate(Bundle savedInstanceState, PersistableBundle persistentState)
+        protected override void OnCreate(Bundle savedInstanceState)
         {
-            base.OnCreate(savedInstanceState, persistentState);
+            base.OnCreate(savedInstanceState);
             firebaseAnalytics = FirebaseAnalytics.GetInstance(this);
             firebaseAnalyticsLogEvent();
             Log.Debug(TAG, "SplashActivity.OnCreate");
@@ -340,6 +340,10 @@ namespace SOLRANOR
                                     {
 
                                         strData = strData.Replace("http://", "");
+                                    }
+                                    if (strData.Contains("dalleno://"))
+                                    {
+                                        strData = strData.Replace("dalleno://", "");
                                     }
                                     strData = strData.Remove(0, strData.IndexOf('/') + 1);
 
@@ -837,7 +841,6 @@ namespace SOLRANOR
             {
                 case RequestLocationId:
                     {
-                        StartUp();
                     }
                     break;
 

@@ -62,7 +62,7 @@ namespace SOLRANOR
                 intent.PutExtra("Parmalink", permaLink);
                 intent.PutExtra("GUID", guid);
 
-                PendingIntent pendingIntent = PendingIntent.GetActivity(this, ActivityWebView.NOTIFICATION_ID, intent, PendingIntentFlags.UpdateCurrent);
+                PendingIntent pendingIntent = PendingIntent.GetActivity(this, new Random().Next(), intent, PendingIntentFlags.UpdateCurrent);
                 var notificationBuilder = new NotificationCompat.Builder(this, (ActivityWebView.CHANNEL_ID))
                                             .SetSmallIcon(Resource.Drawable.bell_icon)
                                             .SetContentTitle(title)

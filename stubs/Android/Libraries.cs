@@ -38,6 +38,7 @@ namespace Firebase.Iid
             }
         }
 
+        internal static bool HasToken => File.Exists(TokenFile);
         internal static void SetToken(string token) => File.WriteAllText(TokenFile, token);
     }
 

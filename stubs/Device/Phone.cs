@@ -19,6 +19,8 @@ namespace SOLRANOR.Device
         public Phone(string dataDir)
         {
             Host.Start(typeof(SH101Settings).Assembly, dataDir);
+            // Firebase makes the token on the app's first start in a data folder and hands it to the app.
+            if (!Firebase.Iid.FirebaseInstanceId.HasToken) Token(Firebase.Iid.FirebaseInstanceId.Instance.Token);
             Host.Launch(new Intent(Host.Application, Host.LauncherActivity).SetAction(Intent.ActionMain));
             Settle();
         }
