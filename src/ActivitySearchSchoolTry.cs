@@ -9,7 +9,6 @@ namespace SOLRANOR
 {
     using System;
     using System.Collections.Generic;
-    using System.Net;
     using System.Threading;
     using Android.App;
     using Android.Content;

@@ -2976,9 +2976,9 @@ namespace SOLRANOR
                                     {
                                         BindSchoolNames(_strZipCodeAndSchools[1]);
                                     }
-
-                                    refresher.Refreshing = false;
                                 }
+
+                                refresher.Refreshing = false;
                             });
                         }).Start();
                     }

@@ -243,6 +243,8 @@ namespace SOLRANOR.Device
             var r = All(Roots()).OfType<Android.Support.V4.Widget.SwipeRefreshLayout>().FirstOrDefault(x => x.IsShown)
                 ?? throw new PhoneException("nothing to pull to refresh");
             if (!r.Enabled) throw new PhoneException("pull to refresh is disabled");
+            // As on a phone, a layout that shows its spinner takes no new pull.
+            if (r.Refreshing) throw new PhoneException("already refreshing");
             r.Refreshing = true;
             r.Listener?.OnRefresh();
         }
