@@ -130,15 +130,16 @@ namespace SOLRANOR
         private void LoadArticle(string url)
         {
             ArticleUrl = url;
-            webView.LoadUrl(_SH101Settings.DomainLink + ArticleUrl + _SH101Settings.DisplTextSizePrefix + DisplayTextSize);
+            webView.LoadUrl(GetArticleDataForReload());
         }
 
         /// <summary>
-        /// The reader's address of the page shown: DomainLink + page + DisplTextSizePrefix + size.
+        /// The reader's address of the page shown: DomainLink + page + DisplTextSizePrefix + size
+        /// (also while it is still loading, when the WebView has no address yet).
         /// </summary>
         public string GetArticleDataForReload()
         {
-            return webView.Url;
+            return _SH101Settings.DomainLink + ArticleUrl + _SH101Settings.DisplTextSizePrefix + DisplayTextSize;
         }
 
         /// <summary>
@@ -183,7 +184,7 @@ namespace SOLRANOR
                     }
                     return true;
                 case Resource.Id.action_add_favorite:
-                    AddFavorite(webView.Title, ArticleUrl);
+                    AddFavorite(webView.Title ?? ArticleUrl, ArticleUrl);
                     return true;
             }
             return base.OnOptionsItemSelected(item);
@@ -244,7 +245,7 @@ namespace SOLRANOR
                 cmd.CommandText = "INSERT INTO tbl_MobUserFavorites (IMEI,SchoolURL,FavoriteArticleName,FavoriteArticleURL) select @IMEI, @SchoolURL, @FavoriteArticleName, @FavoriteArticleURL WHERE NOT EXISTS (SELECT * FROM tbl_MobUserFavorites WHERE IMEI = @IMEI AND SchoolURL = @SchoolURL AND FavoriteArticleURL = @FavoriteArticleURL)";
                 cmd.Parameters.AddWithValue("@IMEI", _DeviceId);
                 cmd.Parameters.AddWithValue("@SchoolURL", SchoolUrl);
-                cmd.Parameters.AddWithValue("@FavoriteArticleName", FavoriteArticleName ?? FavoriteArticleURL);
+                cmd.Parameters.AddWithValue("@FavoriteArticleName", FavoriteArticleName);
                 cmd.Parameters.AddWithValue("@FavoriteArticleURL", FavoriteArticleURL);
                 retVal = cmd.ExecuteNonQuery();
                 conn.Close();
