@@ -31,9 +31,8 @@ namespace SOLRANOR
     public class ActivityWebView : AppCompatActivity
     {
         /// <summary>
-        /// Request code of the notifications' PendingIntent and id of their channel.
+        /// Id of the channel the notifications of MyFirebaseMessagingService are posted on.
         /// </summary>
-        public static readonly int NOTIFICATION_ID = 100;
         public static readonly string CHANNEL_ID = "my_notification_channel";
 
         static string db_file = "db_dalleno.db";

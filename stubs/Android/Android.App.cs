@@ -250,7 +250,8 @@ namespace Android.App
 
         public void CreateNotificationChannel(NotificationChannel channel)
         {
-            Host.Channels.Add(channel.Id);
+            // The system keeps an app's channels, so they outlast the app's process.
+            if (Host.Channels.Add(channel.Id)) System.IO.File.AppendAllLines(Host.ChannelsFile, new[] { channel.Id });
         }
 
         public void Notify(int id, Notification notification) => Host.Notify(id, notification);

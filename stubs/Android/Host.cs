@@ -167,6 +167,7 @@ namespace Android.StandIn
             if (File.Exists(PermissionsFile))
                 foreach (var l in File.ReadAllLines(PermissionsFile))
                     (l.StartsWith("granted ") ? Granted : DeniedOnce).Add(l.Substring(l.IndexOf(' ') + 1));
+            if (File.Exists(ChannelsFile)) Channels.UnionWith(File.ReadAllLines(ChannelsFile));
             Res = new Resources(app);
             var manifest = System.Xml.Linq.XDocument.Load(Path.Combine(AppDir, "Properties", "AndroidManifest.xml")).Root;
             System.Xml.Linq.XNamespace a = Resources.AndroidNs;
@@ -227,6 +228,7 @@ namespace Android.StandIn
         /// <summary>The phone's own records for the app (permissions, token), outside the app's folders.</summary>
         internal static string SystemDir => Path.Combine(DataDir, "system");
         static string PermissionsFile => Path.Combine(SystemDir, "permissions");
+        internal static string ChannelsFile => Path.Combine(SystemDir, "channels");
         public static bool AppClosed => Stack.Count == 0;
 
         public static IEnumerable<Type> AppTypes<T>() => AppAssembly.GetTypes().Where(t => typeof(T).IsAssignableFrom(t) && !t.IsAbstract);
