@@ -95,6 +95,11 @@ namespace SOLRANOR
             var prefrence = PreferenceManager.GetDefaultSharedPreferences(context);
             _DeviceId = prefrence.GetString("Device_Unique_Id", "0");
             dbPath = System.IO.Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.Personal), db_file);
+            DataSet fontSizeRecord = GetFontSizeRecord(_DeviceId);
+            if (fontSizeRecord != null && fontSizeRecord.Tables[0].Rows.Count > 0)
+            {
+                DisplayTextSize = fontSizeRecord.Tables[0].Rows[0]["DisplayTextSize"].ToString();
+            }
             llNavigationPanel = FindViewById<LinearLayout>(Resource.Id.llNavigationPanel);
             llNavigationPanel.Click += LlNavigationPanel_Click;
             Android.Support.V7.Widget.Toolbar toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
@@ -1096,7 +1101,7 @@ namespace SOLRANOR
             mSchoolMenu.RemoveAllViews();
             try
             {
-                if (lstCategories != null && lstCategories.Count > 0)
+                if (lstCategories != null && lstCategories.Count > 0 && !lstCategories.Contains("Empty"))
                 {
                     for (int j = 0; j < lstCategories.Count; j++)
                     {

@@ -75,6 +75,11 @@ namespace SOLRANOR
 
             dbPath = System.IO.Path.Combine(System.Environment.GetFolderPath(
             System.Environment.SpecialFolder.Personal), db_file);
+            System.Data.DataSet fontSizeRecord = GetFontSizeRecord(_DeviceId);
+            if (fontSizeRecord != null && fontSizeRecord.Tables[0].Rows.Count > 0)
+            {
+                DisplayTextSize = fontSizeRecord.Tables[0].Rows[0]["DisplayTextSize"].ToString();
+            }
 
             llLoaderWebView = FindViewById<LinearLayout>(Resource.Id.llLoaderWebView);
             progress = FindViewById<ProgressBar>(Resource.Id.progressWebView);
@@ -973,7 +978,7 @@ namespace SOLRANOR
             {
                 if (lstCategories != null)
                 {
-                    if (lstCategories.Count > 0)
+                    if (lstCategories.Count > 0 && !lstCategories.Contains("Empty"))
                     {
                         for (int i = 0; i < lstCategories.Count; i++)
                         {

@@ -90,6 +90,11 @@ namespace SOLRANOR
             _DeviceId = prefs.GetString("Device_Unique_Id", "0");
             dbPath = System.IO.Path.Combine(
              System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), db_file);
+            DataSet fontSizeRecord = GetFontSizeRecord(_DeviceId);
+            if (fontSizeRecord != null && fontSizeRecord.Tables[0].Rows.Count > 0)
+            {
+                DisplayTextSize = fontSizeRecord.Tables[0].Rows[0]["DisplayTextSize"].ToString();
+            }
 
 			//Adjusting Display 
 
@@ -1173,7 +1178,7 @@ namespace SOLRANOR
             try
             {
 
-                if (lstCategories != null && lstCategories.Count > 0)
+                if (lstCategories != null && lstCategories.Count > 0 && !lstCategories.Contains("Empty"))
                 {
 
                     for (var J = 0; J < lstCategories.Count; J++)

@@ -604,21 +604,24 @@ namespace SOLRANOR
                             _listDataChild["FAVORITES"].Remove(theText);
                             NotifyDataSetChanged();
 
-                            ActivityWebView currentActivity = ((ActivityWebView)_context);
-                            string strCurrentUrl = currentActivity.GetArticleDataForReload().Replace(_SH101Settings.DomainLink, "");
-                            if (strCurrentUrl.Contains(_SH101Settings.DisplTextSizePrefix))
+                            if (_context.GetType().ToString() == "SOLRANOR.ActivityWebView")
                             {
-                                strCurrentUrl = strCurrentUrl.Replace(_SH101Settings.DisplTextSizePrefix, "");
-                                strCurrentUrl = strCurrentUrl.Remove(strCurrentUrl.Substring(0).Length - 1);
-                                string strDisplaySize = strCurrentUrl.Substring(strCurrentUrl.Length - 1);
-                                if (strDisplaySize == "-")
+                                ActivityWebView currentActivity = ((ActivityWebView)_context);
+                                string strCurrentUrl = currentActivity.GetArticleDataForReload().Replace(_SH101Settings.DomainLink, "");
+                                if (strCurrentUrl.Contains(_SH101Settings.DisplTextSizePrefix))
                                 {
+                                    strCurrentUrl = strCurrentUrl.Replace(_SH101Settings.DisplTextSizePrefix, "");
                                     strCurrentUrl = strCurrentUrl.Remove(strCurrentUrl.Substring(0).Length - 1);
+                                    string strDisplaySize = strCurrentUrl.Substring(strCurrentUrl.Length - 1);
+                                    if (strDisplaySize == "-")
+                                    {
+                                        strCurrentUrl = strCurrentUrl.Remove(strCurrentUrl.Substring(0).Length - 1);
+                                    }
                                 }
-                            }
-                            if (url == strCurrentUrl)
-                            {
-                                currentActivity.FavoriteUrlLoadAfterDelete(strCurrentUrl);
+                                if (url == strCurrentUrl)
+                                {
+                                    currentActivity.FavoriteUrlLoadAfterDelete(strCurrentUrl);
+                                }
                             }
                         }
                         else if (intData == -1)
