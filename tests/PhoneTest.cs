@@ -53,14 +53,18 @@ namespace SOLRANOR.Tests
         protected string FirstStart()
         {
             Start();
-            return Do("location 52.1 10.0", "grant");
+            Do("location 52.1 10.0", "grant");
+            Assert.True(Phone.WaitFor(() => Current == "ActivityWelcome"));
+            return Phone.Screen();
         }
 
         /// <summary>A new user who registers Aldenmoor High School from the finder: ActivityNotification.</summary>
         protected string Register()
         {
             FirstStart();
-            return Do("tap Get started", "tap Aldenmoor High School");
+            Do("tap Get started", "tap Aldenmoor High School");
+            Assert.True(Phone.WaitFor(() => Current == "ActivityNotification"));
+            return Phone.Screen();
         }
 
         /// <summary>A registered device started again: the reading screen at the school's home.</summary>

@@ -58,6 +58,8 @@ namespace Android.Webkit
             requested = url;
             int gen = ++generation;
             var ui = Host.Ui;
+            // In flight from here, before the pool thread that fetches it has started.
+            HttpWatch.Add(1);
             Task.Run(async () =>
             {
                 string html = null, error = null;
@@ -94,6 +96,7 @@ namespace Android.Webkit
                     Host.Touch();
                     client.OnPageFinished(this, url);
                 });
+                HttpWatch.Add(-1);
             });
         }
 

@@ -433,7 +433,8 @@ namespace Android.StandIn
             else if (e.Key == "System.Net.Http.HttpRequestOut.Stop") Add(-1);
         }
 
-        static void Add(int n)
+        /// <summary>Counts a request in flight (n = 1) or ended (n = -1).</summary>
+        internal static void Add(int n)
         {
             Interlocked.Add(ref Host.httpInFlight, n);
             Host.Touch();

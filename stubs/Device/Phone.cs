@@ -58,16 +58,25 @@ namespace SOLRANOR.Device
 
         public string TextOf(string idOrText) => FindView(idOrText) is TextView t ? t.Text : null;
 
-        /// <summary>Waits until the UI queue is empty, no HTTP request is in flight and nothing changed for a while.</summary>
+        /// <summary>Waits until the UI queue is empty, no HTTP request is in flight, and nothing changed and no thread worked for a while.</summary>
         public void WaitIdle(int maxMs = 20000)
         {
             var end = Environment.TickCount64 + maxMs;
             var quiet = TimeSpan.FromMilliseconds(700);
+            var process = System.Diagnostics.Process.GetCurrentProcess();
+            var cpu = process.TotalProcessorTime;
+            var busy = System.Diagnostics.Stopwatch.GetTimestamp();
             while (Environment.TickCount64 < end)
             {
+                Thread.Sleep(100);
+                // The app's own threads (a database opened for the first time, say) count as work
+                // while they keep a core more than 40% busy.
+                process.Refresh();
+                if ((process.TotalProcessorTime - cpu).TotalMilliseconds > 40) busy = System.Diagnostics.Stopwatch.GetTimestamp();
+                cpu = process.TotalProcessorTime;
                 if (Host.Ui.IsIdle && Host.HttpInFlight == 0 &&
-                    System.Diagnostics.Stopwatch.GetElapsedTime(Host.LastChange) >= quiet) return;
-                Thread.Sleep(20);
+                    System.Diagnostics.Stopwatch.GetElapsedTime(Host.LastChange) >= quiet &&
+                    System.Diagnostics.Stopwatch.GetElapsedTime(busy) >= quiet) return;
             }
         }
 
