@@ -16,7 +16,6 @@ namespace Android.App
     {
         public bool MainLauncher { get; set; }
         public string Icon { get; set; }
-        public string Label { get; set; }
         public string Theme { get; set; }
         public bool NoHistory { get; set; }
         public ConfigChanges ConfigurationChanges { get; set; }
@@ -36,7 +35,6 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ServiceAttribute : Attribute
     {
-        public bool Exported { get; set; }
     }
 
     public class Activity : Context
@@ -46,36 +44,27 @@ namespace Android.App
         internal bool MenuCreated, MenuShown;
         internal readonly MenuImpl OptionsMenu = new MenuImpl();
         internal View ContentView;
-        internal Android.Support.V7.Widget.Toolbar ActionBarToolbar;
 
         public Intent Intent { get; set; }
         public bool IsFinishing { get; internal set; }
 
         internal void DoCreate() { State = LifeState.Created; OnCreate(null); }
-        internal void DoStart() { OnStart(); State = LifeState.Started; }
-        internal void DoRestart() { OnRestart(); OnStart(); State = LifeState.Started; }
+        internal void DoStart() { State = LifeState.Started; }
         internal void DoResume() { State = LifeState.Resumed; OnResume(); }
         internal void DoPause() { OnPause(); State = LifeState.Paused; }
-        internal void DoStop() { OnStop(); State = LifeState.Stopped; }
-        internal void DoDestroy() { State = LifeState.Destroyed; OnDestroy(); }
+        internal void DoStop() { State = LifeState.Stopped; }
+        internal void DoDestroy() { State = LifeState.Destroyed; }
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
-        // Android calls this form only for activities that persist across reboots; the host never does.
-        public virtual void OnCreate(Bundle savedInstanceState, PersistableBundle persistentState) => OnCreate(savedInstanceState);
-        protected virtual void OnStart() { }
-        protected virtual void OnRestart() { }
         protected virtual void OnResume() { }
         protected virtual void OnPause() { }
-        protected virtual void OnStop() { }
-        protected virtual void OnDestroy() { }
 
         public virtual void OnBackPressed() => Finish();
         public virtual bool OnCreateOptionsMenu(IMenu menu) => true;
         public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [Android.Runtime.GeneratedEnum] Permission[] grantResults) { }
 
-        public void SetContentView(int layoutResID) => SetContentView(LayoutInflater.Inflate(layoutResID, null));
-        public void SetContentView(View view) { ContentView = view; }
+        public void SetContentView(int layoutResID) { ContentView = LayoutInflater.Inflate(layoutResID, null); }
         public View FindViewById(int id) => ContentView?.FindViewById(id);
         public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
 
@@ -107,8 +96,6 @@ namespace Android.App
         public void RequestPermissions(string[] permissions, int requestCode) => Host.RequestPermissions(this, permissions, requestCode);
         public bool ShouldShowRequestPermissionRationale(string permission) =>
             Host.DeniedOnce.Contains(permission) && !Host.Granted.Contains(permission);
-
-        public override string ToString() => GetType().FullName;
     }
 
     public class Application : Context
@@ -118,8 +105,6 @@ namespace Android.App
 
     public abstract class Service : Context
     {
-        public virtual void OnCreate() { }
-        public virtual void OnDestroy() { }
     }
 
     // Present as a type (an app file imports its static members); the app uses the support ActionBar.
@@ -154,13 +139,8 @@ namespace Android.App
             Host.Touch();
         }
 
-        public void Cancel() => Dismiss();
-
         public void SetCancelable(bool flag) { Cancelable = flag; }
         public void SetCanceledOnTouchOutside(bool cancel) { }
-        public void SetTitle(string title) { Title = title; }
-        public void SetContentView(View view) { CustomView = view; }
-        public T FindViewById<T>(int id) where T : View => (T)CustomView?.FindViewById(id);
     }
 
     public class AlertDialog : Dialog
@@ -178,7 +158,7 @@ namespace Android.App
         internal void Press(int index)
         {
             var b = Buttons[index];
-            b.Handler?.Invoke(this, new DialogClickEventArgs(b.Which));
+            b.Handler?.Invoke(this, new DialogClickEventArgs());
             Dismiss();
         }
 
@@ -191,7 +171,6 @@ namespace Android.App
             public Builder SetTitle(string title) { d.Title = title; return this; }
             public Builder SetMessage(string message) { d.Message = message; return this; }
             public Builder SetCancelable(bool cancelable) { d.Cancelable = cancelable; return this; }
-            public Builder SetView(View view) { d.CustomView = view; return this; }
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) => Button(text, handler, -1);
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) => Button(text, handler, -2);
 
@@ -221,27 +200,20 @@ namespace Android.App
     public class Notification : Java.Lang.Object
     {
         internal string ChannelId, Title, Text;
-        internal int SmallIcon;
         internal bool AutoCancel;
         internal PendingIntent ContentIntent;
     }
 
     public enum NotificationImportance
     {
-        Unspecified = -1000, None = 0, Min = 1, Low = 2, Default = 3, High = 4, Max = 5
+        Default = 3
     }
 
     public class NotificationChannel : Java.Lang.Object
     {
-        public NotificationChannel(string id, string name, NotificationImportance importance)
-        {
-            Id = id; Name = name; Importance = importance;
-        }
+        public NotificationChannel(string id, string name, NotificationImportance importance) { Id = id; }
 
         public string Id { get; }
-        public string Name { get; }
-        public NotificationImportance Importance { get; }
-        public string Description { get; set; }
     }
 
     public class NotificationManager : Java.Lang.Object
@@ -253,14 +225,12 @@ namespace Android.App
             // The system keeps an app's channels, so they outlast the app's process.
             if (Host.Channels.Add(channel.Id)) System.IO.File.AppendAllLines(Host.ChannelsFile, new[] { channel.Id });
         }
-
-        public void Notify(int id, Notification notification) => Host.Notify(id, notification);
     }
 
     [Flags]
     public enum PendingIntentFlags
     {
-        Immutable = 0x4000000, UpdateCurrent = 0x8000000, CancelCurrent = 0x10000000, NoCreate = 0x20000000, OneShot = 0x40000000
+        UpdateCurrent = 0x8000000
     }
 
     public sealed class PendingIntent : Java.Lang.Object
@@ -279,10 +249,8 @@ namespace Android.App
             lock (Host.PendingIntents)
             {
                 var p = Host.PendingIntents.FirstOrDefault(x => x.requestCode == requestCode && x.intent.FilterEquals(intent));
-                if (p != null && (flags & PendingIntentFlags.CancelCurrent) != 0) { Host.PendingIntents.Remove(p); p = null; }
                 if (p == null)
                 {
-                    if ((flags & PendingIntentFlags.NoCreate) != 0) return null;
                     p = new PendingIntent { requestCode = requestCode, intent = new Intent(intent) };
                     Host.PendingIntents.Add(p);
                 }

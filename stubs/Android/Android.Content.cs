@@ -19,17 +19,14 @@ namespace Android.Content
     {
         public const string LocationService = "location";
         public const string NotificationService = "notification";
-        public const string WindowService = "window";
 
         public void StartActivity(Intent intent) => Host.RequestStart(this, intent);
         public void StartActivity(Type type) => StartActivity(new Intent(this, type));
 
-        public Context ApplicationContext => Host.Application;
         public string PackageName => Host.PackageName;
         public PackageManager PackageManager => new PackageManager();
         public Resources Resources => Host.Res;
         public Java.IO.File FilesDir => new Java.IO.File(System.IO.Path.Combine(Host.DataDir, "files"));
-        public Java.IO.File CacheDir => new Java.IO.File(System.IO.Path.Combine(Host.DataDir, "cache"));
 
         public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => SharedPreferences.Get(name);
 
@@ -59,7 +56,7 @@ namespace Android.Content
     [Flags]
     public enum ActivityFlags
     {
-        NoHistory = 0x40000000, SingleTop = 0x20000000, NewTask = 0x10000000, ClearTop = 0x4000000, ClearTask = 0x8000
+        NewTask = 0x10000000
     }
 
     public enum FileCreationMode
@@ -75,7 +72,6 @@ namespace Android.Content
         public const string ActionChooser = "android.intent.action.CHOOSER";
         public const string CategoryDefault = "android.intent.category.DEFAULT";
         public const string CategoryBrowsable = "android.intent.category.BROWSABLE";
-        public const string CategoryLauncher = "android.intent.category.LAUNCHER";
         public const string ExtraSubject = "android.intent.extra.SUBJECT";
         public const string ExtraText = "android.intent.extra.TEXT";
         public const string ExtraTitle = "android.intent.extra.TITLE";
@@ -122,15 +118,11 @@ namespace Android.Content
 
     public class DialogClickEventArgs : EventArgs
     {
-        public DialogClickEventArgs(int which) { Which = which; }
-        public int Which { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BroadcastReceiverAttribute : Attribute
     {
-        public bool Enabled { get; set; }
-        public bool Exported { get; set; }
         public string Permission { get; set; }
     }
 
@@ -150,9 +142,7 @@ namespace Android.Content
     {
         ISharedPreferencesEditor PutString(string key, string value);
         ISharedPreferencesEditor Remove(string key);
-        ISharedPreferencesEditor Clear();
         void Apply();
-        bool Commit();
     }
 
     /// <summary>A preferences file in the data folder: shared_prefs/&lt;name&gt;.json.</summary>
@@ -189,7 +179,6 @@ namespace Android.Content
         {
             readonly SharedPreferences p;
             readonly List<Action<Dictionary<string, string>>> edits = new List<Action<Dictionary<string, string>>>();
-            bool clear;
 
             public Editor(SharedPreferences p) { this.p = p; }
 
@@ -200,20 +189,16 @@ namespace Android.Content
             }
 
             public ISharedPreferencesEditor Remove(string key) { edits.Add(d => d.Remove(key)); return this; }
-            public ISharedPreferencesEditor Clear() { clear = true; return this; }
-            public void Apply() => Commit();
 
-            public bool Commit()
+            public void Apply()
             {
                 lock (p.values)
                 {
-                    if (clear) p.values.Clear();
                     foreach (var e in edits) e(p.values);
                     Directory.CreateDirectory(System.IO.Path.GetDirectoryName(p.path));
                     System.IO.File.WriteAllText(p.path, JsonConvert.SerializeObject(p.values, Formatting.Indented));
                 }
                 edits.Clear();
-                return true;
             }
         }
     }
@@ -224,7 +209,7 @@ namespace Android.Content.PM
     [Flags]
     public enum ConfigChanges
     {
-        Orientation = 0x80, KeyboardHidden = 0x20, ScreenSize = 0x400
+        Orientation = 0x80, ScreenSize = 0x400
     }
 
     public enum Permission
@@ -232,15 +217,12 @@ namespace Android.Content.PM
         Denied = -1, Granted = 0
     }
 
-    [Flags]
     public enum PackageInfoFlags
     {
-        Activities = 1
     }
 
     public class PackageInfo : Java.Lang.Object
     {
-        public string PackageName { get; internal set; }
         public string VersionName { get; internal set; }
         public int VersionCode { get; internal set; }
     }
@@ -252,7 +234,7 @@ namespace Android.Content.PM
         public PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
         {
             if (packageName != Host.PackageName) throw new NameNotFoundException(packageName);
-            return new PackageInfo { PackageName = packageName, VersionName = Host.VersionName, VersionCode = Host.VersionCode };
+            return new PackageInfo { VersionName = Host.VersionName, VersionCode = Host.VersionCode };
         }
 
         public class NameNotFoundException : Exception
@@ -300,13 +282,6 @@ namespace Android.Content.Res
             var name = Name(id, "Color");
             if (!colors.TryGetValue(name, out var v)) throw new NotFoundException("color/" + name + " is not in Resources/values");
             return Android.Graphics.Color.ParseColor(v);
-        }
-
-        public string GetString(int id)
-        {
-            strings ??= Values("string");
-            var name = Name(id, "String");
-            return strings.TryGetValue(name, out var v) ? v : throw new NotFoundException("string/" + name + " is not in Resources/values");
         }
 
         Dictionary<string, string> Values(string element)

@@ -11,21 +11,10 @@ namespace Android.Graphics
         readonly int argb;
 
         public Color(int argb) { this.argb = argb; }
-        public Color(int r, int g, int b) : this(unchecked((int)0xFF000000) | (r << 16) | (g << 8) | b) { }
 
-        public byte A => (byte)(argb >> 24);
-        public byte R => (byte)(argb >> 16);
-        public byte G => (byte)(argb >> 8);
-        public byte B => (byte)argb;
-        public int ToArgb() => argb;
+        public static Color Black => new Color(unchecked((int)0xFF000000));
 
-        public static Color Black => new Color(0, 0, 0);
-        public static Color White => new Color(255, 255, 255);
-        public static Color Red => new Color(255, 0, 0);
-        public static Color Gray => new Color(0x88, 0x88, 0x88);
-        public static Color Transparent => new Color(0);
-
-        /// <summary>#RRGGBB, #AARRGGBB or a colour name, as Android parses them.</summary>
+        /// <summary>#RRGGBB or #AARRGGBB, as Android parses them.</summary>
         public static Color ParseColor(string colorString)
         {
             if (colorString != null && colorString.StartsWith("#"))
@@ -34,35 +23,22 @@ namespace Android.Graphics
                 if ((hex.Length == 6 || hex.Length == 8) && uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var v))
                     return new Color(unchecked((int)(hex.Length == 6 ? v | 0xFF000000 : v)));
             }
-            switch (colorString?.ToLowerInvariant())
-            {
-                case "black": return Black;
-                case "white": return White;
-                case "red": return Red;
-                case "gray": case "grey": return Gray;
-                case "transparent": return Transparent;
-            }
             throw new ArgumentException("Unknown color");
         }
 
         public static implicit operator int(Color c) => c.argb;
-
-        public override string ToString() => "#" + ((uint)argb).ToString("X8");
     }
 
     public enum TypefaceStyle
     {
-        Normal = 0, Bold = 1, Italic = 2, BoldItalic = 3
+        Normal = 0, Bold = 1, Italic = 2
     }
 
     public class Typeface : Java.Lang.Object
     {
-        Typeface(TypefaceStyle style) { Style = style; }
+        Typeface() { }
 
-        public TypefaceStyle Style { get; }
-        public static Typeface Default { get; } = new Typeface(TypefaceStyle.Normal);
-
-        public static Typeface Create(Typeface family, TypefaceStyle style) => new Typeface(style);
+        public static Typeface Create(Typeface family, TypefaceStyle style) => new Typeface();
     }
 
     /// <summary>An image, kept as the bytes it was decoded from.</summary>
@@ -82,7 +58,6 @@ namespace Android.Graphics
         {
             CompressFormat() { }
             public static CompressFormat Png { get; } = new CompressFormat();
-            public static CompressFormat Jpeg { get; } = new CompressFormat();
         }
     }
 

@@ -14,7 +14,6 @@ namespace Android
         {
             public const string AccessFineLocation = "android.permission.ACCESS_FINE_LOCATION";
             public const string AccessCoarseLocation = "android.permission.ACCESS_COARSE_LOCATION";
-            public const string Internet = "android.permission.INTERNET";
         }
     }
 
@@ -38,19 +37,14 @@ namespace Android.OS
 
         public void PutString(string key, string value) => map[key] = value;
         public string GetString(string key) => map.TryGetValue(key, out var v) ? v as string : null;
-        public bool ContainsKey(string key) => map.ContainsKey(key);
         public ICollection<string> KeySet() => new List<string>(map.Keys);
         internal void Put(string key, object value) => map[key] = value;
         internal object GetObject(string key) => map.TryGetValue(key, out var v) ? v : null;
     }
 
-    public class PersistableBundle : Java.Lang.Object
-    {
-    }
-
     public enum BuildVersionCodes
     {
-        M = 23, N = 24, O = 26, P = 28
+        O = 26, P = 28
     }
 
     public static class Build
@@ -66,16 +60,7 @@ namespace Android.Util
 {
     public static class Log
     {
-        public static int Debug(string tag, string msg) => Write("D", tag, msg);
-        public static int Info(string tag, string msg) => Write("I", tag, msg);
-        public static int Warn(string tag, string msg) => Write("W", tag, msg);
-        public static int Error(string tag, string msg) => Write("E", tag, msg);
-
-        static int Write(string level, string tag, string msg)
-        {
-            Host.AddLog(level, tag, msg);
-            return 0;
-        }
+        public static int Debug(string tag, string msg) => 0;
     }
 
     public class DisplayMetrics : Java.Lang.Object
@@ -84,7 +69,6 @@ namespace Android.Util
         internal static readonly DisplayMetrics Screen = new DisplayMetrics();
         public float Density => 2f;
         public int WidthPixels => 720;
-        public int HeightPixels => 1280;
     }
 
     public class AndroidRuntimeException : Exception

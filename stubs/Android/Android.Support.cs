@@ -14,21 +14,19 @@ namespace Android.Support.V7.App
 
         public void SetSupportActionBar(Android.Support.V7.Widget.Toolbar toolbar)
         {
-            ActionBarToolbar = toolbar;
             SupportActionBar = toolbar == null ? null : new ActionBar();
         }
     }
 
     public class ActionBar : Java.Lang.Object
     {
-        internal bool HomeButtonEnabled, ShowTitle = true, HomeAsUp;
-        internal int HomeAsUpIndicator;
+        internal bool HomeAsUp;
 
         internal ActionBar() { }
 
-        public void SetHomeButtonEnabled(bool enabled) { HomeButtonEnabled = enabled; }
-        public void SetDisplayShowTitleEnabled(bool showTitle) { ShowTitle = showTitle; }
-        public void SetHomeAsUpIndicator(int resId) { HomeAsUpIndicator = resId; Host.Touch(); }
+        public void SetHomeButtonEnabled(bool enabled) { }
+        public void SetDisplayShowTitleEnabled(bool showTitle) { }
+        public void SetHomeAsUpIndicator(int resId) { }
         public void SetDisplayHomeAsUpEnabled(bool showHomeAsUp) { HomeAsUp = showHomeAsUp; }
     }
 }
@@ -40,8 +38,6 @@ namespace Android.Support.V7.Widget
         internal readonly MenuImpl MenuItems = new MenuImpl();
 
         public Toolbar(Context context) : base(context) { }
-
-        public IMenu Menu => MenuItems;
 
         public void InflateMenu(int resId) => new MenuInflater(Context).Inflate(resId, MenuItems);
     }
@@ -58,7 +54,6 @@ namespace Android.Support.V4.Widget
     {
         bool refreshing;
         internal IOnRefreshListener Listener;
-        internal int[] ColorScheme;
 
         public SwipeRefreshLayout(Context context) : base(context) { }
 
@@ -69,7 +64,7 @@ namespace Android.Support.V4.Widget
         }
 
         public void SetOnRefreshListener(IOnRefreshListener listener) { Listener = listener; }
-        public void SetColorScheme(params int[] colors) { ColorScheme = colors; }
+        public void SetColorScheme(params int[] colors) { }
 
         public interface IOnRefreshListener
         {
@@ -88,7 +83,7 @@ namespace Android.Support.V4.App
 
             public Builder(Context context, string channelId) { n.ChannelId = channelId; }
 
-            public Builder SetSmallIcon(int icon) { n.SmallIcon = icon; return this; }
+            public Builder SetSmallIcon(int icon) => this;
             public Builder SetContentTitle(string title) { n.Title = title; return this; }
             public Builder SetContentText(string text) { n.Text = text; return this; }
             public Builder SetAutoCancel(bool autoCancel) { n.AutoCancel = autoCancel; return this; }

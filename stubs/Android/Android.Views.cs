@@ -19,7 +19,7 @@ namespace Android.Views
     [Flags]
     public enum GravityFlags
     {
-        NoGravity = 0, CenterHorizontal = 1, Left = 3, Right = 5, CenterVertical = 16, Center = 17, Top = 48, Bottom = 80
+        Left = 3, Right = 5, Center = 17
     }
 
     public interface IViewParent
@@ -28,7 +28,6 @@ namespace Android.Views
 
     public class View : Java.Lang.Object
     {
-        EventHandler click;
         ViewStates visibility;
 
         public View(Context context) { Context = context; }
@@ -40,14 +39,8 @@ namespace Android.Views
         public string ContentDescription { get; set; }
         public bool Enabled { get; set; } = true;
         public bool Clickable { get; set; }
-        public bool Activated { get; set; }
-        public Java.Lang.Object Tag { get; set; }
+        public bool Activated { get; }
         public int PaddingLeft { get; private set; }
-        public int PaddingTop { get; private set; }
-        public int PaddingRight { get; private set; }
-        public int PaddingBottom { get; private set; }
-        internal int BackgroundResource;
-        internal Color? BackgroundColor;
 
         /// <summary>Set by an ExpandableListView on the rows it builds: tapping the row runs it.</summary>
         internal Action RowClick;
@@ -58,28 +51,20 @@ namespace Android.Views
             set { visibility = value; Host.Touch(); }
         }
 
-        public event EventHandler Click
-        {
-            add { click += value; Clickable = true; }
-            remove { click -= value; }
-        }
+        public event EventHandler Click;
 
-        internal bool HasClick => click != null;
+        internal bool HasClick => Click != null;
 
         public virtual bool PerformClick()
         {
-            if (click == null) return false;
-            click(this, EventArgs.Empty);
+            if (Click == null) return false;
+            Click(this, EventArgs.Empty);
             return true;
         }
 
-        public void SetBackgroundResource(int resid) { BackgroundResource = resid; BackgroundColor = null; }
-        public void SetBackgroundColor(Color color) { BackgroundColor = color; BackgroundResource = 0; }
-
-        public void SetPadding(int left, int top, int right, int bottom)
-        {
-            PaddingLeft = left; PaddingTop = top; PaddingRight = right; PaddingBottom = bottom;
-        }
+        public void SetBackgroundResource(int resid) { }
+        public void SetBackgroundColor(Color color) { }
+        public void SetPadding(int left, int top, int right, int bottom) { PaddingLeft = left; }
 
         public View FindViewById(int id) => Find(id);
         public T FindViewById<T>(int id) where T : View => (T)Find(id);
@@ -96,31 +81,14 @@ namespace Android.Views
 
         public ViewGroup(Context context) : base(context) { }
 
-        public int ChildCount => children.Count;
-        public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
         internal IReadOnlyList<View> Children => children;
 
-        public void AddView(View child) => AddView(child, -1);
-
-        public void AddView(View child, int index)
+        public void AddView(View child)
         {
             if (child.Parent != null) throw new Java.Lang.IllegalStateException("The specified child already has a parent. You must call removeView() on the child's parent first.");
-            var p = child.LayoutParameters;
-            child.LayoutParameters = p == null ? GenerateDefaultLayoutParams() : CheckLayoutParams(p) ? p : GenerateLayoutParams(p);
+            child.LayoutParameters = GenerateLayoutParams(child.LayoutParameters);
             child.Parent = this;
-            if (index < 0 || index > children.Count) children.Add(child); else children.Insert(index, child);
-            Host.Touch();
-        }
-
-        public void AddView(View child, LayoutParams @params)
-        {
-            child.LayoutParameters = @params;
-            AddView(child);
-        }
-
-        public void RemoveView(View view)
-        {
-            if (children.Remove(view)) view.Parent = null;
+            children.Add(child);
             Host.Touch();
         }
 
@@ -131,9 +99,8 @@ namespace Android.Views
             Host.Touch();
         }
 
-        protected virtual LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
-        protected virtual bool CheckLayoutParams(LayoutParams p) => true;
-        protected virtual LayoutParams GenerateLayoutParams(LayoutParams p) => p;
+        /// <summary>A child's layout parameters as this group keeps them: its own kind, else new ones.</summary>
+        protected virtual LayoutParams GenerateLayoutParams(LayoutParams p) => p ?? new LayoutParams();
 
         internal override View Find(int id)
         {
@@ -148,34 +115,12 @@ namespace Android.Views
 
         public class LayoutParams : Java.Lang.Object
         {
-            public const int MatchParent = -1;
-            public const int WrapContent = -2;
-
-            public LayoutParams(int width, int height) { Width = width; Height = height; }
-            public LayoutParams(LayoutParams source) { Width = source.Width; Height = source.Height; }
-
-            public int Width { get; set; }
-            public int Height { get; set; }
         }
 
         public class MarginLayoutParams : LayoutParams
         {
-            public MarginLayoutParams(int width, int height) : base(width, height) { }
-
-            public MarginLayoutParams(LayoutParams source) : base(source)
-            {
-                if (source is MarginLayoutParams m) SetMargins(m.LeftMargin, m.TopMargin, m.RightMargin, m.BottomMargin);
-            }
-
             public int LeftMargin { get; set; }
             public int TopMargin { get; set; }
-            public int RightMargin { get; set; }
-            public int BottomMargin { get; set; }
-
-            public void SetMargins(int left, int top, int right, int bottom)
-            {
-                LeftMargin = left; TopMargin = top; RightMargin = right; BottomMargin = bottom;
-            }
         }
     }
 
@@ -186,9 +131,6 @@ namespace Android.Views
 
     public interface IMenu
     {
-        IMenuItem FindItem(int id);
-        int Size();
-        IMenuItem GetItem(int index);
     }
 
     sealed class MenuItemImpl : Java.Lang.Object, IMenuItem
@@ -200,9 +142,6 @@ namespace Android.Views
     sealed class MenuImpl : Java.Lang.Object, IMenu
     {
         internal readonly List<MenuItemImpl> Items = new List<MenuItemImpl>();
-        public IMenuItem FindItem(int id) => Items.FirstOrDefault(i => i.ItemId == id);
-        public int Size() => Items.Count;
-        public IMenuItem GetItem(int index) => Items[index];
     }
 
     public class MenuInflater : Java.Lang.Object
@@ -235,8 +174,6 @@ namespace Android.Views
         readonly Context context;
 
         public LayoutInflater(Context context) { this.context = context; }
-
-        public static LayoutInflater From(Context context) => new LayoutInflater(context);
 
         public View Inflate(int resource, ViewGroup root) => Inflate(resource, root, root != null);
 
@@ -315,6 +252,5 @@ namespace Android.Views
     {
         internal Display() { }
         public int Width => Android.Util.DisplayMetrics.Screen.WidthPixels;
-        public int Height => Android.Util.DisplayMetrics.Screen.HeightPixels;
     }
 }

@@ -22,24 +22,14 @@ namespace Android.Widget
         }
 
         public string Hint { get; set; }
-        public float TextSize { get; set; } = 14;
+        public float TextSize { get; set; }
         public GravityFlags Gravity { get; set; }
         public Typeface Typeface { get; private set; }
-        internal TypefaceStyle Style;
-        internal Color? TextColor;
-        internal int Width;
-        internal bool SingleLine;
 
-        public void SetTextColor(Color color) { TextColor = color; }
-        public void SetWidth(int pixels) { Width = pixels; }
-        public void SetSingleLine() { SingleLine = true; }
-        public void SetSingleLine(bool singleLine) { SingleLine = singleLine; }
-
-        public void SetTypeface(Typeface tf, TypefaceStyle style)
-        {
-            Typeface = Typeface.Create(tf, style);
-            Style = style;
-        }
+        public void SetTextColor(Color color) { }
+        public void SetWidth(int pixels) { }
+        public void SetSingleLine() { }
+        public void SetTypeface(Typeface tf, TypefaceStyle style) { Typeface = Typeface.Create(tf, style); }
     }
 
     public class EditText : TextView
@@ -72,11 +62,9 @@ namespace Android.Widget
 
         public event EventHandler<CheckedChangeEventArgs> CheckedChange;
 
-        public void Toggle() => Checked = !Checked;
-
         public override bool PerformClick()
         {
-            Toggle();
+            Checked = !Checked;
             return base.PerformClick();
         }
 
@@ -117,23 +105,21 @@ namespace Android.Widget
         public int Max { get; set; } = 100;
         public bool Indeterminate { get; set; } = true;
 
+        /// <summary>The progress within 0..Max; a change is reported, as by the user or by code.</summary>
         public int Progress
         {
             get => progress;
-            set => SetProgress(value, false);
+            set
+            {
+                value = Math.Max(0, Math.Min(Max, value));
+                if (value == progress) return;
+                progress = value;
+                Host.Touch();
+                OnProgressChanged();
+            }
         }
 
-        /// <summary>Sets the progress within 0..Max; a change is reported, as by the user or by code.</summary>
-        internal void SetProgress(int value, bool fromUser)
-        {
-            value = Math.Max(0, Math.Min(Max, value));
-            if (value == progress) return;
-            progress = value;
-            Host.Touch();
-            OnProgressChanged(fromUser);
-        }
-
-        internal virtual void OnProgressChanged(bool fromUser) { }
+        internal virtual void OnProgressChanged() { }
     }
 
     public class SeekBar : ProgressBar
@@ -142,74 +128,39 @@ namespace Android.Widget
 
         public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
 
-        internal override void OnProgressChanged(bool fromUser) =>
-            ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(this, Progress, fromUser));
+        internal override void OnProgressChanged() => ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(Progress));
 
         public class ProgressChangedEventArgs : EventArgs
         {
-            public ProgressChangedEventArgs(SeekBar seekBar, int progress, bool fromUser)
-            {
-                SeekBar = seekBar; Progress = progress; FromUser = fromUser;
-            }
-
-            public SeekBar SeekBar { get; }
+            public ProgressChangedEventArgs(int progress) { Progress = progress; }
             public int Progress { get; }
-            public bool FromUser { get; }
         }
     }
 
     public enum LayoutRules
     {
-        LeftOf = 0, RightOf = 1, Above = 2, Below = 3, AlignBaseline = 4, AlignLeft = 5, AlignTop = 6, AlignRight = 7,
-        AlignBottom = 8, AlignParentLeft = 9, AlignParentTop = 10, AlignParentRight = 11, AlignParentBottom = 12,
-        CenterInParent = 13, CenterHorizontal = 14, CenterVertical = 15
+        RightOf = 1, CenterVertical = 15
     }
 
     public class LinearLayout : ViewGroup
     {
         public LinearLayout(Context context) : base(context) { }
-
-        protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
-        protected override bool CheckLayoutParams(ViewGroup.LayoutParams p) => p is LayoutParams;
-        protected override ViewGroup.LayoutParams GenerateLayoutParams(ViewGroup.LayoutParams p) => new LayoutParams(p);
-
-        public new class LayoutParams : MarginLayoutParams
-        {
-            public LayoutParams(int width, int height) : base(width, height) { }
-            public LayoutParams(ViewGroup.LayoutParams source) : base(source) { }
-            public float Weight { get; set; }
-        }
     }
 
     public class TableLayout : LinearLayout
     {
         public TableLayout(Context context) : base(context) { }
-
-        protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.MatchParent, LayoutParams.WrapContent);
-        protected override bool CheckLayoutParams(ViewGroup.LayoutParams p) => p is LayoutParams;
-        protected override ViewGroup.LayoutParams GenerateLayoutParams(ViewGroup.LayoutParams p) => new LayoutParams(p);
-
-        public new class LayoutParams : LinearLayout.LayoutParams
-        {
-            public LayoutParams(int width, int height) : base(width, height) { }
-            public LayoutParams(ViewGroup.LayoutParams source) : base(source) { }
-        }
     }
 
     public class TableRow : LinearLayout
     {
         public TableRow(Context context) : base(context) { }
 
-        protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.MatchParent, LayoutParams.WrapContent);
-        protected override bool CheckLayoutParams(ViewGroup.LayoutParams p) => p is LayoutParams;
-        protected override ViewGroup.LayoutParams GenerateLayoutParams(ViewGroup.LayoutParams p) => new LayoutParams(p);
+        protected override ViewGroup.LayoutParams GenerateLayoutParams(ViewGroup.LayoutParams p) => p as LayoutParams ?? new LayoutParams();
 
-        public new class LayoutParams : LinearLayout.LayoutParams
+        public new class LayoutParams : MarginLayoutParams
         {
-            public LayoutParams(int width, int height) : base(width, height) { }
-            public LayoutParams(ViewGroup.LayoutParams source) : base(source) { }
-            public int Span { get; set; } = 1;
-            public int Column { get; set; } = -1;
+            public int Span { get; set; }
         }
     }
 
@@ -217,38 +168,16 @@ namespace Android.Widget
     {
         public RelativeLayout(Context context) : base(context) { }
 
-        protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
-        protected override bool CheckLayoutParams(ViewGroup.LayoutParams p) => p is LayoutParams;
-        protected override ViewGroup.LayoutParams GenerateLayoutParams(ViewGroup.LayoutParams p) => new LayoutParams(p);
+        protected override ViewGroup.LayoutParams GenerateLayoutParams(ViewGroup.LayoutParams p) => p as LayoutParams ?? new LayoutParams();
 
         public new class LayoutParams : MarginLayoutParams
         {
-            internal readonly Dictionary<LayoutRules, int> Rules = new Dictionary<LayoutRules, int>();
-
-            public LayoutParams(int width, int height) : base(width, height) { }
-            public LayoutParams(ViewGroup.LayoutParams source) : base(source) { }
-
-            public void AddRule(LayoutRules verb) => Rules[verb] = -1;
-            public void AddRule(LayoutRules verb, int subject) => Rules[verb] = subject;
+            public void AddRule(LayoutRules verb) { }
+            public void AddRule(LayoutRules verb, int subject) { }
         }
     }
 
-    public class FrameLayout : ViewGroup
-    {
-        public FrameLayout(Context context) : base(context) { }
-
-        protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent);
-        protected override bool CheckLayoutParams(ViewGroup.LayoutParams p) => p is LayoutParams;
-        protected override ViewGroup.LayoutParams GenerateLayoutParams(ViewGroup.LayoutParams p) => new LayoutParams(p);
-
-        public new class LayoutParams : MarginLayoutParams
-        {
-            public LayoutParams(int width, int height) : base(width, height) { }
-            public LayoutParams(ViewGroup.LayoutParams source) : base(source) { }
-        }
-    }
-
-    public class ScrollView : FrameLayout
+    public class ScrollView : ViewGroup
     {
         public ScrollView(Context context) : base(context) { }
     }
@@ -262,14 +191,8 @@ namespace Android.Widget
     {
         int GroupCount { get; }
         int GetChildrenCount(int groupPosition);
-        Java.Lang.Object GetGroup(int groupPosition);
-        Java.Lang.Object GetChild(int groupPosition, int childPosition);
-        long GetGroupId(int groupPosition);
-        long GetChildId(int groupPosition, int childPosition);
-        bool HasStableIds { get; }
         View GetGroupView(int groupPosition, bool isExpanded, View convertView, ViewGroup parent);
         View GetChildView(int groupPosition, int childPosition, bool isLastChild, View convertView, ViewGroup parent);
-        bool IsChildSelectable(int groupPosition, int childPosition);
     }
 
     public abstract class BaseExpandableListAdapter : Java.Lang.Object, IExpandableListAdapter
@@ -313,8 +236,6 @@ namespace Android.Widget
             Rebuild();
         }
 
-        public bool IsGroupExpanded(int groupPosition) => expanded.Contains(groupPosition);
-
         public bool ExpandGroup(int groupPosition)
         {
             if (adapter == null || groupPosition < 0 || groupPosition >= adapter.GroupCount || !expanded.Add(groupPosition)) return false;
@@ -327,7 +248,7 @@ namespace Android.Widget
         {
             if (!expanded.Remove(groupPosition)) return false;
             Rebuild();
-            GroupCollapse?.Invoke(this, new GroupCollapseEventArgs(groupPosition));
+            GroupCollapse?.Invoke(this, new GroupCollapseEventArgs());
             return true;
         }
 
@@ -356,14 +277,12 @@ namespace Android.Widget
 
         public class GroupCollapseEventArgs : EventArgs
         {
-            public GroupCollapseEventArgs(int groupPosition) { GroupPosition = groupPosition; }
-            public int GroupPosition { get; }
         }
     }
 
     public enum ToastLength
     {
-        Short = 0, Long = 1
+        Short = 0
     }
 
     public class Toast : Java.Lang.Object

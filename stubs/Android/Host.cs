@@ -100,8 +100,6 @@ namespace Android.StandIn
     {
         public int Id { get; internal set; }
         public Notification Notification { get; internal set; }
-        public string Title => Notification.Title;
-        public string Text => Notification.Text;
         public override string ToString() => Notification.Title + " | " + Notification.Text;
     }
 
@@ -121,7 +119,6 @@ namespace Android.StandIn
         public static readonly List<object> Stack = new List<object>();
         public static readonly List<Dialog> Dialogs = new List<Dialog>();
         public static readonly List<string> Toasts = new List<string>();
-        public static readonly List<string> Log = new List<string>();
         public static readonly List<string> Crashes = new List<string>();
         public static readonly List<string> Analytics = new List<string>();
         public static readonly List<PostedNotification> Notifications = new List<PostedNotification>();
@@ -157,7 +154,7 @@ namespace Android.StandIn
             Directory.CreateDirectory(Path.Combine(DataDir, "files"));
             Environment.SetEnvironmentVariable("HOME", DataDir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-            Stack.Clear(); Dialogs.Clear(); Toasts.Clear(); Log.Clear(); Crashes.Clear(); Analytics.Clear();
+            Stack.Clear(); Dialogs.Clear(); Toasts.Clear(); Crashes.Clear(); Analytics.Clear();
             Notifications.Clear(); Channels.Clear(); PendingIntents.Clear(); Granted.Clear(); DeniedOnce.Clear();
             launches.Clear(); settlePosted = false; PendingPermission = null; LocationOn = true;
             Latitude = 0; Longitude = 0;
@@ -199,19 +196,9 @@ namespace Android.StandIn
         public static void Crash(Exception e)
         {
             lock (Crashes) Crashes.Add(e.ToString());
-            AddLog("E", "AndroidRuntime", "FATAL EXCEPTION: " + e);
-            if (Ui != null && Ui.IsCurrent)
-            {
-                Stack.Clear();
-                Dialogs.Clear();
-                PendingPermission = null;
-            }
-            else Ui?.Post(() => { Stack.Clear(); Dialogs.Clear(); PendingPermission = null; });
-        }
-
-        public static void AddLog(string level, string tag, string msg)
-        {
-            lock (Log) Log.Add(level + "/" + tag + ": " + msg);
+            void Close() { Stack.Clear(); Dialogs.Clear(); PendingPermission = null; }
+            if (Ui != null && Ui.IsCurrent) Close();
+            else Ui?.Post(Close);
         }
 
         public static void AddToast(string text)
@@ -296,8 +283,7 @@ namespace Android.StandIn
         static void ResumeTop(Activity t)
         {
             if (t.State == Activity.LifeState.Resumed || t.IsFinishing) return;
-            if (t.State == Activity.LifeState.Stopped) t.DoRestart();
-            else if (t.State == Activity.LifeState.Created) t.DoStart();
+            if (t.State == Activity.LifeState.Stopped || t.State == Activity.LifeState.Created) t.DoStart();
             t.DoResume();
             if (!t.MenuCreated && t.State == Activity.LifeState.Resumed && !t.IsFinishing)
             {
@@ -329,7 +315,7 @@ namespace Android.StandIn
             if (PendingPermission != null) { AnswerPermission(false); return; }
             if (Top is SystemScreen s) { Stack.Remove(s); PostSettle(); return; }
             var d = Dialogs.LastOrDefault(x => x.IsShowing && x.Owner == Top);
-            if (d != null) { if (d.Cancelable) d.Cancel(); return; }
+            if (d != null) { if (d.Cancelable) d.Dismiss(); return; }
             TopActivity?.OnBackPressed();
         }
 
@@ -359,11 +345,8 @@ namespace Android.StandIn
 
         internal static void Notify(int id, Notification n)
         {
-            if (n.ChannelId == null || !Channels.Contains(n.ChannelId))
-            {
-                AddLog("W", "NotificationService", "No Channel found for notification " + id + " on channel " + n.ChannelId + ": not posted");
-                return;
-            }
+            // As on Android 8+, a notification without a created channel is not posted.
+            if (n.ChannelId == null || !Channels.Contains(n.ChannelId)) return;
             lock (Notifications)
             {
                 Notifications.RemoveAll(x => x.Id == id);
@@ -396,13 +379,7 @@ namespace Android.StandIn
             {
                 var th = new Thread(() =>
                 {
-                    try
-                    {
-                        var s = (T)Activator.CreateInstance(t);
-                        s.OnCreate();
-                        call(s);
-                        s.OnDestroy();
-                    }
+                    try { call((T)Activator.CreateInstance(t)); }
                     catch (Exception e) { Crash(e); }
                     Touch();
                 }) { IsBackground = true };

@@ -7,11 +7,10 @@ using Newtonsoft.Json.Linq;
 
 namespace Java.Lang
 {
-    public class Object : IDisposable
+    public class Object
     {
         public static implicit operator Object(string value) => value == null ? null : new String(value);
         public static explicit operator string(Object value) => value?.ToString();
-        public void Dispose() { }
     }
 
     public sealed class String : Object
@@ -19,8 +18,6 @@ namespace Java.Lang
         readonly string value;
         public String(string value) { this.value = value; }
         public override string ToString() => value;
-        public override bool Equals(object obj) => obj is String s && s.value == value;
-        public override int GetHashCode() => value.GetHashCode();
     }
 
     public class Exception : System.Exception
@@ -36,9 +33,8 @@ namespace Java.Lang
 
 namespace Java.Interop
 {
-    public class JavaObject : IDisposable
+    public class JavaObject
     {
-        public void Dispose() { }
     }
 }
 
@@ -62,15 +58,10 @@ namespace Java.IO
 
         public File(string pathname) { path = pathname; }
         public File(File parent, string child) : this(System.IO.Path.Combine(parent.path, child)) { }
-        public File(string parent, string child) : this(System.IO.Path.Combine(parent, child)) { }
 
-        public string Path => path;
-        public string AbsolutePath => System.IO.Path.GetFullPath(path);
-        public string Name => System.IO.Path.GetFileName(path.TrimEnd('/'));
         public string Parent => System.IO.Path.GetDirectoryName(path.TrimEnd('/'));
         public bool IsDirectory => Directory.Exists(path);
         public bool IsFile => System.IO.File.Exists(path);
-        public bool Exists() => IsDirectory || IsFile;
 
         /// <summary>The names in this directory; null when it is not a directory.</summary>
         public string[] List() => IsDirectory ? Directory.GetFileSystemEntries(path).Select(System.IO.Path.GetFileName).ToArray() : null;
@@ -87,15 +78,6 @@ namespace Java.IO
             catch (UnauthorizedAccessException) { }
             return false;
         }
-
-        public bool Mkdirs()
-        {
-            if (IsDirectory) return false;
-            Directory.CreateDirectory(path);
-            return true;
-        }
-
-        public override string ToString() => path;
     }
 }
 
@@ -120,8 +102,6 @@ namespace Org.Json
 
         JToken Get(string name) => o.TryGetValue(name, out var t) ? t : throw new JSONException("No value for " + name);
 
-        public bool Has(string name) => o.ContainsKey(name);
-
         /// <summary>The value as a string: numbers and booleans are turned into text, as Android does.</summary>
         public string GetString(string name)
         {
@@ -131,19 +111,8 @@ namespace Org.Json
             return t.ToString(Newtonsoft.Json.Formatting.None);
         }
 
-        public int GetInt(string name)
-        {
-            var t = Get(name);
-            try { return (int)t; } catch (System.Exception) { throw new JSONException("Value at " + name + " is not an int"); }
-        }
-
         public JSONArray GetJSONArray(string name) =>
             Get(name) is JArray a ? new JSONArray(a) : throw new JSONException("Value at " + name + " is not a JSONArray");
-
-        public JSONObject GetJSONObject(string name) =>
-            Get(name) is JObject j ? new JSONObject(j) : throw new JSONException("Value at " + name + " is not a JSONObject");
-
-        public override string ToString() => o.ToString(Newtonsoft.Json.Formatting.None);
     }
 
     public class JSONArray : Java.Lang.Object
@@ -152,21 +121,11 @@ namespace Org.Json
 
         internal JSONArray(JArray a) { this.a = a; }
 
-        public JSONArray(string json)
-        {
-            try { a = JArray.Parse(json); }
-            catch (Newtonsoft.Json.JsonException e) { throw new JSONException(e.Message); }
-        }
-
         public int Length() => a.Count;
 
         JToken Get(int index) => index >= 0 && index < a.Count ? a[index] : throw new JSONException("Index " + index + " out of range [0.." + a.Count + ")");
 
         public JSONObject GetJSONObject(int index) =>
             Get(index) is JObject j ? new JSONObject(j) : throw new JSONException("Value at " + index + " is not a JSONObject");
-
-        public string GetString(int index) => Get(index) is JValue v ? Convert.ToString(v.Value, System.Globalization.CultureInfo.InvariantCulture) : Get(index).ToString();
-
-        public override string ToString() => a.ToString(Newtonsoft.Json.Formatting.None);
     }
 }

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
-using System.Threading;
 using System.Threading.Tasks;
 using Android.Content;
 using Android.StandIn;
@@ -124,11 +123,9 @@ namespace Plugin.Geolocator.Abstractions
 {
     public class Position
     {
-        public Position() { }
         public Position(double latitude, double longitude) { Latitude = latitude; Longitude = longitude; }
         public double Latitude { get; set; }
         public double Longitude { get; set; }
-        public DateTimeOffset Timestamp { get; set; }
     }
 
     public enum GeolocationError
@@ -138,16 +135,13 @@ namespace Plugin.Geolocator.Abstractions
 
     public class GeolocationException : Exception
     {
-        public GeolocationException(GeolocationError error) : base("A geolocation error occured: " + error) { Error = error; }
-        public GeolocationError Error { get; }
+        public GeolocationException(GeolocationError error) : base("A geolocation error occured: " + error) { }
     }
 
     public interface IGeolocator
     {
         double DesiredAccuracy { get; set; }
-        bool IsGeolocationAvailable { get; }
-        bool IsGeolocationEnabled { get; }
-        Task<Position> GetPositionAsync(TimeSpan? timeout = null, CancellationToken? token = null, bool includeHeading = false);
+        Task<Position> GetPositionAsync();
     }
 }
 
@@ -162,17 +156,15 @@ namespace Plugin.Geolocator
         sealed class Geolocator : IGeolocator
         {
             public double DesiredAccuracy { get; set; } = 100;
-            public bool IsGeolocationAvailable => true;
-            public bool IsGeolocationEnabled => Host.LocationOn;
 
             /// <summary>The phone's position, after a short fix; fails without permission or with the location off.</summary>
-            public async Task<Position> GetPositionAsync(TimeSpan? timeout = null, CancellationToken? token = null, bool includeHeading = false)
+            public async Task<Position> GetPositionAsync()
             {
                 await Task.Delay(50).ConfigureAwait(false);
                 if (!Host.Granted.Contains(Android.Manifest.Permission.AccessFineLocation) && !Host.Granted.Contains(Android.Manifest.Permission.AccessCoarseLocation))
                     throw new GeolocationException(GeolocationError.Unauthorized);
                 if (!Host.LocationOn) throw new GeolocationException(GeolocationError.PositionUnavailable);
-                return new Position(Host.Latitude, Host.Longitude) { Timestamp = DateTimeOffset.Now };
+                return new Position(Host.Latitude, Host.Longitude);
             }
         }
     }
@@ -198,8 +190,7 @@ namespace Xamarin.Essentials
             e.Apply();
         }
 
-        public static void Remove(string key) => Remove(key, null);
-        public static void Remove(string key, string sharedName) => Store(sharedName).Edit().Remove(key).Apply();
+        public static void Remove(string key) => Store(null).Edit().Remove(key).Apply();
     }
 }
 
@@ -209,7 +200,6 @@ namespace Infteh
     public class ComboSeekBar : Android.Widget.SeekBar
     {
         internal IList<string> Labels = new List<string>();
-        internal int Color;
 
         public ComboSeekBar(Context context) : base(context) { }
 
@@ -220,6 +210,6 @@ namespace Infteh
             if (Progress > Max) Progress = Max;
         }
 
-        public void SetColor(int color) { Color = color; }
+        public void SetColor(int color) { }
     }
 }

@@ -11,7 +11,7 @@ using Android.Widget;
 
 namespace SOLRANOR.Device
 {
-    public class Phone : IDisposable
+    public class Phone
     {
         int toastMark;
 
@@ -26,21 +26,17 @@ namespace SOLRANOR.Device
         }
 
         public Activity Activity => Host.TopActivity;
-        public SystemScreen SystemScreen => Host.Top as SystemScreen;
         public PermissionRequest PermissionRequest => Host.PendingPermission;
         public bool AppClosed => Host.AppClosed;
 
         /// <summary>The back stack, bottom first: activity class names and system screens' actions.</summary>
         public IReadOnlyList<string> Stack => OnUi(() => Host.Stack.Select(x => x is SystemScreen s ? s.Intent.Action : x.GetType().Name).ToList());
         public IReadOnlyList<string> Crashes => Snapshot(Host.Crashes);
-        public IReadOnlyList<string> Toasts => Snapshot(Host.Toasts);
-        public IReadOnlyList<string> Log => Snapshot(Host.Log);
         public IReadOnlyList<string> Analytics => Snapshot(Host.Analytics);
         public IReadOnlyList<PostedNotification> Notifications => Snapshot(Host.Notifications);
-        public string DataDir => Host.DataDir;
 
-        /// <summary>The dialogs showing over the current activity.</summary>
-        public IReadOnlyList<Dialog> Dialogs => OnUi(() => Host.Dialogs.Where(d => d.IsShowing && (d.Owner == Host.Top || !(d.Owner is Activity))).ToList());
+        /// <summary>The dialogs showing over the current activity (on the UI thread).</summary>
+        static List<Dialog> Dialogs => Host.Dialogs.Where(d => d.IsShowing && (d.Owner == Host.Top || !(d.Owner is Activity))).ToList();
 
         static List<T> Snapshot<T>(List<T> list) { lock (list) return list.ToList(); }
 
@@ -55,8 +51,6 @@ namespace SOLRANOR.Device
         public View FindView(string idOrText) => OnUi(() => Find(idOrText));
 
         public T FindView<T>(string idOrText) where T : View => FindView(idOrText) as T;
-
-        public string TextOf(string idOrText) => FindView(idOrText) is TextView t ? t.Text : null;
 
         /// <summary>Waits until the UI queue is empty, no HTTP request is in flight, and nothing changed and no thread worked for a while.</summary>
         public void WaitIdle(int maxMs = 20000)
@@ -101,7 +95,6 @@ namespace SOLRANOR.Device
         }
 
         public void Quit() => Host.Stop();
-        public void Dispose() => Quit();
 
         /// <summary>Runs one action line and returns the screen after it.</summary>
         public string Do(string line)
@@ -166,7 +159,7 @@ namespace SOLRANOR.Device
 
         static IEnumerable<View> Roots()
         {
-            var dialogs = Host.Dialogs.Where(d => d.IsShowing && (d.Owner == Host.Top || !(d.Owner is Activity))).ToList();
+            var dialogs = Dialogs;
             if (dialogs.Count > 0)
             {
                 foreach (var d in Enumerable.Reverse(dialogs)) if (d.CustomView != null) yield return d.CustomView;
@@ -239,7 +232,7 @@ namespace SOLRANOR.Device
             if (parts.Length != 2 || !int.TryParse(parts[1], out var pos)) throw new PhoneException("usage: seek <id> <position>");
             if (!(NeedView(parts[0]) is SeekBar s)) throw new PhoneException("\"" + parts[0] + "\" is not a seek bar");
             if (!s.Enabled) throw new PhoneException("\"" + parts[0] + "\" is disabled");
-            s.SetProgress(pos, true);
+            s.Progress = pos;
         }
 
         /// <summary>Flips the switch or check box with this id or text, or the one in the same row as this label.</summary>
@@ -289,7 +282,7 @@ namespace SOLRANOR.Device
 
         static void PressDialog(string text)
         {
-            foreach (var d in Enumerable.Reverse(Host.Dialogs.Where(d => d.IsShowing && (d.Owner == Host.Top || !(d.Owner is Activity))).ToList()))
+            foreach (var d in Enumerable.Reverse(Dialogs))
             {
                 if (!(d is AlertDialog a)) continue;
                 var i = a.Buttons.FindIndex(b => string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase));
@@ -426,7 +419,7 @@ namespace SOLRANOR.Device
                     var items = MenuItems(a).Select(i => i.Title ?? Host.Res.IdName(i.ItemId)).ToList();
                     if (items.Count > 0) sb.AppendLine("menu: " + string.Join(", ", items));
                     if (a.ContentView != null) Describe(a.ContentView, sb);
-                    foreach (var d in Host.Dialogs.Where(d => d.IsShowing && (d.Owner == a || !(d.Owner is Activity))).ToList())
+                    foreach (var d in Dialogs)
                     {
                         if (d is ProgressDialog pd) { sb.AppendLine("[progress] " + pd.Message); continue; }
                         var ad = d as AlertDialog;
