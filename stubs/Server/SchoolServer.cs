@@ -175,6 +175,8 @@ namespace SOLRANOR.Server
                 }
                 reg.IsNotification = q["IsNotification"] == "1";
                 reg.Active = q["Active"] == "1";
+                reg.AppID = q["AppID"];
+                reg.AppType = q["AppType"];
                 foreach (Registration r in Store.Registrations)
                 {
                     if (reg.Active && r.IMEI == imei && r != reg)
@@ -199,7 +201,7 @@ namespace SOLRANOR.Server
             }
             lock (Store)
             {
-                Store.Profiles[q["IMEI"]] = new Profile { DisplayTextSize = size };
+                Store.Profiles[q["IMEI"]] = new Profile { IMEI = q["IMEI"], DisplayTextSize = size, IsAutoRefresh = q["IsAutoRefresh"] == "1", AppID = q["AppID"] };
             }
             return Answer("1");
         }
@@ -226,7 +228,7 @@ namespace SOLRANOR.Server
                 }
                 if (!Store.Categories.Exists(c => c.IMEI == imei && c.SchoolURL == url && c.CategoryID == categoryId))
                 {
-                    Store.Categories.Add(new CategoryChoice { MobUserNotification_ID = regId, CategoryID = categoryId, CategoryName = q["CategoryName"], IMEI = imei, SchoolURL = url });
+                    Store.Categories.Add(new CategoryChoice { MobUserNotification_ID = regId, CategoryID = categoryId, CategoryName = q["CategoryName"], IMEI = imei, SchoolURL = url, AppID = q["AppID"] });
                 }
             }
             return Answer("1");
@@ -271,7 +273,7 @@ namespace SOLRANOR.Server
                 {
                     return Answer("0");
                 }
-                Store.FavoriteDeletions.Add(new FavoriteDeletion { FavoriteArticleURL = q["FavoriteArticleURL"] });
+                Store.FavoriteDeletions.Add(new FavoriteDeletion { IMEI = q["IMEI"], FavoriteArticleURL = q["FavoriteArticleURL"], AppID = q["AppID"] });
             }
             return Answer("1");
         }
@@ -349,7 +351,7 @@ namespace SOLRANOR.Server
             {
                 if (!Store.Statistics.TryGetValue(guid, out NotificationStat s))
                 {
-                    Store.Statistics[guid] = s = new NotificationStat();
+                    Store.Statistics[guid] = s = new NotificationStat { Guid = guid };
                 }
                 s.Id = Pick(q["Id"], s.Id);
                 s.SuccessMsg = Pick(q["SuccessMsg"], s.SuccessMsg);

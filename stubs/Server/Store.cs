@@ -37,11 +37,16 @@ namespace SOLRANOR.Server
         public string SchoolURL { get; set; }
         public bool IsNotification { get; set; }
         public bool Active { get; set; }
+        public string AppID { get; set; }
+        public string AppType { get; set; }
     }
 
     public class Profile
     {
+        public string IMEI { get; set; }
         public int DisplayTextSize { get; set; }
+        public bool IsAutoRefresh { get; set; }
+        public string AppID { get; set; }
     }
 
     public class CategoryChoice
@@ -51,15 +56,19 @@ namespace SOLRANOR.Server
         public string CategoryName { get; set; }
         public string IMEI { get; set; }
         public string SchoolURL { get; set; }
+        public string AppID { get; set; }
     }
 
     public class FavoriteDeletion
     {
+        public string IMEI { get; set; }
         public string FavoriteArticleURL { get; set; }
+        public string AppID { get; set; }
     }
 
     public class NotificationStat
     {
+        public string Guid { get; set; }
         public string Id { get; set; }
         public string SuccessMsg { get; set; }
         public string IsSend { get; set; }
