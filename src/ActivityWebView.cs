@@ -42,7 +42,6 @@ namespace SOLRANOR
 
         private string SchoolUrl = "";
         private string DisplayTextSize = "0";
-        private string IsAutoRefresh = "0";
 
         /// <summary>
         /// The page shown, without the reader's address and the text size.
@@ -72,7 +71,6 @@ namespace SOLRANOR
             dbPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), db_file);
 
             DisplayTextSize = Intent.GetStringExtra("DisplayTextSize") ?? "0";
-            IsAutoRefresh = Intent.GetStringExtra("IsAutoRefresh") ?? "0";
             SchoolUrl = Intent.GetStringExtra("SchoolUrlData") ?? "";
             ArticleUrl = Intent.GetStringExtra("MyData") ?? "";
             string Parmalink = Intent.GetStringExtra("Parmalink") ?? "";
