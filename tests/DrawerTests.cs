@@ -8,6 +8,7 @@ namespace SOLRANOR.Tests
     using System.Data;
     using Android.Webkit;
     using Mono.Data.Sqlite;
+    using SOLRANOR.Server;
     using Xunit;
 
     public class DrawerTests : PhoneTest
@@ -136,6 +137,21 @@ namespace SOLRANOR.Tests
             Assert.Equal(0, Query("SELECT * FROM tbl_MobUserNotification").Rows.Count);
             Assert.False(File.Exists(logo));
             Assert.Empty(Phone.Crashes);
+        }
+
+        [Fact]
+        public void ResetSucceedsOnAServerRestartedOnTheSameData()
+        {
+            Register();
+            Phone.Quit();
+            Server.Dispose();
+            Server = SchoolServer.Start(Server.Url, Server.Store.File);
+            Start();
+            Assert.Equal("ActivityWebView", Current);
+            Assert.Contains("Reset Complete", Do("home", "tap SETTINGS", "tap Reset Settings", "dialog OK"));
+            Do("dialog OK");
+            Assert.Equal("ActivityWelcome", Current);
+            Assert.Equal(0, Query("SELECT * FROM tbl_MobUserNotification").Rows.Count);
         }
     }
 }

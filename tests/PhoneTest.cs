@@ -1,5 +1,6 @@
-// Base of the tests that drive the app: the server replacement on a free loopback port, the app's
-// settings pointed at it, and a phone with a fresh data folder. The phone's host is one per process,
+// Base of the tests that drive the app: the server replacement on a free loopback port, keeping its
+// Store in the data folder as the phone program does, the app's settings pointed at it, and a phone
+// with a fresh data folder. The phone's host is one per process,
 // so the tests run one at a time.
 using System.Data;
 using Mono.Data.Sqlite;
@@ -13,16 +14,16 @@ namespace SOLRANOR.Tests
 {
     public abstract class PhoneTest : IDisposable
     {
-        protected readonly SchoolServer Server;
+        protected SchoolServer Server;
         protected readonly string DataDir;
         protected Phone Phone;
 
         protected PhoneTest()
         {
-            Server = SchoolServer.Start("http://127.0.0.1:0/");
-            SH101Settings.ServerAddress = Server.Url;
             DataDir = Path.Combine(Path.GetTempPath(), "solranor-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataDir);
+            Server = SchoolServer.Start("http://127.0.0.1:0/", Path.Combine(DataDir, "server.json"));
+            SH101Settings.ServerAddress = Server.Url;
         }
 
         protected string Aldenmoor => Server.Url + "schools/aldenmoor-high";

@@ -1,10 +1,11 @@
-// The stand-in phone as a program: starts the server replacement (unless --no-server) and the app,
+// The stand-in phone as a program: starts the server replacement (unless --no-server; it keeps what
+// the app sends in server.json in the data folder) and the app,
 // then reads the user's actions from standard input, one a line, printing the screen after each.
 namespace SOLRANOR.Device
 {
     public static class Program
     {
-        static IDisposable StartServer() => SOLRANOR.Server.SchoolServer.Start(SH101Settings.ServerAddress);
+        static IDisposable StartServer(string data) => SOLRANOR.Server.SchoolServer.Start(SH101Settings.ServerAddress, Path.Combine(data, "server.json"));
 
         public static int Main(string[] args)
         {
@@ -17,7 +18,7 @@ namespace SOLRANOR.Device
                 else { Console.Error.WriteLine("usage: Device [--data <folder>] [--no-server]"); return 2; }
             }
             Directory.CreateDirectory(data);
-            using var srv = server ? StartServer() : null;
+            using var srv = server ? StartServer(data) : null;
             var phone = new Phone(data);
             phone.WaitIdle();
             Console.WriteLine(phone.Screen());

@@ -2,7 +2,7 @@
  * Stands in for the servers the app calls, on 127.0.0.1: the app's web service (api/...), the
  * reverse geocoder (maps/api/geocode/json), the article reader (reader), the schools' own sites
  * (schools/<slug>/...) and the app's page (app). It answers from schools.json and from what the app
- * has sent, kept in Store, and logs each request it handles to standard error.
+ * has sent, kept in Store (and in its file, if it has one), and logs each request it handles to standard error.
  */
 namespace SOLRANOR.Server
 {
@@ -26,10 +26,11 @@ namespace SOLRANOR.Server
         /// <summary>The address the server listens on, ending in "/".</summary>
         public string Url { get; }
 
-        public Store Store { get; } = new Store();
+        public Store Store { get; }
 
-        SchoolServer(string url)
+        SchoolServer(string url, string storeFile)
         {
+            Store = Store.Load(storeFile);
             data = SchoolData.Load(Path.Combine(AppContext.BaseDirectory, "schools.json"));
             var builder = WebApplication.CreateEmptyBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
             builder.WebHost.UseKestrelCore().UseUrls(url);
@@ -48,6 +49,13 @@ namespace SOLRANOR.Server
                     Console.Error.WriteLine(e);
                 }
                 HttpRequest r = context.Request;
+                if (HttpMethods.IsPost(r.Method))
+                {
+                    lock (Store)
+                    {
+                        Store.Save();
+                    }
+                }
                 Console.Error.WriteLine(r.Method + " " + r.Path + r.QueryString + " " + context.Response.StatusCode);
             });
 
@@ -72,11 +80,11 @@ namespace SOLRANOR.Server
 
         /// <summary>
         /// Starts the server on url (for example "http://127.0.0.1:0/" for a free port) and returns
-        /// once it listens.
+        /// once it listens. With a storeFile, the Store is read from it and written to it after each post.
         /// </summary>
-        public static SchoolServer Start(string url)
+        public static SchoolServer Start(string url, string storeFile = null)
         {
-            return new SchoolServer(url);
+            return new SchoolServer(url, storeFile);
         }
 
         public void Stop()

@@ -1,12 +1,22 @@
 /*
  * Stands in for the web service's database: what the app has sent (registrations, tokens, profiles,
- * notification categories, favourite deletions, resets, notification statistics), kept in memory.
+ * notification categories, favourite deletions, resets, notification statistics), kept in memory
+ * and, when the Store has a file, in that file as JSON.
  * The server locks the Store while it reads or changes it.
  */
 namespace SOLRANOR.Server
 {
+    using System.Text.Json;
+    using System.Text.Json.Serialization;
+
     public class Store
     {
+        static readonly JsonSerializerOptions Kept = new JsonSerializerOptions { PreferredObjectCreationHandling = JsonObjectCreationHandling.Populate, WriteIndented = true };
+
+        /// <summary>The file the Store is kept in, or null.</summary>
+        [JsonIgnore]
+        public string File { get; private set; }
+
         /// <summary>One registration per device and school; at most one of a device's is Active.</summary>
         public List<Registration> Registrations { get; } = new List<Registration>();
 
@@ -24,6 +34,23 @@ namespace SOLRANOR.Server
 
         /// <summary>Notification statistics by guid.</summary>
         public Dictionary<string, NotificationStat> Statistics { get; } = new Dictionary<string, NotificationStat>();
+
+        /// <summary>The Store kept in file (read from it if it exists), or one in memory alone if file is null.</summary>
+        public static Store Load(string file)
+        {
+            Store store = file != null && System.IO.File.Exists(file) ? JsonSerializer.Deserialize<Store>(System.IO.File.ReadAllText(file), Kept) : new Store();
+            store.File = file;
+            return store;
+        }
+
+        /// <summary>Writes the Store to its file, if it has one.</summary>
+        public void Save()
+        {
+            if (File != null)
+            {
+                System.IO.File.WriteAllText(File, JsonSerializer.Serialize(this, Kept));
+            }
+        }
 
         public bool Knows(string imei)
         {
