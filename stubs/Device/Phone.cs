@@ -137,15 +137,25 @@ namespace SOLRANOR.Device
 
         static string Need(string arg) => arg.Length > 0 ? arg : throw new InvalidOperationException("missing argument");
 
+        /// <summary>
+        /// Runs an action on the UI thread. What it needs and does not find (a view, a dialog button)
+        /// is looked for again for up to 5 s, as a user waits for it to show.
+        /// </summary>
         static void Ui(Action a)
         {
-            Exception error = null;
-            Host.Ui.Invoke(() =>
+            var end = Environment.TickCount64 + 5000;
+            while (true)
             {
-                try { a(); }
-                catch (PhoneException e) { error = e; }
-            });
-            if (error != null) throw new InvalidOperationException(error.Message);
+                Exception error = null;
+                Host.Ui.Invoke(() =>
+                {
+                    try { a(); }
+                    catch (PhoneException e) { error = e; }
+                });
+                if (error == null) return;
+                if (Environment.TickCount64 >= end) throw new InvalidOperationException(error.Message);
+                Thread.Sleep(100);
+            }
         }
 
         sealed class PhoneException : Exception
