@@ -604,7 +604,7 @@ namespace SOLRANOR
                             _listDataChild["FAVORITES"].Remove(theText);
                             NotifyDataSetChanged();
 
-                            if (_context.GetType().ToString() == "SOLRANOR.ActivityWebView")
+                            if (_context is ActivityWebView)
                             {
                                 ActivityWebView currentActivity = ((ActivityWebView)_context);
                                 string strCurrentUrl = currentActivity.GetArticleDataForReload().Replace(_SH101Settings.DomainLink, "");
