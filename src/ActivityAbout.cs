@@ -172,6 +172,10 @@ namespace SOLRANOR
             switch (id)
             {
                 case Android.Resource.Id.Home:
+                    if (arrowImageView1 == null)
+                    {
+                        return true;
+                    }
                     arrowImageView1.SetImageResource(Resource.Drawable.ua_ic_up);
                     arrowImageView2.SetImageResource(Resource.Drawable.ua_ic_up);
                     arrowImageView3.SetImageResource(Resource.Drawable.ua_ic_up);
@@ -300,7 +304,7 @@ namespace SOLRANOR
                 {
                     con = new SqliteConnection("Data Source=" + dbPath);
                     con.Open();
-                    string sql = "INSERT OR IGNORE INTO tbl_MobUserProfile (IMEI,DisplayTextSize,IsAutoRefresh) select @IMEI, @DisplayTextSize, @IsAutoRefresh WHERE NOT EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI); Update tbl_MobUserProfile SET DisplayTextSize = @DisplayTextSize,IsAutoRefresh = @IsAutoRefresh WHERE EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI)";
+                    string sql = "INSERT OR IGNORE INTO tbl_MobUserProfile (IMEI,DisplayTextSize,IsAutoRefresh) select @IMEI, @DisplayTextSize, @IsAutoRefresh WHERE NOT EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI); Update tbl_MobUserProfile SET DisplayTextSize = @DisplayTextSize,IsAutoRefresh = @IsAutoRefresh WHERE IMEI = @IMEI";
                     var command = new SqliteCommand(con);
                     command.CommandText = sql;
                     command.Parameters.AddWithValue("@IMEI", IMEI);
@@ -338,6 +342,10 @@ namespace SOLRANOR
 
         private void SeekBarTextSize_ProgressChanged(object sender, SeekBar.ProgressChangedEventArgs e)
         {
+            if (!e.FromUser)
+            {
+                return;
+            }
             _progressDialog.Show();
             new System.Threading.Thread(new System.Threading.ThreadStart(() =>
             {
@@ -367,7 +375,7 @@ namespace SOLRANOR
                         break;
                 }
                 int i = 0;
-                i = InsertMobUserProfile(_DeviceId, ProgressValue, 0);
+                i = InsertMobUserProfile(_DeviceId, ProgressValue, Convert.ToInt32(IsAutoRefresh));
                 this.RunOnUiThread(() =>
                 {
                     if (i == 1)
@@ -823,7 +831,7 @@ namespace SOLRANOR
                 try
                 {
 
-                    string strUrl = Convert.ToString(_SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + FavoriteArticleURL + "&AppID=" + _SH101Settings.AppId);
+                    string strUrl = Convert.ToString(_SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId);
                     string UploadString = client.UploadString(strUrl, "POST", "");
                     strResponse = UploadString.ToString();
 
@@ -1130,7 +1138,7 @@ namespace SOLRANOR
 
                         tvChildItemCategories.Click += delegate
                         {
-                            if (SchoolUrl != "" || SchoolUrl != "Data not available")
+                            if (SchoolUrl != "" && SchoolUrl != "Data not available")
                             {
                                 rlChildCategories.SetBackgroundResource(Resource.Color.ListItemBackgroundColor);
                                 tvChildItemCategories.SetBackgroundResource(Resource.Color.ListItemBackgroundColor);
@@ -1261,6 +1269,7 @@ namespace SOLRANOR
         public List<string> SaveCategiesLocal(string url)
         {
             List<string> _ListCategary = new List<string>();
+            System.Threading.ManualResetEvent categoriesSaved = new System.Threading.ManualResetEvent(false);
             new System.Threading.Thread(new System.Threading.ThreadStart(() =>
             {
                 string str = "";
@@ -1271,9 +1280,11 @@ namespace SOLRANOR
                         var result = client.DownloadString(url);
                         str = result.ToString();
                         str = "{\"results\":" + str + "}";
+                        new JSONObject(str).GetJSONArray("results");
                     }
                     catch (Exception ex)
                     {
+                        str = "";
                         _ListCategary.Add("Empty");
                     }
                 }
@@ -1338,7 +1349,7 @@ namespace SOLRANOR
                                                 tvChildItemCategories.Click +=
                                                 delegate
                                                 {
-                                                    if (SchoolUrl != "" || SchoolUrl != "Data not available")
+                                                    if (SchoolUrl != "" && SchoolUrl != "Data not available")
                                                     {
                                                         rlChildCategories.SetBackgroundResource(Resource.Color.ListItemBackgroundColor);
                                                         tvChildItemCategories.SetBackgroundResource(Resource.Color.ListItemBackgroundColor);
@@ -1362,7 +1373,7 @@ namespace SOLRANOR
                                         }
                                         catch (Exception ex)
                                         {
-                                            break;
+                                            continue;
                                         }
                                     }
                                     transaction.Commit();
@@ -1372,8 +1383,10 @@ namespace SOLRANOR
                         }
                     }
                     refresher.Refreshing = false;
+                    categoriesSaved.Set();
                 });
             })).Start();
+            categoriesSaved.WaitOne();
             return _ListCategary;
         }
         private List<string> GetCategaryData(string url)

@@ -243,6 +243,10 @@ namespace SOLRANOR
             switch (item.ItemId)
             {
                 case Android.Resource.Id.Home:
+                    if (arrowImageView1 == null)
+                    {
+                        return true;
+                    }
                     arrowImageView1.SetImageResource(Resource.Drawable.icon_arrow_right);
                     arrowImageView2.SetImageResource(Resource.Drawable.icon_arrow_right);
                     arrowImageView3.SetImageResource(Resource.Drawable.icon_arrow_right);
@@ -358,7 +362,7 @@ namespace SOLRANOR
                     //create DB Connection
                     conn = new SqliteConnection("Data Source=" + dbPath);
                     conn.Open();
-                    string stm = "INSERT OR IGNORE INTO tbl_MobUserProfile (IMEI,DisplayTextSize,IsAutoRefresh) select @IMEI, @DisplayTextSize, @IsAutoRefresh WHERE NOT EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI); Update tbl_MobUserProfile SET DisplayTextSize = @DisplayTextSize,IsAutoRefresh = @IsAutoRefresh WHERE EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI)";
+                    string stm = "INSERT OR IGNORE INTO tbl_MobUserProfile (IMEI,DisplayTextSize,IsAutoRefresh) select @IMEI, @DisplayTextSize, @IsAutoRefresh WHERE NOT EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI); Update tbl_MobUserProfile SET DisplayTextSize = @DisplayTextSize,IsAutoRefresh = @IsAutoRefresh WHERE IMEI = @IMEI";
                     SqliteCommand cmd = new SqliteCommand(conn);
                     cmd.CommandText = stm;
                     cmd.Parameters.AddWithValue("@IMEI", IMEI);
@@ -389,6 +393,10 @@ namespace SOLRANOR
 
         private void SeekBarTextSize_ProgressChanged(object sender, SeekBar.ProgressChangedEventArgs e)
         {
+            if (!e.FromUser)
+            {
+                return;
+            }
             _progressDialog.Show();
             new System.Threading.Thread(new System.Threading.ThreadStart(() =>
             {
@@ -419,7 +427,7 @@ namespace SOLRANOR
                 }
 
                 int i = 0;
-                i = InsertMobUserProfile(_DeviceId, ProgressValue,0);
+                i = InsertMobUserProfile(_DeviceId, ProgressValue, Convert.ToInt32(IsAutoRefresh));
 
                 RunOnUiThread(() =>
                 {
@@ -896,7 +904,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string url = Convert.ToString(_SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + FavoriteArticleURL + "&AppID=" + _SH101Settings.AppId);
+                    string url = Convert.ToString(_SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId);
                     var str = client.UploadString(url, "POST", "");
                     Return = str.ToString();
                 }
@@ -1010,7 +1018,7 @@ namespace SOLRANOR
 
                             tvChildItemCategories.Click += delegate
                             {
-                                if (SchoolUrl != "" || SchoolUrl != "Data not available")
+                                if (SchoolUrl != "" && SchoolUrl != "Data not available")
                                 {
                                     rlChildCategories.SetBackgroundResource(Resource.Color.homeListItemClickColor);
                                     tvChildItemCategories.SetBackgroundResource(Resource.Color.homeListItemClickColor);
@@ -1416,6 +1424,7 @@ namespace SOLRANOR
         public List<string> SaveCategiesLocal(string url)
         {
             List<string> _ListCategary = new List<string>();
+            System.Threading.ManualResetEvent categoriesSaved = new System.Threading.ManualResetEvent(false);
             new System.Threading.Thread(new System.Threading.ThreadStart(() =>
             {
                 string str = "";
@@ -1426,9 +1435,11 @@ namespace SOLRANOR
                         var str2 = client.DownloadString(url);
                         str = str2.ToString();
                         str = "{\"results\":" + str + "}";
+                        new JSONObject(str).GetJSONArray("results");
                     }
                     catch (Exception exe)
                     {
+                        str = "";
                         _ListCategary.Add("Empty");
                     }
                 }
@@ -1496,7 +1507,7 @@ namespace SOLRANOR
 
                                                 tvChildItemCategories.Click += delegate
                                                 {
-                                                    if (SchoolUrl != "" || SchoolUrl != "Data not available")
+                                                    if (SchoolUrl != "" && SchoolUrl != "Data not available")
                                                     {
                                                         rlChildCategories.SetBackgroundResource(Resource.Color.homeListItemClickColor);
                                                         tvChildItemCategories.SetBackgroundResource(Resource.Color.homeListItemClickColor);
@@ -1519,7 +1530,7 @@ namespace SOLRANOR
                                                 };
                                             }
                                         }
-                                        catch (Exception _ee) { break; }
+                                        catch (Exception _ee) { continue; }
                                     }
                                     transaction.Commit();
                                 }
@@ -1529,9 +1540,11 @@ namespace SOLRANOR
                     }
 
                     refresher.Refreshing = false;
+                    categoriesSaved.Set();
                 });
 
             })).Start();
+            categoriesSaved.WaitOne();
             return _ListCategary;
         }
 
@@ -1638,7 +1651,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string url = Convert.ToString(_SH101Settings.InsertUserNotificationUrl + "?IMEI=" + IMEI + "&SchoolURL=" + SchoolURL + "&IsNotification=" + IsNotification.ToString() + "&Active=" + Active.ToString() + "&FCMREGKEY=" + "" + "&AppID=" + _SH101Settings.AppId + "&AppType=" + _SH101Settings.AppType);
+                    string url = Convert.ToString(_SH101Settings.InsertUserNotificationUrl + "?IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&IsNotification=" + IsNotification.ToString() + "&Active=" + Active.ToString() + "&FCMREGKEY=" + "" + "&AppID=" + _SH101Settings.AppId + "&AppType=" + _SH101Settings.AppType);
                     var str = client.UploadString(url, "POST", "");
                     Return = str.ToString();
                 }
@@ -1729,7 +1742,7 @@ namespace SOLRANOR
                         _Token = prefs.GetString("fcm_key", "");
                     }
 
-                    string url = Convert.ToString(_SH101Settings.InsertUserNotificationUrl + "?IMEI=" + IMEI + "&SchoolURL=" + SchoolURL + "&IsNotification=" + IsNotification.ToString() + "&Active=" + Active.ToString() + "&FCMREGKEY=" + _Token + "&AppID=" + _SH101Settings.AppId + "&AppType=" + _SH101Settings.AppType);
+                    string url = Convert.ToString(_SH101Settings.InsertUserNotificationUrl + "?IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&IsNotification=" + IsNotification.ToString() + "&Active=" + Active.ToString() + "&FCMREGKEY=" + _Token + "&AppID=" + _SH101Settings.AppId + "&AppType=" + _SH101Settings.AppType);
                     var str = client.UploadString(url, "POST", "");
                     Return = str.ToString();
                 }
@@ -1805,7 +1818,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string url = Convert.ToString(_SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + param.ToString() + "&IMEI=" + _DeviceId + "&SchoolURL=" + SchoolUrl + "&AppID=" + _SH101Settings.AppId);
+                    string url = Convert.ToString(_SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + param.ToString() + "&IMEI=" + _DeviceId + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolUrl) + "&AppID=" + _SH101Settings.AppId);
                     var str = client.UploadString(url, "POST", "");
                     Return = str.ToString();
                 }

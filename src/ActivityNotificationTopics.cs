@@ -385,6 +385,7 @@ namespace SOLRANOR
 
         {
             List<string> _ListCategary = new List<string>();
+            ManualResetEvent categoriesSaved = new ManualResetEvent(false);
             new System.Threading.Thread(new ThreadStart(delegate
             {
                 string str = "";
@@ -397,9 +398,11 @@ namespace SOLRANOR
                         str = Convert.ToString(JSONString);
 
                         str = "{\"results\":" + str + "}";
+                        new JSONObject(str).GetJSONArray("results");
                     }
                     catch (Exception e)
                     {
+                        str = "";
                         _ListCategary.Add("Empty");
                     }
                 }
@@ -450,7 +453,7 @@ namespace SOLRANOR
                                         }
                                         catch (Exception e)
                                         {
-                                            break;
+                                            continue;
                                         }
 
 
@@ -466,8 +469,10 @@ namespace SOLRANOR
                         }
                     }
                     refresher.Refreshing = false;
+                    categoriesSaved.Set();
                 });
             })).Start();
+            categoriesSaved.WaitOne();
 
             return _ListCategary;
         }
@@ -529,6 +534,10 @@ namespace SOLRANOR
         {
             // Construct Table.
             TableLayout ll = (TableLayout)this.FindViewById(Resource.Id.displayLinear);
+            if (_lstCategories.Contains("Empty"))
+            {
+                return;
+            }
 
             // Preselect categories
             List<string> PreselectedCategories = new List<string>();
@@ -721,7 +730,7 @@ namespace SOLRANOR
                 try
                 {
 
-                    string TestData = Convert.ToString(_SH101Settings.InsertUserNotificationCategoryUrl + "?MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&CategoryID=" + CategoryID.ToString() + "&CategoryName=" + CategoryName + "&IMEI=" + DeviceId + "&SchoolURL=" + SchoolURL + "&AppID=" + _SH101Settings.AppId);
+                    string TestData = Convert.ToString(_SH101Settings.InsertUserNotificationCategoryUrl + "?MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&CategoryID=" + CategoryID.ToString() + "&CategoryName=" + System.Uri.EscapeDataString(CategoryName) + "&IMEI=" + DeviceId + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&AppID=" + _SH101Settings.AppId);
 
                     var JSONString = client.UploadString(TestData, "POST", "");
                     _JSONString = Convert.ToString(JSONString);
@@ -815,7 +824,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string TestData = Convert.ToString(_SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&IMEI=" + IMEI + "&SchoolURL=" + SchoolURL + "&AppID=" + _SH101Settings.AppId);
+                    string TestData = Convert.ToString(_SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&AppID=" + _SH101Settings.AppId);
 
                     var JSONString = client.UploadString(TestData, "POST", "");
                     _JSONString = Convert.ToString(JSONString);
@@ -829,6 +838,7 @@ namespace SOLRANOR
                 {
                     // Error
                     _JSONString = "";
+                    rowsAffected = -1;
                 }
             }
             if (_JSONString != "" && _JSONString != "0")
@@ -879,6 +889,11 @@ namespace SOLRANOR
                     for (int j = 0, count = 0; count < NotificationCategoryList.Count; count++)
                     {
                         j = InsertMobUserNotificationCategories(MobUserNotification_ID, NotificationCategoryList[count].CategoryID, NotificationCategoryList[count].CategoryName, _DeviceId, SchoolUrl);
+                        if (j == 0)
+                        {
+                            SaveCategoryStatus = 0;
+                            break;
+                        }
                     }
 
                     if (SaveCategoryStatus > 0)
@@ -920,7 +935,7 @@ namespace SOLRANOR
                             }
                         });
 
-                        dialog.Show();
+                        RunOnUiThread(() => dialog.Show());
 
 
                     }
@@ -935,12 +950,12 @@ namespace SOLRANOR
                     dialog.SetMessage("No internet connection. Make sure wifi or cellular data is turned on, then try again");
                     dialog.SetCancelable(false);
                     dialog.SetNegativeButton("OK", delegate { });
-                    dialog.Show();
+                    RunOnUiThread(() => dialog.Show());
 
                 }
                 else
                 {
-                    Toast.MakeText(this, "Error : Try again", ToastLength.Short).Show();
+                    RunOnUiThread(() => Toast.MakeText(this, "Error : Try again", ToastLength.Short).Show());
                     
                 }
             }
@@ -995,16 +1010,18 @@ namespace SOLRANOR
                         RunOnUiThread(() =>
                         {
                             btnSave.SetBackgroundResource(Resource.Drawable.button_click);
-                            try
-                            {
-                                DeleteAllNotificationCategories(MobUserNotification_ID, _DeviceId, SchoolUrl);
-                            }
-                            catch (Exception e)
-                            {
+                        });
+                        try
+                        {
+                            DeleteAllNotificationCategories(MobUserNotification_ID, _DeviceId, SchoolUrl);
+                        }
+                        catch (Exception e)
+                        {
 
-                            }
+                        }
 
-
+                        RunOnUiThread(() =>
+                        {
                             this.OverridePendingTransition(Resource.Animation.abc_slide_in_top, Resource.Animation.abc_slide_out_top);
 
 

@@ -380,6 +380,7 @@ namespace SOLRANOR
                         activity2.PutExtra("MyData", MyData);
                         StartActivity(activity2);
                     }
+                    Finish();
                 }); //Finally show the activity1
             })).Start();
 
@@ -602,14 +603,14 @@ namespace SOLRANOR
                 {
                     string queryString = Convert.ToString(_SH101Settings.UpdateNotificationUrl +
                                     "?Id=" + id.ToString() +
-                                    "&SuccessMsg=" + SuccessMsg.Replace("%", "%25") +
+                                    "&SuccessMsg=" + System.Uri.EscapeDataString(SuccessMsg) +
                                     "&IsSend=" + IsSend +
                                     "&IsReached=" + IsReached +
                                     "&IsOpened=" + IsOpened +
                                     "&IsDismissed=" + IsDismissed +
-                                    "&ReachedTime=" + ReachedTime.ToString() +
-                                    "&OpenedTime=" + OpenedTime.ToString() +
-                                    "&DismissedTime=" + DismissedTime.ToString() +
+                                    "&ReachedTime=" + System.Uri.EscapeDataString(ReachedTime) +
+                                    "&OpenedTime=" + System.Uri.EscapeDataString(OpenedTime) +
+                                    "&DismissedTime=" + System.Uri.EscapeDataString(DismissedTime) +
                                     "&guid=" + _GUID.ToString()
                                     );
 

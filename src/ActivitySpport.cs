@@ -169,6 +169,10 @@ namespace SOLRANOR
             switch (item.ItemId)
             {
                 case Android.Resource.Id.Home:
+                if (arrowImageView1 == null)
+                {
+                    return true;
+                }
 
                 arrowImageView1.SetImageResource(Resource.Drawable.ArrowIconRight);
                 arrowImageView2.SetImageResource(Resource.Drawable.ArrowIconRight);
@@ -319,7 +323,7 @@ namespace SOLRANOR
 				{
 					dbconn = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + dbPath);
 					dbconn.Open();
-					string sql = "INSERT OR IGNORE INTO tbl_MobUserProfile (IMEI,DisplayTextSize,IsAutoRefresh) select @IMEI, @DisplayTextSize, @IsAutoRefresh WHERE NOT EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI); Update tbl_MobUserProfile SET DisplayTextSize = @DisplayTextSize,IsAutoRefresh = @IsAutoRefresh WHERE EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI)";
+					string sql = "INSERT OR IGNORE INTO tbl_MobUserProfile (IMEI,DisplayTextSize,IsAutoRefresh) select @IMEI, @DisplayTextSize, @IsAutoRefresh WHERE NOT EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI); Update tbl_MobUserProfile SET DisplayTextSize = @DisplayTextSize,IsAutoRefresh = @IsAutoRefresh WHERE IMEI = @IMEI";
 	
 					Mono.Data.Sqlite.SqliteCommand cmd = new Mono.Data.Sqlite.SqliteCommand(dbconn);
 					cmd.CommandText = sql;
@@ -356,6 +360,10 @@ namespace SOLRANOR
 		}
         private void SeekBarTextSize_ProgressChanged(object sender, SeekBar.ProgressChangedEventArgs e)
         {
+            if (!e.FromUser)
+            {
+                return;
+            }
             _progressDialog.Show();
             new Thread(new ThreadStart(delegate
             {
@@ -387,7 +395,7 @@ namespace SOLRANOR
                 }
 
                 int i = 0;
-                i = InsertMobUserProfile(_DeviceId, ProgressValue, 0);
+                i = InsertMobUserProfile(_DeviceId, ProgressValue, Convert.ToInt32(IsAutoRefresh));
                 RunOnUiThread(() =>
                 {
                     if (i == 1)
@@ -886,7 +894,7 @@ namespace SOLRANOR
                 try
                 {
 			
-                    string url = Convert.ToString(_SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + FavoriteArticleURL + "&AppID=" + _SH101Settings.AppId);
+                    string url = Convert.ToString(_SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId);
                     String data = webClient.UploadString(url, "POST", "");
                     responseForSaveLocal = data.ToString();
                     if (responseForSaveLocal == "" || responseForSaveLocal == "0")
@@ -1209,7 +1217,7 @@ namespace SOLRANOR
                         tvChildItemCategories.Click += (object sender, EventArgs e) =>
                         {
 
-                            if (SchoolUrl != "" || SchoolUrl != "Data not available")
+                            if (SchoolUrl != "" && SchoolUrl != "Data not available")
                             {
                                 rlChildCategories.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
                                 tvChildItemCategories.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
@@ -1359,6 +1367,7 @@ namespace SOLRANOR
         public List<string> SaveCategiesLocal(string url)
         {
             List<string> _ListCategary = new List<string>();
+            ManualResetEvent categoriesSaved = new ManualResetEvent(false);
             new Thread(new ThreadStart(delegate
             {
                 string str = "";
@@ -1369,9 +1378,11 @@ namespace SOLRANOR
                         String data = webClient.DownloadString(url);
                         str = data.ToString();
                         str = "{\"results\":" + str + "}";
+                        new JSONObject(str).GetJSONArray("results");
                     }
                     catch (Exception ex)
                     {
+                        str = "";
                         _ListCategary.Add("Empty");
                     }
                 }
@@ -1441,7 +1452,7 @@ namespace SOLRANOR
                                                 tvChildItemCategories.Click += (object sender, EventArgs e) =>
                                                 {
 
-                                                    if (SchoolUrl != "" || SchoolUrl != "Data not available")
+                                                    if (SchoolUrl != "" && SchoolUrl != "Data not available")
                                                     {
                                                         rlChildCategories.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
                                                         tvChildItemCategories.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
@@ -1470,7 +1481,7 @@ namespace SOLRANOR
                                         }
                                         catch (Exception ex)
                                         {
-                                            break;
+                                            continue;
                                         }
                                     }
                                     Transaction.Commit();
@@ -1481,8 +1492,10 @@ namespace SOLRANOR
                         }
                     }
                     refresher.Refreshing = false;
+                    categoriesSaved.Set();
                 });
             })).Start();
+            categoriesSaved.WaitOne();
 
             return _ListCategary;
 

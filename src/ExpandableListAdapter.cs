@@ -494,7 +494,7 @@ namespace SOLRANOR
                 DisplayTextSize = Convert.ToString(ProgressValue);
                 int intData = 0;
 
-                intData = InsertMobUserProfile(_DeviceId, ProgressValue, Convert.ToInt32(swchAutoRefresh.Activated)); 
+                intData = InsertMobUserProfile(_DeviceId, ProgressValue, Convert.ToInt32(swchAutoRefresh.Checked)); 
 
                 _context.RunOnUiThread(() =>
                 {
@@ -742,7 +742,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string strQuery = System.Convert.ToString(_SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "" + "&" + "FavoriteArticleURL=" + FavoriteArticleURL + "&AppID=" + _SH101Settings.AppId);
+                    string strQuery = System.Convert.ToString(_SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "" + "&" + "FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId);
                     var strResult = client.UploadString(strQuery, "POST", "");
                     strDataFromHttp = strResult.ToString();
                 }
@@ -854,7 +854,7 @@ namespace SOLRANOR
 
                     conn = new SqliteConnection(("Data Source=" + (_dbpath + "")));
                     conn.Open();
-                    string sql = "INSERT OR IGNORE INTO tbl_MobUserProfile (IMEI,DisplayTextSize,IsAutoRefresh) select @IMEI, @DisplayTextSize, @IsAutoRefresh WHERE NOT EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI); Update tbl_MobUserProfile SET DisplayTextSize = @DisplayTextSize,IsAutoRefresh = @IsAutoRefresh WHERE EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI)";
+                    string sql = "INSERT OR IGNORE INTO tbl_MobUserProfile (IMEI,DisplayTextSize,IsAutoRefresh) select @IMEI, @DisplayTextSize, @IsAutoRefresh WHERE NOT EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI); Update tbl_MobUserProfile SET DisplayTextSize = @DisplayTextSize,IsAutoRefresh = @IsAutoRefresh WHERE IMEI = @IMEI";
                     SqliteCommand cmd = new SqliteCommand(conn);
                     cmd.CommandText = sql;
 

@@ -687,10 +687,9 @@ namespace SOLRANOR
                     conn.Open();
 
                     // The first statement adds a row only when this IMEI has none, and the second
-                    // statement's update runs once such a row exists, so both cases are handled in
-                    // one command.
+                    // statement updates this IMEI's row, so both cases are handled in one command.
                     var sql = "INSERT OR IGNORE INTO tbl_MobUserProfile (IMEI,DisplayTextSize,IsAutoRefresh) select @IMEI, @DisplayTextSize, @IsAutoRefresh WHERE NOT EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI); " +
-                              "Update tbl_MobUserProfile SET DisplayTextSize = @DisplayTextSize,IsAutoRefresh = @IsAutoRefresh WHERE EXISTS (SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI)";
+                              "Update tbl_MobUserProfile SET DisplayTextSize = @DisplayTextSize,IsAutoRefresh = @IsAutoRefresh WHERE IMEI = @IMEI";
                     SqliteCommand cmd = new SqliteCommand(conn);
                     cmd.CommandText = sql;
                     cmd.Parameters.AddWithValue("@IMEI", IMEI);
@@ -739,6 +738,10 @@ namespace SOLRANOR
         /// </summary>
         private void SeekBarTextSize_ProgressChanged(object sender, SeekBar.ProgressChangedEventArgs e)
         {
+            if (!e.FromUser)
+            {
+                return;
+            }
             _progressDialog.Show();
             new Thread(() =>
             {
@@ -785,8 +788,7 @@ namespace SOLRANOR
                         }
                 }
                 int i = 0;
-                // The auto-refresh value sent from here is 0.
-                i = InsertMobUserProfile(_DeviceId, ProgressValue, 0);
+                i = InsertMobUserProfile(_DeviceId, ProgressValue, Convert.ToInt32(IsAutoRefresh));
                 RunOnUiThread(() =>
                 {
                     if (i == 1)
@@ -1613,7 +1615,7 @@ namespace SOLRANOR
                         tbNavigationListChildCategories.AddView(tableRowNT);
                         tvChildItemCategories.Click += delegate
                         {
-                            if (SchoolUrl != "" || SchoolUrl != "Data not available")
+                            if (SchoolUrl != "" && SchoolUrl != "Data not available")
                             {
                                 rlChildCategories.SetBackgroundResource(Resource.Color.rect_border_gray);
                                 tvChildItemCategories.SetBackgroundResource(Resource.Color.rect_border_gray);
@@ -1694,7 +1696,7 @@ namespace SOLRANOR
                     // local delete also matches the school URL.
                     var URI = Convert.ToString(_SH101Settings.DeleteUserFavorites
                                                + "?IMEI=" + DeviceId
-                                               + "&FavoriteArticleURL=" + FavoriteArticleURL
+                                               + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL)
                                                + "&AppID=" + _SH101Settings.AppId);
 
                     string HtmlResult = wc.UploadString(URI, "POST", "");
@@ -1977,11 +1979,13 @@ namespace SOLRANOR
                         // The reply is a bare JSON array; wrapping it as the value of results lets
                         // Org.Json read it through a JSONObject.
                         str = "{\"results\":" + str + "}";
+                        new JSONObject(str).GetJSONArray("results");
                     }
                     catch (Exception ex)
                     {
-                        // A failed download leaves str empty, so the UI-thread step below only
-                        // stops the spinner and the list holds just Empty.
+                        // A failed download, or a reply that is no JSON array, leaves str empty, so
+                        // the UI-thread step below only stops the spinner and the list holds just Empty.
+                        str = "";
                         _ListCategary.Add("Empty");
                     }
                 }
@@ -2065,7 +2069,7 @@ namespace SOLRANOR
                                                 tbNavigationListChildCategories.AddView(tableRowNT);
                                                 tvChildItemCategories.Click += delegate
                                                 {
-                                                    if (SchoolUrl != "" || SchoolUrl != "Data not available")
+                                                    if (SchoolUrl != "" && SchoolUrl != "Data not available")
                                                     {
                                                         rlChildCategories.SetBackgroundResource(Resource.Color.rect_border_gray);
                                                         tvChildItemCategories.SetBackgroundResource(Resource.Color.rect_border_gray);
@@ -2091,13 +2095,11 @@ namespace SOLRANOR
                                         }
                                         catch (Exception ex)
                                         {
-                                            // A malformed category ends the loop; rows inserted
-                                            // before it are still committed below.
-                                            break;
+                                            // A malformed category is skipped; the loop goes on
+                                            // with the next one.
+                                            continue;
                                         }
                                     }
-                                    // Commits whatever the loop inserted, including after an early
-                                    // break.
                                     transaction.Commit();
                                 }
                             }
@@ -2333,7 +2335,7 @@ namespace SOLRANOR
                     tv1.Text = schoolArray.GetJSONObject(i).GetString("SchoolName");
                     tv1.SetTextColor(Resources.GetColor(Resource.Color.text_color_grey_dark));
 
-                    if (schoolArray.GetJSONObject(i).GetString("SchoolSuffix") != null)
+                    if (!schoolArray.GetJSONObject(i).IsNull("SchoolSuffix"))
                     {
                         // An empty suffix makes the name span both columns of the row.
                         if (schoolArray.GetJSONObject(i).GetString("SchoolSuffix") == "")
@@ -2494,7 +2496,7 @@ namespace SOLRANOR
                     {
                         var URI = Convert.ToString(_SH101Settings.InsertUserNotificationUrl
                                                    + "?IMEI=" + IMEI
-                                                   + "&SchoolURL=" + SchoolURL
+                                                   + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL)
                                                    + "&IsNotification=" + IsNotification.ToString()
                                                    + "&Active=" + Active.ToString()
                                                    + "&FCMREGKEY=&AppID=" + _SH101Settings.AppId
@@ -2588,11 +2590,11 @@ namespace SOLRANOR
 
             using (SH101Settings.WebClientWithTimeout wc = new SH101Settings.WebClientWithTimeout())
             {
-                string logoResponse = wc.DownloadString(_SH101Settings.GetSchoolLogoUrl + SchoolURL);
+                string logoResponse = wc.DownloadString(_SH101Settings.GetSchoolLogoUrl + System.Uri.EscapeDataString(SchoolURL));
                 // The reply is a JSON string, so removing every double quote leaves the bare
                 // address.
                 string logoUrl = logoResponse.Replace("\"", "").ToString();
-                if (logoUrl != "" || logoUrl != "0")
+                if (logoUrl != "" && logoUrl != "0")
                 {
                     imageBitmap = _SH101Settings.GetImageBitmapFromUrl(logoUrl);
                 }

@@ -6,6 +6,8 @@
 namespace SOLRANOR.Tests
 {
     using System.Data;
+    using System.Net;
+    using System.Text;
     using Android.Webkit;
     using Mono.Data.Sqlite;
     using SOLRANOR.Server;
@@ -18,17 +20,6 @@ namespace SOLRANOR.Tests
         string Reader(string page, string size) => new SH101Settings().DomainLink + page + "&size=" + size;
 
         string Imei => Query("SELECT IMEI FROM tbl_MobUserNotification").Rows[0][0].ToString();
-
-        void Exec(string sql, params string[] values)
-        {
-            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(DataDir, "Documents", "db_dalleno.db")))
-            using (var cmd = new SqliteCommand(sql, conn))
-            {
-                conn.Open();
-                for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
-                cmd.ExecuteNonQuery();
-            }
-        }
 
         [Fact]
         public void CategoriesAreDownloadedStoredListedAndOpened()
@@ -45,7 +36,7 @@ namespace SOLRANOR.Tests
             Do("home", "tap CATEGORIES", "tap Campus");
             Assert.Equal(Reader(Aldenmoor + "/category/campus/", "0"), Page);
 
-            // A failed download lists "Empty" (it races the list being shown).
+            // A failed download lists "Empty".
             Exec("DELETE FROM tbl_Category");
             Server.Stop();
             for (int i = 0; i < 8; i++)
@@ -54,6 +45,23 @@ namespace SOLRANOR.Tests
                 Assert.True(Phone.WaitFor(() => !Phone.Screen().Contains(" Refreshing")));
             }
             Assert.Contains("- TextView \"Empty\"", Do("home", "tap CATEGORIES"));
+
+            // So does a reply that is no category list, such as a network's sign-in page.
+            using (var portal = new HttpListener())
+            {
+                portal.Prefixes.Add(Server.Url);
+                portal.Start();
+                Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        HttpListenerContext c = await portal.GetContextAsync();
+                        c.Response.OutputStream.Write(Encoding.UTF8.GetBytes("<html><body>Sign in to the network</body></html>"));
+                        c.Response.Close();
+                    }
+                });
+                Assert.Contains("- TextView \"Empty\"", Do("tap SETTINGS", "tap Support", "home", "tap CATEGORIES"));
+            }
             Assert.Empty(Phone.Crashes);
         }
 

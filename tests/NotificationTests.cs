@@ -5,6 +5,7 @@
 namespace SOLRANOR.Tests
 {
     using System.Data;
+    using Android.StandIn;
     using SOLRANOR.Server;
     using Xunit;
 
@@ -34,7 +35,12 @@ namespace SOLRANOR.Tests
         [Fact]
         public void AllowRegistersTheTokenAndOpensTheTopics()
         {
-            string screen = Allow();
+            // With no categories stored yet, the topics screen downloads them.
+            Register();
+            Exec("DELETE FROM tbl_Category");
+            Do("token tok-1", "tap rlNotifyMe", "tap btnAllow");
+            Assert.True(Phone.WaitFor(() => Phone.Screen().Contains("\"Campus\"")));
+            string screen = Phone.Screen();
             Assert.Equal("ActivityNotificationTopics", Current);
             Assert.Contains("\"Campus\"", screen);
             Assert.Contains("\"Sports & Clubs\"", screen);
@@ -62,7 +68,16 @@ namespace SOLRANOR.Tests
         string SaveTwo()
         {
             Allow();
-            return Do("check Sports & Clubs", "check Events", "tap btnSave");
+            Do("check Sports & Clubs", "check Events");
+            // The server answers nothing while the test holds its Store; the screen goes on meanwhile.
+            lock (Server.Store)
+            {
+                Phone.Do("tap btnSave");
+                Assert.True(Phone.WaitFor(() => Host.HttpInFlight > 0));
+                Task<string> screen = Task.Run(() => Phone.Screen());
+                Assert.True(screen.Wait(5000) && screen.Result.Contains(" Refreshing"));
+            }
+            return Do("wait");
         }
 
         /// <summary>From the reading screen's drawer: Edit Notifications.</summary>
@@ -74,6 +89,7 @@ namespace SOLRANOR.Tests
             Assert.Contains("[dialog] Categories saved successfully [OK]", SaveTwo());
             string id = Row()["MobUserNotification_ID"].ToString();
             Assert.Equal(new[] { 4, 5 }, ServerCategories().Select(c => c.CategoryID).OrderBy(x => x));
+            Assert.Equal(new[] { "Sports &amp; Clubs", "Events" }, ServerCategories().OrderBy(c => c.CategoryID).Select(c => c.CategoryName));
             Assert.All(ServerCategories(), c => Assert.Equal(id, c.MobUserNotification_ID.ToString()));
             Assert.Equal(2, Query("SELECT * FROM tbl_MobUserNotificationCategory WHERE MobUserNotification_ID = " + id).Rows.Count);
             Do("dialog OK");

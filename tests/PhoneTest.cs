@@ -85,6 +85,18 @@ namespace SOLRANOR.Tests
             return ds.Tables[0];
         }
 
+        /// <summary>Runs a statement on the app's database, with values as @p0, @p1, ...</summary>
+        protected void Exec(string sql, params string[] values)
+        {
+            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(DataDir, "Documents", "db_dalleno.db")))
+            using (var cmd = new SqliteCommand(sql, conn))
+            {
+                conn.Open();
+                for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
+                cmd.ExecuteNonQuery();
+            }
+        }
+
         public void Dispose()
         {
             Phone?.Quit();

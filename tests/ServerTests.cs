@@ -94,7 +94,7 @@ namespace SOLRANOR.Tests
         {
             await Register("dev1", "aldenmoor-high");
             string add = "api/InsertUserNotificationCategory?MobUserNotification_ID=0&CategoryID={0}&CategoryName={1}&IMEI={2}&SchoolURL=" + School("aldenmoor-high") + "&AppID=1";
-            Assert.Equal("1", await Post(string.Format(add, 4, "Sports &amp; Clubs", "dev1")));
+            Assert.Equal("1", await Post(string.Format(add, 4, Uri.EscapeDataString("Sports &amp; Clubs"), "dev1")));
             Assert.Equal("1", await Post(string.Format(add, 5, "Events", "dev1")));
             Assert.Equal(new[] { "Sports &amp; Clubs", "Events" }, server.Store.Categories.Select(c => c.CategoryName));
             Assert.Equal("0", await Post(string.Format(add, 99, "Nothing", "dev1")));
@@ -117,9 +117,9 @@ namespace SOLRANOR.Tests
             Assert.Equal("0", await Post("api/InsertUserProfile?IMEI=dev1&DisplayTextSize=1&IsAutoRefresh=0&AppID=7"));
 
             string article = School("brackwater-academy") + "/term-dates?p=1&x=2";
-            Assert.Equal("1", await Post("api/DeleteUserFavorites?IMEI=dev1&FavoriteArticleURL=" + article + "&AppID=1"));
+            Assert.Equal("1", await Post("api/DeleteUserFavorites?IMEI=dev1&FavoriteArticleURL=" + Uri.EscapeDataString(article) + "&AppID=1"));
             Assert.Equal(article, server.Store.FavoriteDeletions.Single().FavoriteArticleURL);
-            Assert.Equal("0", await Post("api/DeleteUserFavorites?IMEI=dev9&FavoriteArticleURL=" + article + "&AppID=1"));
+            Assert.Equal("0", await Post("api/DeleteUserFavorites?IMEI=dev9&FavoriteArticleURL=" + Uri.EscapeDataString(article) + "&AppID=1"));
 
             await Register("dev1", "cindervale", "tokR");
             Assert.Equal("1", await Post("api/ResetMobUser?IMEI=dev1&AppID=1"));

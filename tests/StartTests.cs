@@ -28,7 +28,7 @@ namespace SOLRANOR.Tests
         {
             Assert.Contains("permission request", Start());
             Do("grant");
-            Assert.Equal(new[] { "ActivitySplash", "ActivityWelcome" }, Phone.Stack);
+            Assert.Equal(new[] { "ActivityWelcome" }, Phone.Stack);
             Assert.Contains("Get started", Phone.Screen());
             Assert.Matches("^[0-9a-f-]{36}$", DeviceId);
             var tables = new List<string>();
@@ -49,7 +49,7 @@ namespace SOLRANOR.Tests
             Do("dialog Request Permissions");
             Assert.NotNull(Phone.PermissionRequest);
             Do("deny", "dialog Cancel");
-            Assert.Equal(new[] { "ActivitySplash", "ActivityWelcome" }, Phone.Stack);
+            Assert.Equal(new[] { "ActivityWelcome" }, Phone.Stack);
         }
 
         [Fact]

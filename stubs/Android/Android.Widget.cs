@@ -128,12 +128,16 @@ namespace Android.Widget
 
         public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
 
-        internal override void OnProgressChanged() => ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(Progress));
+        /// <summary>True while the phone's user drags the bar; a change made by code is not from the user.</summary>
+        internal bool Dragging;
+
+        internal override void OnProgressChanged() => ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(Progress, Dragging));
 
         public class ProgressChangedEventArgs : EventArgs
         {
-            public ProgressChangedEventArgs(int progress) { Progress = progress; }
+            public ProgressChangedEventArgs(int progress, bool fromUser) { Progress = progress; FromUser = fromUser; }
             public int Progress { get; }
+            public bool FromUser { get; }
         }
     }
 

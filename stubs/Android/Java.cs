@@ -111,6 +111,9 @@ namespace Org.Json
             return t.ToString(Newtonsoft.Json.Formatting.None);
         }
 
+        /// <summary>True when the name is missing or its value is JSON null.</summary>
+        public bool IsNull(string name) => !o.TryGetValue(name, out var t) || t.Type == JTokenType.Null;
+
         public JSONArray GetJSONArray(string name) =>
             Get(name) is JArray a ? new JSONArray(a) : throw new JSONException("Value at " + name + " is not a JSONArray");
     }

@@ -242,7 +242,9 @@ namespace SOLRANOR.Device
             if (parts.Length != 2 || !int.TryParse(parts[1], out var pos)) throw new PhoneException("usage: seek <id> <position>");
             if (!(NeedView(parts[0]) is SeekBar s)) throw new PhoneException("\"" + parts[0] + "\" is not a seek bar");
             if (!s.Enabled) throw new PhoneException("\"" + parts[0] + "\" is disabled");
-            s.Progress = pos;
+            s.Dragging = true;
+            try { s.Progress = pos; }
+            finally { s.Dragging = false; }
         }
 
         /// <summary>Flips the switch or check box with this id or text, or the one in the same row as this label.</summary>

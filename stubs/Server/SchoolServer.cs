@@ -474,33 +474,11 @@ namespace SOLRANOR.Server
         }
 
         /// <summary>
-        /// The values of the named query parameters, "" for a missing one. The app does not encode
-        /// the values, so a value runs up to the next "&amp;name=" of one of the names.
+        /// The values of the named query parameters, decoded, "" for a missing one.
         /// </summary>
         static Dictionary<string, string> Query(HttpRequest req, params string[] names)
         {
-            string q = RawQuery(req);
-            var starts = new List<(int At, string Name)>();
-            foreach (string name in names)
-            {
-                for (int i = q.IndexOf(name + "=", StringComparison.OrdinalIgnoreCase); i >= 0; i = q.IndexOf(name + "=", i + 1, StringComparison.OrdinalIgnoreCase))
-                {
-                    if (i == 0 || q[i - 1] == '&')
-                    {
-                        starts.Add((i, name));
-                        break;
-                    }
-                }
-            }
-            starts.Sort();
-            var values = names.ToDictionary(n => n, n => "");
-            for (int k = 0; k < starts.Count; k++)
-            {
-                int from = starts[k].At + starts[k].Name.Length + 1;
-                int to = k + 1 < starts.Count ? starts[k + 1].At - 1 : q.Length;
-                values[starts[k].Name] = Uri.UnescapeDataString(q.Substring(from, to - from));
-            }
-            return values;
+            return names.ToDictionary(n => n, n => (string)req.Query[n] ?? "");
         }
 
         static bool Int(string s, out int value)
