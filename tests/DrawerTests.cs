@@ -9,7 +9,6 @@ namespace SOLRANOR.Tests
     using System.Net;
     using System.Text;
     using Android.Webkit;
-    using Mono.Data.Sqlite;
     using SOLRANOR.Server;
     using Xunit;
 

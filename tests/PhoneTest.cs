@@ -75,11 +75,14 @@ namespace SOLRANOR.Tests
             return Start();
         }
 
+        /// <summary>The connection string of the app's database.</summary>
+        string Database => "Data Source=" + Path.Combine(DataDir, "Documents", "db_dalleno.db");
+
         /// <summary>Runs a query on the app's database.</summary>
         protected DataTable Query(string sql)
         {
             var ds = new DataSet();
-            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(DataDir, "Documents", "db_dalleno.db")))
+            using (var conn = new SqliteConnection(Database))
             using (var cmd = new SqliteCommand(sql, conn))
                 new SqliteDataAdapter(cmd).Fill(ds);
             return ds.Tables[0];
@@ -88,7 +91,7 @@ namespace SOLRANOR.Tests
         /// <summary>Runs a statement on the app's database, with values as @p0, @p1, ...</summary>
         protected void Exec(string sql, params string[] values)
         {
-            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(DataDir, "Documents", "db_dalleno.db")))
+            using (var conn = new SqliteConnection(Database))
             using (var cmd = new SqliteCommand(sql, conn))
             {
                 conn.Open();

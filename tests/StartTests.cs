@@ -9,7 +9,6 @@ namespace SOLRANOR.Tests
     using System.Net.Sockets;
     using Android.Content;
     using Android.StandIn;
-    using Mono.Data.Sqlite;
     using Xamarin.Essentials;
     using Xunit;
 
@@ -56,13 +55,7 @@ namespace SOLRANOR.Tests
         public void RegisteredDeviceReadsItsSchoolAtItsTextSizeAndOpensLinkedArticles()
         {
             Register();
-            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(DataDir, "Documents", "db_dalleno.db")))
-            using (var cmd = new SqliteCommand("INSERT INTO tbl_MobUserProfile (IMEI, DisplayTextSize, IsAutoRefresh) VALUES (@IMEI, 2, 0)", conn))
-            {
-                cmd.Parameters.AddWithValue("@IMEI", DeviceId);
-                conn.Open();
-                cmd.ExecuteNonQuery();
-            }
+            Exec("INSERT INTO tbl_MobUserProfile (IMEI, DisplayTextSize, IsAutoRefresh) VALUES (@p0, 2, 0)", DeviceId);
             Start();
             Assert.Equal("ActivityWebView", Current);
             Assert.EndsWith("url=" + Aldenmoor + "&size=2", WebViewUrl);
