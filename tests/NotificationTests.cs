@@ -5,6 +5,9 @@
 namespace SOLRANOR.Tests
 {
     using System.Data;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Text;
     using Android.StandIn;
     using SOLRANOR.Server;
     using Xunit;
@@ -132,6 +135,51 @@ namespace SOLRANOR.Tests
             Do("back");
             Assert.Equal("ActivityWebView", Current);
             Assert.Equal(0, Convert.ToInt32(Row()["IsNotification"]));
+        }
+
+        [Fact]
+        public void ACategoryReplyThatIsNoListShowsNoCategoriesAndCrashesNothing()
+        {
+            // The app reaches the server through a front that answers the schools' category lists
+            // with a network's sign-in page.
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            using (var front = new HttpListener())
+            using (var client = new HttpClient())
+            {
+                front.Prefixes.Add(url);
+                front.Start();
+                Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        HttpListenerContext c = await front.GetContextAsync();
+                        byte[] body = Encoding.UTF8.GetBytes("<html><body>Sign in to the network</body></html>");
+                        if (!c.Request.Url.AbsolutePath.EndsWith("wp-json/wp/v2/categories"))
+                        {
+                            var req = new HttpRequestMessage(new HttpMethod(c.Request.HttpMethod), Server.Url + c.Request.RawUrl.TrimStart('/'));
+                            req.Headers.Host = c.Request.Url.Authority;
+                            HttpResponseMessage res = await client.SendAsync(req);
+                            c.Response.StatusCode = (int)res.StatusCode;
+                            body = await res.Content.ReadAsByteArrayAsync();
+                        }
+                        c.Response.OutputStream.Write(body);
+                        c.Response.Close();
+                    }
+                });
+                SH101Settings.ServerAddress = url;
+
+                // The finder registers and ActivityNotification opens, each downloading the list.
+                Register();
+                Assert.Contains("- TextView \"Empty\"", Do("home", "tap CATEGORIES"));
+                Do("home", "token tok-1", "tap rlNotifyMe", "tap btnAllow");
+                Assert.True(Phone.WaitFor(() => Current == "ActivityNotificationTopics" && !Phone.Screen().Contains(" Refreshing")));
+                Assert.DoesNotContain("CheckBox", Phone.Screen());
+            }
+            Assert.Empty(Query("SELECT * FROM tbl_Category").Rows);
+            Assert.Empty(Phone.Crashes);
         }
 
         [Fact]
