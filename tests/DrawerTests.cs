@@ -6,8 +6,6 @@
 namespace SOLRANOR.Tests
 {
     using System.Data;
-    using System.Net;
-    using System.Text;
     using Android.Webkit;
     using SOLRANOR.Server;
     using Xunit;
@@ -46,19 +44,8 @@ namespace SOLRANOR.Tests
             Assert.Contains("- TextView \"Empty\"", Do("home", "tap CATEGORIES"));
 
             // So does a reply that is no category list, such as a network's sign-in page.
-            using (var portal = new HttpListener())
+            using (SignInPage(Server.Url, path => true))
             {
-                portal.Prefixes.Add(Server.Url);
-                portal.Start();
-                Task.Run(async () =>
-                {
-                    while (true)
-                    {
-                        HttpListenerContext c = await portal.GetContextAsync();
-                        c.Response.OutputStream.Write(Encoding.UTF8.GetBytes("<html><body>Sign in to the network</body></html>"));
-                        c.Response.Close();
-                    }
-                });
                 Assert.Contains("- TextView \"Empty\"", Do("tap SETTINGS", "tap Support", "home", "tap CATEGORIES"));
             }
             Assert.Empty(Phone.Crashes);

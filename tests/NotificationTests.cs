@@ -5,9 +5,6 @@
 namespace SOLRANOR.Tests
 {
     using System.Data;
-    using System.Net;
-    using System.Net.Sockets;
-    using System.Text;
     using Android.StandIn;
     using SOLRANOR.Server;
     using Xunit;
@@ -142,33 +139,9 @@ namespace SOLRANOR.Tests
         {
             // The app reaches the server through a front that answers the schools' category lists
             // with a network's sign-in page.
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-            free.Stop();
-            using (var front = new HttpListener())
-            using (var client = new HttpClient())
+            string url = FreeUrl();
+            using (SignInPage(url, path => path.EndsWith("wp-json/wp/v2/categories")))
             {
-                front.Prefixes.Add(url);
-                front.Start();
-                Task.Run(async () =>
-                {
-                    while (true)
-                    {
-                        HttpListenerContext c = await front.GetContextAsync();
-                        byte[] body = Encoding.UTF8.GetBytes("<html><body>Sign in to the network</body></html>");
-                        if (!c.Request.Url.AbsolutePath.EndsWith("wp-json/wp/v2/categories"))
-                        {
-                            var req = new HttpRequestMessage(new HttpMethod(c.Request.HttpMethod), Server.Url + c.Request.RawUrl.TrimStart('/'));
-                            req.Headers.Host = c.Request.Url.Authority;
-                            HttpResponseMessage res = await client.SendAsync(req);
-                            c.Response.StatusCode = (int)res.StatusCode;
-                            body = await res.Content.ReadAsByteArrayAsync();
-                        }
-                        c.Response.OutputStream.Write(body);
-                        c.Response.Close();
-                    }
-                });
                 SH101Settings.ServerAddress = url;
 
                 // The finder registers and ActivityNotification opens, each downloading the list.

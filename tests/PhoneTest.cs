@@ -3,6 +3,9 @@
 // with a fresh data folder. The phone's host is one per process,
 // so the tests run one at a time.
 using System.Data;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Mono.Data.Sqlite;
 using SOLRANOR.Device;
 using SOLRANOR.Server;
@@ -73,6 +76,47 @@ namespace SOLRANOR.Tests
         {
             Register();
             return Start();
+        }
+
+        /// <summary>An address on a loopback port that nothing listens on.</summary>
+        protected static string FreeUrl()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            return url;
+        }
+
+        /// <summary>
+        /// Listens on url and answers each request whose path signIn holds for with a network's
+        /// sign-in page; it passes the others on to the server, under its own address.
+        /// </summary>
+        protected HttpListener SignInPage(string url, Func<string, bool> signIn)
+        {
+            var front = new HttpListener();
+            front.Prefixes.Add(url);
+            front.Start();
+            Task.Run(async () =>
+            {
+                using var client = new HttpClient();
+                while (true)
+                {
+                    HttpListenerContext c = await front.GetContextAsync();
+                    byte[] body = Encoding.UTF8.GetBytes("<html><body>Sign in to the network</body></html>");
+                    if (!signIn(c.Request.Url.AbsolutePath))
+                    {
+                        var req = new HttpRequestMessage(new HttpMethod(c.Request.HttpMethod), Server.Url + c.Request.RawUrl.TrimStart('/'));
+                        req.Headers.Host = c.Request.Url.Authority;
+                        HttpResponseMessage res = await client.SendAsync(req);
+                        c.Response.StatusCode = (int)res.StatusCode;
+                        body = await res.Content.ReadAsByteArrayAsync();
+                    }
+                    c.Response.OutputStream.Write(body);
+                    c.Response.Close();
+                }
+            });
+            return front;
         }
 
         /// <summary>The connection string of the app's database.</summary>

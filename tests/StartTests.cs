@@ -5,8 +5,6 @@
 namespace SOLRANOR.Tests
 {
     using System.Linq;
-    using System.Net;
-    using System.Net.Sockets;
     using Android.Content;
     using Android.StandIn;
     using Xamarin.Essentials;
@@ -83,11 +81,8 @@ namespace SOLRANOR.Tests
             Assert.Equal("tok-2", DeviceToken);
             Assert.Equal("tok-2", Token);
 
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
             var up = SH101Settings.ServerAddress;
-            SH101Settings.ServerAddress = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-            free.Stop();
+            SH101Settings.ServerAddress = FreeUrl();
             Do("token tok-3");
             SH101Settings.ServerAddress = up;
             Assert.Equal("tok-2", DeviceToken);
