@@ -116,7 +116,7 @@ namespace SOLRANOR
 
             IsPlayServicesAvailable();
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 23)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 await GetPermissionsAsync();
                 return;
@@ -799,7 +799,7 @@ namespace SOLRANOR
 
         async Task TryToGetPermissions()
         {
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 23)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 await GetPermissionsAsync();
                 return;
@@ -823,7 +823,7 @@ namespace SOLRANOR
                 alert.SetCancelable(false);
                 alert.SetPositiveButton("Request Permissions", delegate
                 {
-                    RequestPermissions(PermissionsGroupLocation, 0);
+                    RequestPermissions(PermissionsGroupLocation, RequestLocationId);
                 });
                 alert.SetNegativeButton("Cancel", delegate
                 {
@@ -834,7 +834,7 @@ namespace SOLRANOR
 
                 return;
             }
-            RequestPermissions(PermissionsGroupLocation, 0);
+            RequestPermissions(PermissionsGroupLocation, RequestLocationId);
         }
         public async override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Android.Content.PM.Permission[] grantResults)
         {

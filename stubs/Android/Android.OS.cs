@@ -44,7 +44,7 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
-        O = 26, P = 28
+        M = 23, O = 26, P = 28
     }
 
     public static class Build
