@@ -236,7 +236,7 @@ namespace SOLRANOR
                             SchoolUrl = UD.url;
                             var MyData = SchoolUrl;
 
-                            Intent activity2 = new Intent(this, typeof(ActivityWebView));
+                            Intent intent = new Intent(this, typeof(ActivityWebView));
                             if (UD.DisplayTextSize != null && UD.IsAutoRefresh != null)
                             {
                                 DisplayTextSize = UD.DisplayTextSize;
@@ -250,7 +250,7 @@ namespace SOLRANOR
                                     if (key == "Parmalink")
                                     {
                                         string id = Intent.Extras.GetString(key);
-                                        activity2.PutExtra("Parmalink", id);
+                                        intent.PutExtra("Parmalink", id);
                                     }
                                 }
                             }
@@ -347,38 +347,38 @@ namespace SOLRANOR
                                     }
                                     strData = strData.Remove(0, strData.IndexOf('/') + 1);
 
-                                    activity2.PutExtra("Parmalink", strData);
+                                    intent.PutExtra("Parmalink", strData);
                                 }
 
                             }
 
-                            activity2.PutExtra("DisplayTextSize", DisplayTextSize);
-                            activity2.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                            activity2.PutExtra("SchoolUrlData", MyData);
-                            activity2.PutExtra("MyData", MyData);
+                            intent.PutExtra("DisplayTextSize", DisplayTextSize);
+                            intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
+                            intent.PutExtra("SchoolUrlData", MyData);
+                            intent.PutExtra("MyData", MyData);
                             var catID = "0";
-                            activity2.PutExtra("CategoryId", catID);
-                            StartActivity(activity2);
+                            intent.PutExtra("CategoryId", catID);
+                            StartActivity(intent);
                         }
                         else
                         {
                             var MyData = SchoolUrl;
-                            Intent activity2 = new Intent(this, typeof(ActivityWelcome));
-                            activity2.PutExtra("DisplayTextSize", DisplayTextSize);
-                            activity2.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                            activity2.PutExtra("MyData", MyData);
-                            StartActivity(activity2);
+                            Intent intent = new Intent(this, typeof(ActivityWelcome));
+                            intent.PutExtra("DisplayTextSize", DisplayTextSize);
+                            intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
+                            intent.PutExtra("MyData", MyData);
+                            StartActivity(intent);
                         }
 
                     }
                     else
                     {
                         var MyData = SchoolUrl;
-                        Intent activity2 = new Intent(this, typeof(ActivityWelcome));
-                        activity2.PutExtra("DisplayTextSize", DisplayTextSize);
-                        activity2.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                        activity2.PutExtra("MyData", MyData);
-                        StartActivity(activity2);
+                        Intent intent = new Intent(this, typeof(ActivityWelcome));
+                        intent.PutExtra("DisplayTextSize", DisplayTextSize);
+                        intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
+                        intent.PutExtra("MyData", MyData);
+                        StartActivity(intent);
                     }
                     Finish();
                 }); //Finally show the activity1
@@ -554,8 +554,8 @@ namespace SOLRANOR
                 using (var cmd = connection.CreateCommand())
                 {
                     cmd.CommandText = strSQL;
-                    SqliteDataAdapter sda_Logins = new SqliteDataAdapter(cmd);
-                    sda_Logins.Fill(DS);
+                    SqliteDataAdapter adapter = new SqliteDataAdapter(cmd);
+                    adapter.Fill(DS);
                 }
                 if (DS != null)
                 {
@@ -717,8 +717,8 @@ namespace SOLRANOR
                     cmd.CommandText = strSQL;
                     cmd.Parameters.AddWithValue("@IMEI", DeviceId);
                     cmd.Parameters.AddWithValue("@Active", 1);
-                    SqliteDataAdapter sda_Logins = new SqliteDataAdapter(cmd);
-                    sda_Logins.Fill(DS);
+                    SqliteDataAdapter adapter = new SqliteDataAdapter(cmd);
+                    adapter.Fill(DS);
                 }
 
 
