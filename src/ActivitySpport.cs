@@ -242,17 +242,17 @@ namespace SOLRANOR
 
             string Newurl = SchoolUrl;
 
-                var activity2 = new Intent(this, typeof(ActivityWebView));
-                activity2.PutExtra("DisplayTextSize", DisplayTextSize);
-                activity2.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                activity2.PutExtra("SchoolUrlData", Newurl);
-                activity2.PutExtra("MyData", Newurl);
+                var intent = new Intent(this, typeof(ActivityWebView));
+                intent.PutExtra("DisplayTextSize", DisplayTextSize);
+                intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
+                intent.PutExtra("SchoolUrlData", Newurl);
+                intent.PutExtra("MyData", Newurl);
                 string CategoryId = "0";
 
      
 
-                activity2.PutExtra("CategoryId", CategoryId);
-                this.StartActivity(activity2);
+                intent.PutExtra("CategoryId", CategoryId);
+                this.StartActivity(intent);
 
             }
             else
@@ -429,11 +429,11 @@ namespace SOLRANOR
         {
             rlListItemAbout.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
             lblListItemAbout.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
-            var activity2 = new Intent(this, typeof(ActivityAbout));
-            activity2.PutExtra("MyData", SchoolUrl);
-            activity2.SetFlags(ActivityFlags.NewTask);
+            var intent = new Intent(this, typeof(ActivityAbout));
+            intent.PutExtra("MyData", SchoolUrl);
+            intent.SetFlags(ActivityFlags.NewTask);
             this.Finish();
-            Android.App.Application.Context.StartActivity(activity2);
+            Android.App.Application.Context.StartActivity(intent);
         }
 
         private void LblListItemShareThisApp_Click(object sender, EventArgs e)
@@ -445,16 +445,16 @@ namespace SOLRANOR
                 Thread.Sleep(100);
                 RunOnUiThread(() =>
                 {
-                    string shareBody = "";
-                    shareBody = _SH101Settings.AppSharingTitle;
+                    string shareContent = "";
+                    shareContent = _SH101Settings.AppSharingTitle;
                     Intent sharingIntent = new Intent(Android.Content.Intent.ActionSend);
                     sharingIntent.SetType("text/plain");
-                    string shareSub = _SH101Settings.AppSharingLink;
-                    sharingIntent.PutExtra(Android.Content.Intent.ExtraSubject, shareBody);
-                    sharingIntent.PutExtra(Android.Content.Intent.ExtraText, shareSub);
-                    var activity2 = Android.Content.Intent.CreateChooser(sharingIntent, "Share via");
-                    activity2.SetFlags(ActivityFlags.NewTask);
-                    Android.App.Application.Context.StartActivity(activity2);
+                    string shareBody = _SH101Settings.AppSharingLink;
+                    sharingIntent.PutExtra(Android.Content.Intent.ExtraSubject, shareContent);
+                    sharingIntent.PutExtra(Android.Content.Intent.ExtraText, shareBody);
+                    var intent = Android.Content.Intent.CreateChooser(sharingIntent, "Share via");
+                    intent.SetFlags(ActivityFlags.NewTask);
+                    Android.App.Application.Context.StartActivity(intent);
                     _progressDialog.Hide();
                     lblListItemShareThisApp.SetBackgroundResource(Resource.Color.sndsettinglistbackrev);
                     rlListItemShareThisApp.SetBackgroundResource(Resource.Color.sndsettinglistbackrev);
@@ -469,11 +469,11 @@ namespace SOLRANOR
 
                 rlListItemEditNotification.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
                 lblListItemEditNotification.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
-                var activity2 = new Intent(this, typeof(ActivityNotification));
-                activity2.PutExtra("MyData", SchoolUrl);
-                activity2.SetFlags(ActivityFlags.NewTask);
+                var intent = new Intent(this, typeof(ActivityNotification));
+                intent.PutExtra("MyData", SchoolUrl);
+                intent.SetFlags(ActivityFlags.NewTask);
                 this.Finish();
-                Android.App.Application.Context.StartActivity(activity2);
+                Android.App.Application.Context.StartActivity(intent);
 
 
             }
@@ -499,11 +499,11 @@ namespace SOLRANOR
         {
             rlListItemSupport.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
             lblListItemSupport.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
-            var activity2 = new Intent(this, typeof(ActivitySpport));
-            activity2.PutExtra("MyData", SchoolUrl);
-            activity2.SetFlags(ActivityFlags.NewTask);
+            var intent = new Intent(this, typeof(ActivitySpport));
+            intent.PutExtra("MyData", SchoolUrl);
+            intent.SetFlags(ActivityFlags.NewTask);
             this.Finish();
-            Android.App.Application.Context.StartActivity(activity2);
+            Android.App.Application.Context.StartActivity(intent);
         }
 
         public void trimCache(Context context)
@@ -672,10 +672,10 @@ namespace SOLRANOR
                                         try
                                         {
 
-                                            var activity2 = new Intent(this, typeof(ActivitySplash));
-                                            activity2.SetFlags(ActivityFlags.NewTask);
+                                            var intent = new Intent(this, typeof(ActivitySplash));
+                                            intent.SetFlags(ActivityFlags.NewTask);
                                             this.Finish();
-                                            Android.App.Application.Context.StartActivity(activity2);
+                                            Android.App.Application.Context.StartActivity(intent);
                                         }
                                         catch (Exception ex)
                                         {
@@ -795,9 +795,9 @@ namespace SOLRANOR
             arrowImageView3 = FindViewById<ImageView>(Resource.Id.arrowImageView3);
             arrowImageView3.SetImageResource(Resource.Drawable.ArrowIconRight);
 
-            TableRow trNavigationSubChildsFavorites = FindViewById<TableRow>(Resource.Id.trNavigationListSubChildsSettings);
-            TableRow trNavigationSubChildsCatebories = FindViewById<TableRow>(Resource.Id.trNavigationListSubChildsFavorites);
-            TableRow trNavigationSubChildsEvents = FindViewById<TableRow>(Resource.Id.trNavigationListSubChildsCategories);
+            TableRow trNavigationListSettings = FindViewById<TableRow>(Resource.Id.trNavigationListSubChildsSettings);
+            TableRow trNavigationListFavorites = FindViewById<TableRow>(Resource.Id.trNavigationListSubChildsFavorites);
+            TableRow trNavigationListCategories = FindViewById<TableRow>(Resource.Id.trNavigationListSubChildsCategories);
             trNavigationListChildsSettings = FindViewById<TableRow>(Resource.Id.trNavigationListChildsSettings);
             trNavigationListChildsFavorites = FindViewById<TableRow>(Resource.Id.trNavigationListChildsFavorites);
             trNavigationListChildsCategories = FindViewById<TableRow>(Resource.Id.trNavigationListChildsCategories);
@@ -807,7 +807,7 @@ namespace SOLRANOR
 
             ExpandableListDataCategories(lstCategories);
 
-            trNavigationSubChildsFavorites.Click += delegate
+            trNavigationListSettings.Click += delegate
             {
                 if (trNavigationListChildsSettings.Visibility == Android.Views.ViewStates.Gone)
                 {
@@ -830,7 +830,7 @@ namespace SOLRANOR
                 }
             };
 
-            trNavigationSubChildsCatebories.Click += delegate
+            trNavigationListFavorites.Click += delegate
             {
                 if (trNavigationListChildsFavorites.Visibility == Android.Views.ViewStates.Gone)
                 {
@@ -853,7 +853,7 @@ namespace SOLRANOR
                 }
             };
 
-            trNavigationSubChildsEvents.Click += delegate
+            trNavigationListCategories.Click += delegate
             {
                 if (trNavigationListChildsCategories.Visibility == Android.Views.ViewStates.Gone)
                 {
@@ -1027,10 +1027,10 @@ namespace SOLRANOR
 
                             trNavigationListSubChildsFavorites.AddView(rlChildFavorites);
 
-                            RelativeLayout.LayoutParams EditNotificationsLayoutParams3 = (RelativeLayout.LayoutParams)tvChildItemDeleteFavorites.LayoutParameters;
-                            EditNotificationsLayoutParams3.AddRule(LayoutRules.RightOf, tvChildItemFavorites.Id);
-                            EditNotificationsLayoutParams3.AddRule(LayoutRules.CenterVertical);
-                            tvChildItemDeleteFavorites.LayoutParameters = EditNotificationsLayoutParams3;
+                            RelativeLayout.LayoutParams lp = (RelativeLayout.LayoutParams)tvChildItemDeleteFavorites.LayoutParameters;
+                            lp.AddRule(LayoutRules.RightOf, tvChildItemFavorites.Id);
+                            lp.AddRule(LayoutRules.CenterVertical);
+                            tvChildItemDeleteFavorites.LayoutParameters = lp;
 
                             trTableLayout2.AddView(trNavigationListSubChildsFavorites);
                             rlChildFavorites.Click += (object sender, EventArgs e) =>
@@ -1038,14 +1038,14 @@ namespace SOLRANOR
                                 rlChildFavorites.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
                                 tvChildItemFavorites.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
                                 String url = tvChildItemFavorites.ContentDescription;
-                                var Favactivity2 = new Intent(this, typeof(ActivityWebView));
-                                Favactivity2.PutExtra("DisplayTextSize", DisplayTextSize);
-                                Favactivity2.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                                Favactivity2.PutExtra("MyData", url);
-                                Favactivity2.PutExtra("SchoolUrlData", SchoolUrl);
-                                Favactivity2.SetFlags(ActivityFlags.NewTask);
+                                var intent = new Intent(this, typeof(ActivityWebView));
+                                intent.PutExtra("DisplayTextSize", DisplayTextSize);
+                                intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
+                                intent.PutExtra("MyData", url);
+                                intent.PutExtra("SchoolUrlData", SchoolUrl);
+                                intent.SetFlags(ActivityFlags.NewTask);
                                 this.Finish();
-                                Android.App.Application.Context.StartActivity(Favactivity2);
+                                Android.App.Application.Context.StartActivity(intent);
                             };
 
                             tvChildItemDeleteFavorites.Click += (object sender, EventArgs e) =>
@@ -1204,12 +1204,12 @@ namespace SOLRANOR
                         tvChildItemCategories.SetWidth(Convert.ToInt32(pxFromDp(this, 240)));
                         tvChildItemCategories.TextSize = 17f;
                         tvChildItemCategories.SetTextColor(Android.Graphics.Color.ParseColor("#a9a9b3"));
-                        string[] stringArrOne = lstCategories[J].Split('~');
-                        tvChildItemCategories.Id = Convert.ToInt32((stringArrOne[0].Trim()).ToString());
+                        string[] CategoryIdUrl = lstCategories[J].Split('~');
+                        tvChildItemCategories.Id = Convert.ToInt32((CategoryIdUrl[0].Trim()).ToString());
 
-                        string[] stringArrTwo = stringArrOne[1].Split('*');
-                        tvChildItemCategories.Text = stringArrTwo[0].Replace("&amp;", "&");
-                        tvChildItemCategories.ContentDescription = Convert.ToString(stringArrTwo[1]);
+                        string[] CategoryNameUrl = CategoryIdUrl[1].Split('*');
+                        tvChildItemCategories.Text = CategoryNameUrl[0].Replace("&amp;", "&");
+                        tvChildItemCategories.ContentDescription = Convert.ToString(CategoryNameUrl[1]);
                         rlChildCategories.AddView(tvChildItemCategories);
                         trNavigationListSubChildsCategories.AddView(rlChildCategories);
 
@@ -1223,20 +1223,20 @@ namespace SOLRANOR
                                 tvChildItemCategories.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
                                 String url = tvChildItemCategories.ContentDescription;
                                 string CategoryId = "0";
-                                var activity2 = new Intent(this, typeof(ActivityWebView));
-                                activity2.PutExtra("DisplayTextSize", DisplayTextSize);
-                                activity2.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                                activity2.PutExtra("MyData", url);
-                                activity2.PutExtra("SchoolUrlData", SchoolUrl);
+                                var intent = new Intent(this, typeof(ActivityWebView));
+                                intent.PutExtra("DisplayTextSize", DisplayTextSize);
+                                intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
+                                intent.PutExtra("MyData", url);
+                                intent.PutExtra("SchoolUrlData", SchoolUrl);
 
                                 if (tvChildItemCategories.Id != 0)
                                 {
                                     CategoryId = tvChildItemCategories.Id.ToString();
                                 }
                          
-                                activity2.PutExtra("CategoryId", CategoryId);
-                                activity2.SetFlags(ActivityFlags.NewTask);
-                                Android.App.Application.Context.StartActivity(activity2);                                
+                                intent.PutExtra("CategoryId", CategoryId);
+                                intent.SetFlags(ActivityFlags.NewTask);
+                                Android.App.Application.Context.StartActivity(intent);                                
 
                             }
                         };
@@ -1419,11 +1419,11 @@ namespace SOLRANOR
 											cmd.ExecuteNonQuery();
 											string s = responseArray.GetJSONObject(i).GetString("id") + "~" + responseArray.GetJSONObject(i).GetString("name") + "*" + responseArray.GetJSONObject(i).GetString("link") + "";
 
-                                            List<string> _List = new List<string>();
-                                            _List = _SH101Settings.GetListHidecategoryItems();
+                                            List<string> hideCategoryItems = new List<string>();
+                                            hideCategoryItems = _SH101Settings.GetListHidecategoryItems();
 
 
-                                            if (!(_List.Exists(x => x == responseArray.GetJSONObject(i).GetString("name").ToLower())))
+                                            if (!(hideCategoryItems.Exists(x => x == responseArray.GetJSONObject(i).GetString("name").ToLower())))
                                             {
                                                 _ListCategary.Add(Convert.ToString(s));
 
@@ -1458,19 +1458,19 @@ namespace SOLRANOR
                                                         tvChildItemCategories.SetBackgroundResource(Resource.Color.sndsettinglistbackguard);
                                                         String url = tvChildItemCategories.ContentDescription;
                                                         string CategoryId = "0";
-                                                        var activity2 = new Intent(this, typeof(ActivityWebView));
-                                                        activity2.PutExtra("DisplayTextSize", DisplayTextSize);
-                                                        activity2.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                                                        activity2.PutExtra("MyData", url);
-                                                        activity2.PutExtra("SchoolUrlData", SchoolUrl);
+                                                        var intent = new Intent(this, typeof(ActivityWebView));
+                                                        intent.PutExtra("DisplayTextSize", DisplayTextSize);
+                                                        intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
+                                                        intent.PutExtra("MyData", url);
+                                                        intent.PutExtra("SchoolUrlData", SchoolUrl);
 
                                                         if (tvChildItemCategories.Id != 0)
                                                         {
                                                             CategoryId = tvChildItemCategories.Id.ToString();
                                                         }
-                                                        activity2.PutExtra("CategoryId", CategoryId);
-                                                        activity2.SetFlags(ActivityFlags.NewTask);
-                                                        Android.App.Application.Context.StartActivity(activity2);
+                                                        intent.PutExtra("CategoryId", CategoryId);
+                                                        intent.SetFlags(ActivityFlags.NewTask);
+                                                        Android.App.Application.Context.StartActivity(intent);
 
                                                     }
                                                 };
@@ -1514,12 +1514,12 @@ namespace SOLRANOR
                     for (var i = 0; i < ds.Tables[0].Rows.Count; i++)
                     {
                         // hide categories
-                        List<string> _List = new List<string>();
+                        List<string> hideCategoryItems = new List<string>();
                         
-                        _List = _SH101Settings.GetListHidecategoryItems();
+                        hideCategoryItems = _SH101Settings.GetListHidecategoryItems();
 
                         
-                        if (!(_List.Exists(x => x == ds.Tables[0].Rows[i]["CategoryNameLowerCase"].ToString().ToLower())))
+                        if (!(hideCategoryItems.Exists(x => x == ds.Tables[0].Rows[i]["CategoryNameLowerCase"].ToString().ToLower())))
                         {
                             _ListCategary.Add(ds.Tables[0].Rows[i]["CategoryID"].ToString() + "~" + ds.Tables[0].Rows[i]["CategoryName"].ToString() + "*" + ds.Tables[0].Rows[i]["CategoryUrl"].ToString() + "");
                         }
@@ -1569,7 +1569,7 @@ namespace SOLRANOR
             }
             return ds;
         }
-        public DataSet GetFontSizeRecord(string param) 
+        public DataSet GetFontSizeRecord(string DeviceId) 
         {
             DataSet ds = new DataSet();
             try
@@ -1580,7 +1580,7 @@ namespace SOLRANOR
                 using (var cmd = con.CreateCommand())
                 {
                     cmd.CommandText = sql;
-                    cmd.Parameters.AddWithValue("@IMEI", param);
+                    cmd.Parameters.AddWithValue("@IMEI", DeviceId);
                     Mono.Data.Sqlite.SqliteDataAdapter adapter = new Mono.Data.Sqlite.SqliteDataAdapter(cmd);
                     adapter.Fill(ds);
                 }
