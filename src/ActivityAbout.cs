@@ -919,8 +919,8 @@ namespace SOLRANOR
         }
         private void ExpandableListDataFavorites()
         {
-            TableLayout mSchoolMenu = (TableLayout)FindViewById(Resource.Id.childFavorites);
-            mSchoolMenu.RemoveAllViews();
+            TableLayout childFavorites = (TableLayout)FindViewById(Resource.Id.childFavorites);
+            childFavorites.RemoveAllViews();
 
             try
             {
@@ -969,16 +969,16 @@ namespace SOLRANOR
                             lp.AddRule(LayoutRules.RightOf, tvChildItemFavorites.Id);
                             lp.AddRule(LayoutRules.CenterVertical);
                             tvChildItemDeleteFavorites.LayoutParameters = lp;
-                            mSchoolMenu.AddView(row);
+                            childFavorites.AddView(row);
                             rlChildFavorites.Click += delegate
                             {
                                 rlChildFavorites.SetBackgroundResource(Resource.Color.ListItemBackgroundColor);
                                 tvChildItemFavorites.SetBackgroundResource(Resource.Color.ListItemBackgroundColor);
-                                string SchoolUrlData = tvChildItemFavorites.ContentDescription;
+                                string MyData = tvChildItemFavorites.ContentDescription;
                                 Intent i = new Intent(this, typeof(ActivityWebView));
                                 i.PutExtra("DisplayTextSize", DisplayTextSize);
                                 i.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                                i.PutExtra("MyData", SchoolUrlData);
+                                i.PutExtra("MyData", MyData);
                                 i.PutExtra("SchoolUrlData", SchoolUrl);
                                 i.SetFlags(ActivityFlags.NewTask);
                                 this.Finish();
@@ -1044,7 +1044,7 @@ namespace SOLRANOR
                         TextView tvChildItemDeleteFavorites = new TextView(this);
 
                         row.AddView(rlChildFavorites);
-                        mSchoolMenu.AddView(row);
+                        childFavorites.AddView(row);
                     }
                 }
                 else
@@ -1071,7 +1071,7 @@ namespace SOLRANOR
                     TextView tvChildItemDeleteFavorites = new TextView(this);
 
                     row.AddView(rlChildFavorites);
-                    mSchoolMenu.AddView(row);
+                    childFavorites.AddView(row);
                 }
             }
             catch (Exception ex)
@@ -1098,15 +1098,15 @@ namespace SOLRANOR
                 TextView tvChildItemDeleteFavorites = new TextView(this);
 
                 row.AddView(rlChildFavorites);
-                mSchoolMenu.AddView(row);
+                childFavorites.AddView(row);
             }
         }
 
 
         private void ExpandableListDataCategories(List<string> lstCategories)
         {
-            TableLayout mSchoolMenu = (TableLayout)FindViewById(Resource.Id.childCategories);
-            mSchoolMenu.RemoveAllViews();
+            TableLayout childCategories = (TableLayout)FindViewById(Resource.Id.childCategories);
+            childCategories.RemoveAllViews();
             try
             {
                 if (lstCategories != null && lstCategories.Count > 0 && !lstCategories.Contains("Empty"))
@@ -1126,15 +1126,15 @@ namespace SOLRANOR
                         tvChildItemCategories.SetWidth(Convert.ToInt32(pxFromDp(this, 240)));
                         tvChildItemCategories.TextSize = 17;
                         tvChildItemCategories.SetTextColor(Color.ParseColor("#a9a9b3"));
-                        var str = lstCategories[j].Split('~');
-                        tvChildItemCategories.Id = Convert.ToInt32(str[0].Trim().ToString());
-                        var str1 = str[1].Split('*');
-                        tvChildItemCategories.Text = str1[0].Replace("&amp;", "&");
-                        tvChildItemCategories.ContentDescription = Convert.ToString(str1[1]);
+                        var CategoryIdUrl = lstCategories[j].Split('~');
+                        tvChildItemCategories.Id = Convert.ToInt32(CategoryIdUrl[0].Trim().ToString());
+                        var CategoryNameUrl = CategoryIdUrl[1].Split('*');
+                        tvChildItemCategories.Text = CategoryNameUrl[0].Replace("&amp;", "&");
+                        tvChildItemCategories.ContentDescription = Convert.ToString(CategoryNameUrl[1]);
                         rlChildCategories.AddView(tvChildItemCategories);
 
                         row.AddView(rlChildCategories);
-                        mSchoolMenu.AddView(row);
+                        childCategories.AddView(row);
 
                         tvChildItemCategories.Click += delegate
                         {
@@ -1142,11 +1142,11 @@ namespace SOLRANOR
                             {
                                 rlChildCategories.SetBackgroundResource(Resource.Color.ListItemBackgroundColor);
                                 tvChildItemCategories.SetBackgroundResource(Resource.Color.ListItemBackgroundColor);
-                                string SchoolUrlData = tvChildItemCategories.ContentDescription;
+                                string MyData = tvChildItemCategories.ContentDescription;
                                 Intent i = new Intent(this, typeof(ActivityWebView));
                                 i.PutExtra("DisplayTextSize", DisplayTextSize);
                                 i.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                                i.PutExtra("MyData", SchoolUrlData);
+                                i.PutExtra("MyData", MyData);
                                 i.PutExtra("SchoolUrlData", SchoolUrl);
                                 string CategoryId = "0";
                                 if (tvChildItemCategories.Id != 0)
@@ -1183,7 +1183,7 @@ namespace SOLRANOR
 
                     TextView tvChildItemCategories1 = new TextView(this);
                     row.AddView(rlChildCategories);
-                    mSchoolMenu.AddView(row);
+                    childCategories.AddView(row);
                 }
             }
             catch (Exception ex)
@@ -1199,15 +1199,15 @@ namespace SOLRANOR
             listDataHeader.Add("SETTINGS");
             listDataHeader.Add("FAVORITES");
             listDataHeader.Add("CATEGORIES");
-            List<string> trNavigationListHome = new List<string>();
-            List<string> trNavigationListSettings = new List<string>();
-            trNavigationListSettings.Add("Display Text Size");
-            trNavigationListSettings.Add("About");
-            trNavigationListSettings.Add("Share this App");
-            trNavigationListSettings.Add("Edit Notifications");
-            trNavigationListSettings.Add("Support");
-            trNavigationListSettings.Add("Reset Settings");
-            List<string> trNavigationListFavorites = new List<string>();
+            List<string> lstHome = new List<string>();
+            List<string> lstSettings = new List<string>();
+            lstSettings.Add("Display Text Size");
+            lstSettings.Add("About");
+            lstSettings.Add("Share this App");
+            lstSettings.Add("Edit Notifications");
+            lstSettings.Add("Support");
+            lstSettings.Add("Reset Settings");
+            List<string> lstFavorites = new List<string>();
             try
             {
                 DataSet ds = new DataSet();
@@ -1218,31 +1218,31 @@ namespace SOLRANOR
                     {
                         for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                         {
-                            trNavigationListFavorites.Add(ds.Tables[0].Rows[i]["FavoriteArticleName"].ToString() + "*" + ds.Tables[0].Rows[i]["FavoriteArticleURL"].ToString());
+                            lstFavorites.Add(ds.Tables[0].Rows[i]["FavoriteArticleName"].ToString() + "*" + ds.Tables[0].Rows[i]["FavoriteArticleURL"].ToString());
                         }
                     }
                     else
                     {
-                        trNavigationListFavorites.Add("Empty");
+                        lstFavorites.Add("Empty");
                     }
                 }
                 else
                 {
-                    trNavigationListFavorites.Add("1. Title Name 1");
-                    trNavigationListFavorites.Add("2. Title Name 2");
-                    trNavigationListFavorites.Add("3. Title Name 3");
-                    trNavigationListFavorites.Add("4. Title Name 4");
-                    trNavigationListFavorites.Add("5. Title Name 5");
-                    trNavigationListFavorites.Add("6. Title Name 6");
+                    lstFavorites.Add("1. Title Name 1");
+                    lstFavorites.Add("2. Title Name 2");
+                    lstFavorites.Add("3. Title Name 3");
+                    lstFavorites.Add("4. Title Name 4");
+                    lstFavorites.Add("5. Title Name 5");
+                    lstFavorites.Add("6. Title Name 6");
                 }
             }
             catch (Exception ex)
             {
                 throw ex;
             }
-            listDataChild.Add(listDataHeader[0], trNavigationListHome);
-            listDataChild.Add(listDataHeader[1], trNavigationListSettings);
-            listDataChild.Add(listDataHeader[2], trNavigationListFavorites);
+            listDataChild.Add(listDataHeader[0], lstHome);
+            listDataChild.Add(listDataHeader[1], lstSettings);
+            listDataChild.Add(listDataHeader[2], lstFavorites);
             listDataChild.Add(listDataHeader[3], lstCategories);
         }
         public DataSet GetCategories()
@@ -1304,8 +1304,8 @@ namespace SOLRANOR
                                 cmd.ExecuteNonQuery();
                                 using (var transaction = con.BeginTransaction())
                                 {
-                                    TableLayout mSchoolMenu = (TableLayout)FindViewById(Resource.Id.childCategories);
-                                    mSchoolMenu.RemoveAllViews();
+                                    TableLayout childCategories = (TableLayout)FindViewById(Resource.Id.childCategories);
+                                    childCategories.RemoveAllViews();
                                     for (int i = 0; i < responseArray.Length(); i++)
                                     {
                                         try
@@ -1318,9 +1318,9 @@ namespace SOLRANOR
                                             cmd.Parameters.AddWithValue("@CategorySlug", responseArray.GetJSONObject(i).GetString("slug"));
                                             cmd.ExecuteNonQuery();
                                             string Str1 = responseArray.GetJSONObject(i).GetString("id") + "~" + responseArray.GetJSONObject(i).GetString("name") + "*" + responseArray.GetJSONObject(i).GetString("link");
-                                            List<string> lst2 = new List<string>();
-                                            lst2 = _SH101Settings.GetListHidecategoryItems();
-                                            if (!lst2.Exists(x => x == responseArray.GetJSONObject(i).GetString("name").ToLower()))
+                                            List<string> hideCategoryItems = new List<string>();
+                                            hideCategoryItems = _SH101Settings.GetListHidecategoryItems();
+                                            if (!hideCategoryItems.Exists(x => x == responseArray.GetJSONObject(i).GetString("name").ToLower()))
                                             {
                                                 _ListCategary.Add(Convert.ToString(Str1));
 
@@ -1344,7 +1344,7 @@ namespace SOLRANOR
                                                 rlChildCategories.AddView(tvChildItemCategories);
 
                                                 row.AddView(rlChildCategories);
-                                                mSchoolMenu.AddView(row);
+                                                childCategories.AddView(row);
 
                                                 tvChildItemCategories.Click +=
                                                 delegate
@@ -1353,11 +1353,11 @@ namespace SOLRANOR
                                                     {
                                                         rlChildCategories.SetBackgroundResource(Resource.Color.ListItemBackgroundColor);
                                                         tvChildItemCategories.SetBackgroundResource(Resource.Color.ListItemBackgroundColor);
-                                                        string SchoolUrlData = tvChildItemCategories.ContentDescription;
+                                                        string MyData = tvChildItemCategories.ContentDescription;
                                                         Intent ite = new Intent(this, typeof(ActivityWebView));
                                                         ite.PutExtra("DisplayTextSize", DisplayTextSize);
                                                         ite.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                                                        ite.PutExtra("MyData", SchoolUrlData);
+                                                        ite.PutExtra("MyData", MyData);
                                                         ite.PutExtra("SchoolUrlData", SchoolUrl);
                                                         string CategoryId = "0";
                                                         if (tvChildItemCategories.Id != 0)
@@ -1400,9 +1400,9 @@ namespace SOLRANOR
                 {
                     for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                     {
-                        List<string> lst2 = new List<string>();
-                        lst2 = _SH101Settings.GetListHidecategoryItems();
-                        if (!lst2.Exists(x => x == ds.Tables[0].Rows[i]["CategoryNameLowerCase"].ToString().ToLower()))
+                        List<string> hideCategoryItems = new List<string>();
+                        hideCategoryItems = _SH101Settings.GetListHidecategoryItems();
+                        if (!hideCategoryItems.Exists(x => x == ds.Tables[0].Rows[i]["CategoryNameLowerCase"].ToString().ToLower()))
                         {
                             String Str = ds.Tables[0].Rows[i]["CategoryID"].ToString() + "~" + ds.Tables[0].Rows[i]["CategoryName"].ToString() + "*" + ds.Tables[0].Rows[i]["CategoryUrl"].ToString();
                             _ListCategary.Add(Convert.ToString(Str));
@@ -1445,7 +1445,7 @@ namespace SOLRANOR
             }
             return ds;
         }
-        public DataSet GetFontSizeRecord(string param)
+        public DataSet GetFontSizeRecord(string DeviceId)
         {
             DataSet ds = new DataSet();
             try
@@ -1456,7 +1456,7 @@ namespace SOLRANOR
                 using (var cmd = con.CreateCommand())
                 {
                     cmd.CommandText = sql;
-                    cmd.Parameters.AddWithValue("@IMEI", param);
+                    cmd.Parameters.AddWithValue("@IMEI", DeviceId);
                     SqliteDataAdapter da = new SqliteDataAdapter(cmd);
                     da.Fill(ds);
                 }
