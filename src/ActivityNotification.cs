@@ -1617,7 +1617,7 @@ namespace SOLRANOR
             return ds;
         }
 
-        public System.Data.DataSet GetFontSizeRecord(string param)
+        public System.Data.DataSet GetFontSizeRecord(string DeviceId)
         {
             System.Data.DataSet ds = new System.Data.DataSet();
             try
@@ -1631,7 +1631,7 @@ namespace SOLRANOR
                 using (SqliteCommand cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = sql;
-                    cmd.Parameters.AddWithValue("@IMEI", param);
+                    cmd.Parameters.AddWithValue("@IMEI", DeviceId);
                     SqliteDataAdapter da = new SqliteDataAdapter(cmd);
                     da.Fill(ds);
                 }
@@ -1810,7 +1810,7 @@ namespace SOLRANOR
             return result;
         }
 
-        public int DeleteMobUserNotificationCategories(int param, string _DeviceId)
+        public int DeleteMobUserNotificationCategories(int MobUserNotificationId, string _DeviceId)
         {
             int result = 0;
             string Return = "";
@@ -1818,7 +1818,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string url = Convert.ToString(_SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + param.ToString() + "&IMEI=" + _DeviceId + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolUrl) + "&AppID=" + _SH101Settings.AppId);
+                    string url = Convert.ToString(_SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + MobUserNotificationId.ToString() + "&IMEI=" + _DeviceId + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolUrl) + "&AppID=" + _SH101Settings.AppId);
                     var str = client.UploadString(url, "POST", "");
                     Return = str.ToString();
                 }
@@ -1859,7 +1859,7 @@ namespace SOLRANOR
                     string stm = "DELETE FROM tbl_MobUserNotificationCategory WHERE MobUserNotification_ID = @MobUserNotification_ID";
                     SqliteCommand cmd = new SqliteCommand(conn);
                     cmd.CommandText = stm;
-                    cmd.Parameters.AddWithValue("@MobUserNotification_ID", param);
+                    cmd.Parameters.AddWithValue("@MobUserNotification_ID", MobUserNotificationId);
                     result = cmd.ExecuteNonQuery();
                     conn.Close();
 
@@ -1883,7 +1883,7 @@ namespace SOLRANOR
             return result;
         }
 
-        public System.Data.DataSet GetMobUserNotificationId(string param)
+        public System.Data.DataSet GetMobUserNotificationId(string DeviceId)
         {
             System.Data.DataSet ds = new System.Data.DataSet();
             try
@@ -1897,7 +1897,7 @@ namespace SOLRANOR
                 using (SqliteCommand cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = sql;
-                    cmd.Parameters.AddWithValue("@IMEI", param);
+                    cmd.Parameters.AddWithValue("@IMEI", DeviceId);
                     SqliteDataAdapter da = new SqliteDataAdapter(cmd);
                     da.Fill(ds);
                 }

@@ -695,7 +695,7 @@ namespace SOLRANOR
             return ds;
         }
 
-        public DataSet GetFontSizeRecord(string param)
+        public DataSet GetFontSizeRecord(string DeviceId)
         {
             DataSet ds = new DataSet();
             try {
@@ -707,7 +707,7 @@ namespace SOLRANOR
                 using (SqliteCommand cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = sql;
-                    cmd.Parameters.AddWithValue("@IMEI", param);
+                    cmd.Parameters.AddWithValue("@IMEI", DeviceId);
                     SqliteDataAdapter adapter = new SqliteDataAdapter(cmd);
                     adapter.Fill(ds);
                 }

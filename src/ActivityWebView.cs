@@ -331,7 +331,7 @@ namespace SOLRANOR
             }
         }
 
-        public DataSet GetFontSizeRecord(string param)
+        public DataSet GetFontSizeRecord(string DeviceId)
         {
             return Select("SELECT * FROM tbl_MobUserProfile WHERE IMEI = @IMEI");
         }

@@ -2649,7 +2649,7 @@ namespace SOLRANOR
             return ds;
         }
 
-        public DataSet GetFontSizeRecord(string param)
+        public DataSet GetFontSizeRecord(string DeviceId)
         {
             DataSet ds = new DataSet();
             try
@@ -2660,7 +2660,7 @@ namespace SOLRANOR
                 using (SqliteCommand cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = sql;
-                    cmd.Parameters.AddWithValue("@IMEI", param);
+                    cmd.Parameters.AddWithValue("@IMEI", DeviceId);
                     SqliteDataAdapter adapter = new SqliteDataAdapter(cmd);
                     adapter.Fill(ds);
                 }
