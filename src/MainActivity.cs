@@ -63,7 +63,7 @@ namespace SOLRANOR
         /// Set to 1 by BindSchoolNames once a school list has been shown; UpdateUI only looks up
         /// schools while it is 0, so later resumes or refreshes don't rebuild the list.
         /// </summary>
-        private int Check = 0;
+        private int SchoolListShown = 0;
         
         /// <summary>
         /// File name of the local SQLite database; OnCreate joins it with the personal folder into
@@ -136,7 +136,7 @@ namespace SOLRANOR
         /// URL of the school row tapped last, kept in a field so the worker thread in SelectSchool
         /// can read it without touching the view.
         /// </summary>
-        private string tv1Hint;
+        private string SelectedSchoolUrl;
         private List<string> lstCategories;
 
         private List<TextView> TextViewsList = new List<TextView>();
@@ -414,8 +414,8 @@ namespace SOLRANOR
         #region events
         /// <summary>
         /// Pull-to-refresh handler: stops the spinner and reruns the location check. Once
-        /// BindSchoolNames has set Check to 1, UpdateUI still takes a new fix but skips the school
-        /// lookup.
+        /// BindSchoolNames has set SchoolListShown to 1, UpdateUI still takes a new fix but skips
+        /// the school lookup.
         /// </summary>
         public void OnRefresh()
         {
@@ -1120,14 +1120,14 @@ namespace SOLRANOR
 
 						new Thread(() =>
 						{
-							int ii = 0;
-							ii = ResetMobUser(_DeviceId);
+							int resetResult = 0;
+							resetResult = ResetMobUser(_DeviceId);
                             RunOnUiThread((Action)(() =>
 							{
 								// Hidden before the result dialog is built so the two don't
 								// overlap.
 								_progressDialog.Hide();
-								if (ii > 0)
+								if (resetResult > 0)
 								{
 									var builder1 = new AlertDialog.Builder(this);
 
@@ -1140,10 +1140,10 @@ namespace SOLRANOR
 											// NewTask is needed because the splash screen is
 											// started through the application context; Finish ends
 											// this instance first.
-											Intent locationMapIntent = new Intent(this, typeof(ActivitySplash));
-											locationMapIntent.SetFlags(ActivityFlags.NewTask);
+											Intent splashIntent = new Intent(this, typeof(ActivitySplash));
+											splashIntent.SetFlags(ActivityFlags.NewTask);
 											Finish();
-											Android.App.Application.Context.StartActivity(locationMapIntent);
+											Android.App.Application.Context.StartActivity(splashIntent);
 										}
 										catch (Exception exx)
 										{
@@ -1154,7 +1154,7 @@ namespace SOLRANOR
 									});
 									builder1.Show();
 								}
-								else if (ii == -1)
+								else if (resetResult == -1)
 								{
 									rlListItemResetSettings.SetBackgroundResource(Resource.Color.ic_linear_layout2);
 									lblListItemResetSettings.SetBackgroundResource(Resource.Color.ic_linear_layout2);
@@ -1464,16 +1464,16 @@ namespace SOLRANOR
 
                                 new Thread(() =>
 								{
-									int i1 = 0;
-									i1 = DeleteData(tvChildItemDeleteFavorites.ContentDescription, _DeviceId, SchoolUrl);
+									int deleteResult = 0;
+									deleteResult = DeleteData(tvChildItemDeleteFavorites.ContentDescription, _DeviceId, SchoolUrl);
 
 									RunOnUiThread(() =>
 									{
-										if (i1 > 0)
+										if (deleteResult > 0)
 										{
 											ExpandableListDataFavorites();
 										}
-										else if (i1 == -1)
+										else if (deleteResult == -1)
 										{
 											var builder = new AlertDialog.Builder(this);
 											builder.SetTitle("Error");
@@ -2174,7 +2174,7 @@ namespace SOLRANOR
         /// </summary>
         private List<string> GetSchools(string addressUrl)
         {
-            List<string> _strZipCodeAndSchools = new List<string>();
+            List<string> _strAddressAndSchools = new List<string>();
             try
             {
                 string formattedAddress = "";
@@ -2195,7 +2195,7 @@ namespace SOLRANOR
                             // An empty results array makes this index throw; the catch below turns
                             // that into an empty postal code.
                             formattedAddress = addressJson["results"][0]["formatted_address"].ToString();
-                            _strZipCodeAndSchools.Add(formattedAddress);
+                            _strAddressAndSchools.Add(formattedAddress);
 
                             addressResponse = addressJson["results"][0]["address_components"].ToString();
                             // The components array is wrapped as results so it can be walked
@@ -2259,26 +2259,26 @@ namespace SOLRANOR
                             // The school JSON is kept as a raw string; BindSchoolNames parses it.
                             if (schools != "")
                             {
-                                _strZipCodeAndSchools.Add(schools);
+                                _strAddressAndSchools.Add(schools);
                             }
                         }
                     }
                     catch (Exception ex)
                     {
                         // Any failure here discards the address too, so the caller shows nothing.
-                        _strZipCodeAndSchools = new List<string>();
+                        _strAddressAndSchools = new List<string>();
                     }
                 }
                 else
                 {
-                    _strZipCodeAndSchools = new List<string>();
+                    _strAddressAndSchools = new List<string>();
                 }
             }
             catch (Exception ex)
             {
-                _strZipCodeAndSchools = new List<string>();
+                _strAddressAndSchools = new List<string>();
             }
-            return _strZipCodeAndSchools;
+            return _strAddressAndSchools;
         }
 
         /// <summary>
@@ -2286,7 +2286,7 @@ namespace SOLRANOR
         /// SchoolSuffix. The first school is prefilled into txtUseMyLocation, with its name as the
         /// text and its URL as the hint, so Go can register it without a tap; each row registers
         /// its own school on tap through SelectSchool. An empty array shows School not found
-        /// instead, and Check is set to 1 in either case.
+        /// instead, and SchoolListShown is set to 1 in either case.
         /// </summary>
         private void BindSchoolNames(string SchoolListString)
         {
@@ -2406,7 +2406,7 @@ namespace SOLRANOR
             }
 
             // Stops UpdateUI from looking up schools again for this instance.
-            Check = 1;
+            SchoolListShown = 1;
         }
 
         /// <summary>
@@ -2822,7 +2822,7 @@ namespace SOLRANOR
 
                     // Stored in a field so the worker thread reads the URL without touching the
                     // view.
-                    tv1Hint = tv1.ContentDescription;
+                    SelectedSchoolUrl = tv1.ContentDescription;
 
 					refresher.Refreshing = false;
 
@@ -2831,7 +2831,7 @@ namespace SOLRANOR
                     new Thread(() =>
                     {
                         int i = 0;
-                        i = InsertMobUserNotification(_DeviceId, Convert.ToString(tv1Hint), 0, 1);
+                        i = InsertMobUserNotification(_DeviceId, Convert.ToString(SelectedSchoolUrl), 0, 1);
 
                         RunOnUiThread(() =>
                         {
@@ -2841,9 +2841,9 @@ namespace SOLRANOR
                                 // The category URL is the school URL with the settings suffix
                                 // appended; the download refreshes tbl_Category and the category
                                 // rows in the background while the next screen opens.
-                                lstCategories = SaveCategiesLocal(Convert.ToString(Convert.ToString(tv1Hint) + _SH101Settings.SchoolCategaryUrl));
+                                lstCategories = SaveCategiesLocal(Convert.ToString(Convert.ToString(SelectedSchoolUrl) + _SH101Settings.SchoolCategaryUrl));
 
-                                string _tv1Hint = Convert.ToString(tv1Hint);
+                                string _tv1Hint = Convert.ToString(SelectedSchoolUrl);
                                 var intent1 = new Intent(this, typeof(ActivityNotification));
                                 intent1.PutExtra("MyData", _tv1Hint);
                                 StartActivity(intent1);
@@ -2945,7 +2945,7 @@ namespace SOLRANOR
                     LocationCoordinates = position.Latitude.ToString() + "," + position.Longitude.ToString();
                 }
 
-                if (Check == 0)
+                if (SchoolListShown == 0)
                 {
                     if (LocationCoordinates != "")
                     {
@@ -2953,7 +2953,7 @@ namespace SOLRANOR
                         refresher.Refreshing = true;
                         new Thread(() =>
                         {
-                            List<string> _strZipCodeAndSchools = new List<string>();
+                            List<string> _strAddressAndSchools = new List<string>();
                             bool _check = false;
                             // The lookup runs only when the settings check returns true; otherwise
                             // the list stays empty and nothing is shown.
@@ -2964,19 +2964,19 @@ namespace SOLRANOR
                                 // the current coordinates.
                                 string addressUrl = _SH101Settings.GeocodeUrl + LocationCoordinates + "&key=YOUR_GOOGLE_MAPS_API_KEY";
 
-                                _strZipCodeAndSchools = GetSchools(addressUrl);
+                                _strAddressAndSchools = GetSchools(addressUrl);
                             }
                             RunOnUiThread(() =>
                             {
                                 // With just the address the label updates and no school table is
                                 // built; with both entries the table is filled as well.
-                                if (_strZipCodeAndSchools != null && _strZipCodeAndSchools.Count > 0)
+                                if (_strAddressAndSchools != null && _strAddressAndSchools.Count > 0)
                                 {
                                     lblUseMyLocation.TextSize = 16;
-                                    lblUseMyLocation.Text = _strZipCodeAndSchools[0];
-                                    if (_strZipCodeAndSchools.Count > 1)
+                                    lblUseMyLocation.Text = _strAddressAndSchools[0];
+                                    if (_strAddressAndSchools.Count > 1)
                                     {
-                                        BindSchoolNames(_strZipCodeAndSchools[1]);
+                                        BindSchoolNames(_strAddressAndSchools[1]);
                                     }
                                 }
 
