@@ -210,24 +210,24 @@ namespace SOLRANOR
             rlNotifyMe.SetBackgroundResource(Resource.Drawable.bgNotifyMeAlertButtonClickColor);
             View view = LayoutInflater.Inflate(Resource.Layout.cstm_alert_dialogbox_notificatons, null);
             // Creates the dialog box.
-            Android.App.AlertDialog builder = new Android.App.AlertDialog.Builder(this).Create();
-            builder.SetView(view);
-            builder.SetCanceledOnTouchOutside(false);
+            Android.App.AlertDialog dialog = new Android.App.AlertDialog.Builder(this).Create();
+            dialog.SetView(view);
+            dialog.SetCanceledOnTouchOutside(false);
 
-            var _rlDontallow = view.FindViewById<TextView>(Resource.Id.btnDontallow);
-            _rlDontallow.Click += delegate
+            var btnDontallow = view.FindViewById<TextView>(Resource.Id.btnDontallow);
+            btnDontallow.Click += delegate
             {
-                builder.Dismiss();
+                dialog.Dismiss();
                 DontAllow();
             };
 
-            var _rlAllow = view.FindViewById<TextView>(Resource.Id.btnAllow);
-            _rlAllow.Click += delegate
+            var btnAllow = view.FindViewById<TextView>(Resource.Id.btnAllow);
+            btnAllow.Click += delegate
             {
-                builder.Dismiss();
+                dialog.Dismiss();
                 Allow();
             };
-            builder.Show();
+            dialog.Show();
         }
         #endregion
 
@@ -990,10 +990,10 @@ namespace SOLRANOR
                     {
                         for (int i = 0; i < lstCategories.Count; i++)
                         {
-                            TableRow FavList = new TableRow(this);
-                            FavList.ContentDescription = "trNavigationListSubChildCategories";
-                            FavList.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
-                            FavList.SetPadding(0, Convert.ToInt32(pxFromDp(this, 0)), 1, Convert.ToInt32(pxFromDp(this, 2)));
+                            TableRow categoryRow = new TableRow(this);
+                            categoryRow.ContentDescription = "trNavigationListSubChildCategories";
+                            categoryRow.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
+                            categoryRow.SetPadding(0, Convert.ToInt32(pxFromDp(this, 0)), 1, Convert.ToInt32(pxFromDp(this, 2)));
 
                             RelativeLayout rlChildCategories = new RelativeLayout(this);
                             rlChildCategories.SetPadding(Convert.ToInt32(pxFromDp(this, 3)), 0, 0, 0);
@@ -1013,8 +1013,8 @@ namespace SOLRANOR
                             tvChildItemCategories.ContentDescription = System.Convert.ToString(CategoryNameUrl[1]);
                             rlChildCategories.AddView(tvChildItemCategories);
 
-                            FavList.AddView(rlChildCategories);
-                            tableLayoutCategoriesList.AddView(FavList);
+                            categoryRow.AddView(rlChildCategories);
+                            tableLayoutCategoriesList.AddView(categoryRow);
 
                             tvChildItemCategories.Click += delegate
                             {
@@ -1022,11 +1022,11 @@ namespace SOLRANOR
                                 {
                                     rlChildCategories.SetBackgroundResource(Resource.Color.homeListItemClickColor);
                                     tvChildItemCategories.SetBackgroundResource(Resource.Color.homeListItemClickColor);
-                                    string tag_id = tvChildItemCategories.ContentDescription;
+                                    string categoryUrl = tvChildItemCategories.ContentDescription;
                                     Intent _Intent = new Intent(this, typeof(ActivityWebView));
                                     _Intent.PutExtra("DisplayTextSize", DisplayTextSize);
                                     _Intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                                    _Intent.PutExtra("MyData", tag_id);
+                                    _Intent.PutExtra("MyData", categoryUrl);
                                     _Intent.PutExtra("SchoolUrlData", SchoolUrl);
 
                                     string CategoryId = "0";
@@ -1044,10 +1044,10 @@ namespace SOLRANOR
                     }
                     else
                     {
-                        TableRow FavList = new TableRow(this);
-                        FavList.ContentDescription = "trNavigationListSubChildsCategories";
-                        FavList.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
-                        FavList.SetPadding(0, Convert.ToInt32(pxFromDp(this, 2)), 0, Convert.ToInt32(pxFromDp(this, 2)));
+                        TableRow categoryRow = new TableRow(this);
+                        categoryRow.ContentDescription = "trNavigationListSubChildsCategories";
+                        categoryRow.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
+                        categoryRow.SetPadding(0, Convert.ToInt32(pxFromDp(this, 2)), 0, Convert.ToInt32(pxFromDp(this, 2)));
 
                         RelativeLayout rlChildCategories = new RelativeLayout(this);
                         rlChildCategories.SetPadding(Convert.ToInt32(pxFromDp(this, 3)), 0, 0, 0);
@@ -1064,16 +1064,16 @@ namespace SOLRANOR
                         rlChildCategories.AddView(tvChildItemCategories);
 
                         TextView tvSubChildItemFavorites = new TextView(this);
-                        FavList.AddView(rlChildCategories);
-                        tableLayoutCategoriesList.AddView(FavList);
+                        categoryRow.AddView(rlChildCategories);
+                        tableLayoutCategoriesList.AddView(categoryRow);
                     }
                 }
                 else
                 {
-                    TableRow FavList = new TableRow(this);
-                    FavList.ContentDescription = "trNavigationListSubChildsCategories";
-                    FavList.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
-                    FavList.SetPadding(0, Convert.ToInt32(pxFromDp(this, 2)), 0, Convert.ToInt32(pxFromDp(this, 2)));
+                    TableRow categoryRow = new TableRow(this);
+                    categoryRow.ContentDescription = "trNavigationListSubChildsCategories";
+                    categoryRow.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
+                    categoryRow.SetPadding(0, Convert.ToInt32(pxFromDp(this, 2)), 0, Convert.ToInt32(pxFromDp(this, 2)));
 
                     RelativeLayout rlChildCategories = new RelativeLayout(this);
                     rlChildCategories.SetPadding(Convert.ToInt32(pxFromDp(this, 3)), 0, 0, 0);
@@ -1090,8 +1090,8 @@ namespace SOLRANOR
                     rlChildCategories.AddView(tvChildItemCategories);
 
                     TextView tvSubChildItemFavorites = new TextView(this);
-                    FavList.AddView(rlChildCategories);
-                    tableLayoutCategoriesList.AddView(FavList);
+                    categoryRow.AddView(rlChildCategories);
+                    tableLayoutCategoriesList.AddView(categoryRow);
                 }
             }
             catch (Exception ex)
@@ -1116,10 +1116,10 @@ namespace SOLRANOR
                         {
                             for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                             {
-                                TableRow FavList = new TableRow(this);
-                                FavList.ContentDescription = "trNavigationListSubChildsFavorites";
-                                FavList.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
-                                FavList.SetPadding(0, Convert.ToInt32(pxFromDp(this, 0)), 0, Convert.ToInt32(pxFromDp(this, 1)));
+                                TableRow favoriteRow = new TableRow(this);
+                                favoriteRow.ContentDescription = "trNavigationListSubChildsFavorites";
+                                favoriteRow.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
+                                favoriteRow.SetPadding(0, Convert.ToInt32(pxFromDp(this, 0)), 0, Convert.ToInt32(pxFromDp(this, 1)));
 
                                 RelativeLayout rlChildFavorites = new RelativeLayout(this);
                                 rlChildFavorites.SetPadding(Convert.ToInt32(pxFromDp(this, 3)), 0, 0, 0);
@@ -1145,12 +1145,12 @@ namespace SOLRANOR
                                 tvChildItemDeleteFavorites.ContentDescription = ds.Tables[0].Rows[i]["FavoriteArticleURL"].ToString();
                                 tvChildItemDeleteFavorites.Text = "Delete";
                                 rlChildFavorites.AddView(tvChildItemDeleteFavorites);
-                                FavList.AddView(rlChildFavorites);
+                                favoriteRow.AddView(rlChildFavorites);
                                 RelativeLayout.LayoutParams FavLParams = (RelativeLayout.LayoutParams)tvChildItemDeleteFavorites.LayoutParameters;
                                 FavLParams.AddRule(LayoutRules.RightOf, tvChildItemFavorites.Id);
                                 FavLParams.AddRule(LayoutRules.CenterVertical);
                                 tvChildItemDeleteFavorites.LayoutParameters = FavLParams;
-                                tableLayoutFavoritesList.AddView(FavList);
+                                tableLayoutFavoritesList.AddView(favoriteRow);
 
 
 
@@ -1159,11 +1159,11 @@ namespace SOLRANOR
                                     rlChildFavorites.SetBackgroundResource(Resource.Color.homeListItemClickColor);
                                     tvChildItemFavorites.SetBackgroundResource(Resource.Color.homeListItemClickColor);
 
-                                    string tag_id = tvChildItemFavorites.ContentDescription;
+                                    string articleUrl = tvChildItemFavorites.ContentDescription;
                                     Intent _Intent = new Intent(this, typeof(ActivityWebView));
                                     _Intent.PutExtra("DisplayTextSize", DisplayTextSize);
                                     _Intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                                    _Intent.PutExtra("MyData", tag_id);
+                                    _Intent.PutExtra("MyData", articleUrl);
                                     _Intent.PutExtra("SchoolUrlData", SchoolUrl);
                                     _Intent.SetFlags(ActivityFlags.NewTask);
                                     this.Finish();
@@ -1210,10 +1210,10 @@ namespace SOLRANOR
                         }
                         else
                         {
-                            TableRow FavList = new TableRow(this);
-                            FavList.ContentDescription = "trNavigationListSubChildsFavorites";
-                            FavList.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
-                            FavList.SetPadding(0, Convert.ToInt32(pxFromDp(this, 2)), 0, Convert.ToInt32(pxFromDp(this, 2)));
+                            TableRow favoriteRow = new TableRow(this);
+                            favoriteRow.ContentDescription = "trNavigationListSubChildsFavorites";
+                            favoriteRow.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
+                            favoriteRow.SetPadding(0, Convert.ToInt32(pxFromDp(this, 2)), 0, Convert.ToInt32(pxFromDp(this, 2)));
 
                             RelativeLayout rlChildFavorites = new RelativeLayout(this);
                             rlChildFavorites.SetPadding(Convert.ToInt32(pxFromDp(this, 3)), 0, 0, 0);
@@ -1230,16 +1230,16 @@ namespace SOLRANOR
                             rlChildFavorites.AddView(tvChildItemFavorites);
 
                             TextView tvSubChildItemFavorites = new TextView(this);
-                            FavList.AddView(rlChildFavorites);
-                            tableLayoutFavoritesList.AddView(FavList);
+                            favoriteRow.AddView(rlChildFavorites);
+                            tableLayoutFavoritesList.AddView(favoriteRow);
                         }
                     }
                     else
                     {
-                        TableRow FavList = new TableRow(this);
-                        FavList.ContentDescription = "trNavigationListSubChildsFavorites";
-                        FavList.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
-                        FavList.SetPadding(0, Convert.ToInt32(pxFromDp(this, 2)), 0, Convert.ToInt32(pxFromDp(this, 2)));
+                        TableRow favoriteRow = new TableRow(this);
+                        favoriteRow.ContentDescription = "trNavigationListSubChildsFavorites";
+                        favoriteRow.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
+                        favoriteRow.SetPadding(0, Convert.ToInt32(pxFromDp(this, 2)), 0, Convert.ToInt32(pxFromDp(this, 2)));
 
                         RelativeLayout rlChildFavorites = new RelativeLayout(this);
                         rlChildFavorites.SetPadding(Convert.ToInt32(pxFromDp(this, 3)), 0, 0, 0);
@@ -1256,16 +1256,16 @@ namespace SOLRANOR
                         rlChildFavorites.AddView(tvChildItemFavorites);
 
                         TextView tvSubChildItemFavorites = new TextView(this);
-                        FavList.AddView(rlChildFavorites);
-                        tableLayoutFavoritesList.AddView(FavList);
+                        favoriteRow.AddView(rlChildFavorites);
+                        tableLayoutFavoritesList.AddView(favoriteRow);
                     }
                 }
                 else
                 {
-                    TableRow FavList = new TableRow(this);
-                    FavList.ContentDescription = "trNavigationListSubChildsFavorites";
-                    FavList.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
-                    FavList.SetPadding(0, Convert.ToInt32(pxFromDp(this, 2)), 0, Convert.ToInt32(pxFromDp(this, 2)));
+                    TableRow favoriteRow = new TableRow(this);
+                    favoriteRow.ContentDescription = "trNavigationListSubChildsFavorites";
+                    favoriteRow.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
+                    favoriteRow.SetPadding(0, Convert.ToInt32(pxFromDp(this, 2)), 0, Convert.ToInt32(pxFromDp(this, 2)));
 
                     RelativeLayout rlChildFavorites = new RelativeLayout(this);
                     rlChildFavorites.SetPadding(Convert.ToInt32(pxFromDp(this, 3)), 0, 0, 0);
@@ -1282,16 +1282,16 @@ namespace SOLRANOR
                     rlChildFavorites.AddView(tvChildItemFavorites);
 
                     TextView tvSubChildItemFavorites = new TextView(this);
-                    FavList.AddView(rlChildFavorites);
-                    tableLayoutFavoritesList.AddView(FavList);
+                    favoriteRow.AddView(rlChildFavorites);
+                    tableLayoutFavoritesList.AddView(favoriteRow);
                 }
             }
             catch (Exception ex)
             {
-                TableRow FavList = new TableRow(this);
-                FavList.ContentDescription = "trNavigationListSubChildsFavorites";
-                FavList.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
-                FavList.SetPadding(0, Convert.ToInt32(pxFromDp(this, 2)), 0, Convert.ToInt32(pxFromDp(this, 2)));
+                TableRow favoriteRow = new TableRow(this);
+                favoriteRow.ContentDescription = "trNavigationListSubChildsFavorites";
+                favoriteRow.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
+                favoriteRow.SetPadding(0, Convert.ToInt32(pxFromDp(this, 2)), 0, Convert.ToInt32(pxFromDp(this, 2)));
 
                 RelativeLayout rlChildFavorites = new RelativeLayout(this);
                 rlChildFavorites.SetPadding(Convert.ToInt32(pxFromDp(this, 3)), 0, 0, 0);
@@ -1308,8 +1308,8 @@ namespace SOLRANOR
                 rlChildFavorites.AddView(tvChildItemFavorites);
 
                 TextView tvSubChildItemFavorites = new TextView(this);
-                FavList.AddView(rlChildFavorites);
-                tableLayoutFavoritesList.AddView(FavList);
+                favoriteRow.AddView(rlChildFavorites);
+                tableLayoutFavoritesList.AddView(favoriteRow);
             }
         }
 
@@ -1476,16 +1476,16 @@ namespace SOLRANOR
                                             cmd.Parameters.AddWithValue("@CategorySlug", responseArray.GetJSONObject(i).GetString("slug"));
                                             cmd.ExecuteNonQuery();
 
-                                            string _SList = responseArray.GetJSONObject(i).GetString("id") + "~" + responseArray.GetJSONObject(i).GetString("name") + "*" + responseArray.GetJSONObject(i).GetString("link");
+                                            string categoryEntry = responseArray.GetJSONObject(i).GetString("id") + "~" + responseArray.GetJSONObject(i).GetString("name") + "*" + responseArray.GetJSONObject(i).GetString("link");
                                             List<string> _HideCatItems = new List<string>();
                                             _HideCatItems = _SH101Settings.GetListHidecategoryItems();
                                             if (!_HideCatItems.Exists(x => x == responseArray.GetJSONObject(i).GetString("name").ToLower()))
                                             {
-                                                _ListCategary.Add(Convert.ToString(_SList));
-                                                TableRow FavList = new TableRow(this);
-                                                FavList.ContentDescription = "trNavigationListSubChildCategories";
-                                                FavList.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
-                                                FavList.SetPadding(0, Convert.ToInt32(pxFromDp(this, 0)), 1, Convert.ToInt32(pxFromDp(this, 2)));
+                                                _ListCategary.Add(Convert.ToString(categoryEntry));
+                                                TableRow categoryRow = new TableRow(this);
+                                                categoryRow.ContentDescription = "trNavigationListSubChildCategories";
+                                                categoryRow.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
+                                                categoryRow.SetPadding(0, Convert.ToInt32(pxFromDp(this, 0)), 1, Convert.ToInt32(pxFromDp(this, 2)));
 
                                                 RelativeLayout rlChildCategories = new RelativeLayout(this);
                                                 rlChildCategories.SetPadding(Convert.ToInt32(pxFromDp(this, 3)), 0, 0, 0);
@@ -1502,8 +1502,8 @@ namespace SOLRANOR
                                                 tvChildItemCategories.ContentDescription = System.Convert.ToString(responseArray.GetJSONObject(i).GetString("link"));
                                                 rlChildCategories.AddView(tvChildItemCategories);
 
-                                                FavList.AddView(rlChildCategories);
-                                                tableLayoutCategoriesList.AddView(FavList);
+                                                categoryRow.AddView(rlChildCategories);
+                                                tableLayoutCategoriesList.AddView(categoryRow);
 
                                                 tvChildItemCategories.Click += delegate
                                                 {
@@ -1511,11 +1511,11 @@ namespace SOLRANOR
                                                     {
                                                         rlChildCategories.SetBackgroundResource(Resource.Color.homeListItemClickColor);
                                                         tvChildItemCategories.SetBackgroundResource(Resource.Color.homeListItemClickColor);
-                                                        string tag_id = tvChildItemCategories.ContentDescription;
+                                                        string categoryUrl = tvChildItemCategories.ContentDescription;
                                                         Intent _Intent = new Intent(this, typeof(ActivityWebView));
                                                         _Intent.PutExtra("DisplayTextSize", DisplayTextSize);
                                                         _Intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                                                        _Intent.PutExtra("MyData", tag_id);
+                                                        _Intent.PutExtra("MyData", categoryUrl);
                                                         _Intent.PutExtra("SchoolUrlData", SchoolUrl);
 
                                                         string CategoryId = "0";
