@@ -292,17 +292,17 @@ namespace SOLRANOR
             listDataHeader.Add("CATEGORIES");
 
             //// Adding child data
-            List<string> top1 = new List<string>();
+            List<string> HomeList = new List<string>();
 
-            List<string> top2 = new List<string>();
-            top2.Add("Display Text Size");
-            top2.Add("About");
-            top2.Add("Share this App");
-            top2.Add("Edit Notifications");
-            top2.Add("Support");
-            top2.Add("Reset Settings");
+            List<string> SettingList = new List<string>();
+            SettingList.Add("Display Text Size");
+            SettingList.Add("About");
+            SettingList.Add("Share this App");
+            SettingList.Add("Edit Notifications");
+            SettingList.Add("Support");
+            SettingList.Add("Reset Settings");
 
-            List<string> top2_1 = new List<string>();
+            List<string> FavoriteList = new List<string>();
 
             try
             {
@@ -314,22 +314,22 @@ namespace SOLRANOR
                     {
                         for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                         {
-                            top2_1.Add(ds.Tables[0].Rows[i]["FavoriteArticleName"].ToString() + "*" + ds.Tables[0].Rows[i]["FavoriteArticleURL"].ToString());
+                            FavoriteList.Add(ds.Tables[0].Rows[i]["FavoriteArticleName"].ToString() + "*" + ds.Tables[0].Rows[i]["FavoriteArticleURL"].ToString());
                         }
                     }
                     else
                     {
-                        top2_1.Add("Empty");
+                        FavoriteList.Add("Empty");
                     }
                 }
                 else
                 {
-                    top2_1.Add("1. Title Name 1");
-                    top2_1.Add("2. Title Name 2");
-                    top2_1.Add("3. Title Name 3");
-                    top2_1.Add("4. Title Name 4");
-                    top2_1.Add("5. Title Name 5");
-                    top2_1.Add("6. Title Name 6");
+                    FavoriteList.Add("1. Title Name 1");
+                    FavoriteList.Add("2. Title Name 2");
+                    FavoriteList.Add("3. Title Name 3");
+                    FavoriteList.Add("4. Title Name 4");
+                    FavoriteList.Add("5. Title Name 5");
+                    FavoriteList.Add("6. Title Name 6");
 
 
 
@@ -345,9 +345,9 @@ namespace SOLRANOR
 
 
 
-            listDataChild.Add(listDataHeader[0], top1); // Header, Child data
-            listDataChild.Add(listDataHeader[1], top2);
-            listDataChild.Add(listDataHeader[2], top2_1);
+            listDataChild.Add(listDataHeader[0], HomeList); // Header, Child data
+            listDataChild.Add(listDataHeader[1], SettingList);
+            listDataChild.Add(listDataHeader[2], FavoriteList);
             listDataChild.Add(listDataHeader[3], lstCategories);
 
         }
@@ -533,7 +533,7 @@ namespace SOLRANOR
         public void getTopicsList(List<string> _lstCategories)
         {
             // Construct Table.
-            TableLayout ll = (TableLayout)this.FindViewById(Resource.Id.displayLinear);
+            TableLayout tlTopics = (TableLayout)this.FindViewById(Resource.Id.displayLinear);
             if (_lstCategories.Contains("Empty"))
             {
                 return;
@@ -590,10 +590,10 @@ namespace SOLRANOR
                 TableRow.LayoutParams txtViewLayoutParams = (TableRow.LayoutParams)tv.LayoutParameters;
                 txtViewLayoutParams.TopMargin = -7;
 
-                CheckBox rb1 = (CheckBox)this.LayoutInflater.Inflate(Resource.Layout.MyCheckbox, null);
+                CheckBox chkCategory = (CheckBox)this.LayoutInflater.Inflate(Resource.Layout.MyCheckbox, null);
                 if (PreselectedCategories.Contains(arr[0]))
                 {
-                    rb1.Checked = true;
+                    chkCategory.Checked = true;
 
                     NotificationCategoriesdata m = new NotificationCategoriesdata();
                     m.CategoryID = Convert.ToInt32(arr[0]);
@@ -602,18 +602,18 @@ namespace SOLRANOR
                 }
 
                 // set padding instead of margin
-                rb1.Gravity = GravityFlags.Right;
-                rb1.SetPadding(10, 0, 25, 0);
-                rb1.Text = "";
-                rb1.Id = Convert.ToInt32(arr[0].ToString());
+                chkCategory.Gravity = GravityFlags.Right;
+                chkCategory.SetPadding(10, 0, 25, 0);
+                chkCategory.Text = "";
+                chkCategory.Id = Convert.ToInt32(arr[0].ToString());
 
-                rb1.Click += delegate {
+                chkCategory.Click += delegate {
 
-                    if(rb1.Checked == true)
+                    if(chkCategory.Checked == true)
                     {
                         for (int k = 0; k < dt.Rows.Count; k++)
                         {
-                            if (rb1.Id == Convert.ToInt32(dt.Rows[k]["CategoryId"].ToString()))
+                            if (chkCategory.Id == Convert.ToInt32(dt.Rows[k]["CategoryId"].ToString()))
                             {
 
                                 NotificationCategoriesdata m = new NotificationCategoriesdata();
@@ -629,7 +629,7 @@ namespace SOLRANOR
                     {
                                                 for (int _i = 0; _i < dt.Rows.Count; _i++)
                         {
-                            if (rb1.Id == Convert.ToInt32(dt.Rows[_i]["CategoryId"].ToString()))
+                            if (chkCategory.Id == Convert.ToInt32(dt.Rows[_i]["CategoryId"].ToString()))
                             {
                                 NotificationCategoriesdata m = new NotificationCategoriesdata();
                                 m.CategoryID = Convert.ToInt32(dt.Rows[_i]["CategoryId"].ToString());
@@ -643,11 +643,11 @@ namespace SOLRANOR
                 };
 
 
-                tr.AddView(rb1);
-                TableRow.LayoutParams rb1_rd_param = (TableRow.LayoutParams)rb1.LayoutParameters;
-                rb1_rd_param.TopMargin = 2;
+                tr.AddView(chkCategory);
+                TableRow.LayoutParams chkCategoryLayoutParams = (TableRow.LayoutParams)chkCategory.LayoutParameters;
+                chkCategoryLayoutParams.TopMargin = 2;
 
-                ll.AddView(tr);
+                tlTopics.AddView(tr);
                 // Loop case switch
 
                 if (i == 0)
@@ -730,9 +730,9 @@ namespace SOLRANOR
                 try
                 {
 
-                    string TestData = Convert.ToString(_SH101Settings.InsertUserNotificationCategoryUrl + "?MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&CategoryID=" + CategoryID.ToString() + "&CategoryName=" + System.Uri.EscapeDataString(CategoryName) + "&IMEI=" + DeviceId + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&AppID=" + _SH101Settings.AppId);
+                    string strQuery = Convert.ToString(_SH101Settings.InsertUserNotificationCategoryUrl + "?MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&CategoryID=" + CategoryID.ToString() + "&CategoryName=" + System.Uri.EscapeDataString(CategoryName) + "&IMEI=" + DeviceId + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&AppID=" + _SH101Settings.AppId);
 
-                    var JSONString = client.UploadString(TestData, "POST", "");
+                    var JSONString = client.UploadString(strQuery, "POST", "");
                     _JSONString = Convert.ToString(JSONString);
 
                     if (_JSONString == "" || _JSONString == "0")
@@ -824,9 +824,9 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string TestData = Convert.ToString(_SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&AppID=" + _SH101Settings.AppId);
+                    string strQuery = Convert.ToString(_SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&AppID=" + _SH101Settings.AppId);
 
-                    var JSONString = client.UploadString(TestData, "POST", "");
+                    var JSONString = client.UploadString(strQuery, "POST", "");
                     _JSONString = Convert.ToString(JSONString);
 
                     if (_JSONString == "" || _JSONString == "0")
