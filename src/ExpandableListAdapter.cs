@@ -126,7 +126,7 @@ namespace SOLRANOR
             seekBarTextSize.SetColor(Color.ParseColor("#28b7ea"));
             seekBarTextSize.SetBackgroundResource(Resource.Color.black);
             swchAutoRefresh = (Android.Support.V7.Widget.SwitchCompat)convertView.FindViewById(Resource.Id.swchAutoRefresh);
-            RelativeLayout.LayoutParams paramsEditText = (RelativeLayout.LayoutParams)txtListChild.LayoutParameters;
+            RelativeLayout.LayoutParams txtListChildLayoutParams = (RelativeLayout.LayoutParams)txtListChild.LayoutParameters;
 
             switch (headerTitle)
             {
@@ -135,8 +135,8 @@ namespace SOLRANOR
                     swchAutoRefresh.Visibility = ViewStates.Gone;
                     LblListItemDelete.Visibility = ViewStates.Gone;
                     txtListChild.SetPadding(40, 15, 7, 15);
-                    paramsEditText.LeftMargin = 100;
-                    paramsEditText.TopMargin = 0;
+                    txtListChildLayoutParams.LeftMargin = 100;
+                    txtListChildLayoutParams.TopMargin = 0;
                     break;
                 case "SETTINGS":
                     if (headerTitle == "SETTINGS" && childText == "Display Text Size")
@@ -146,7 +146,7 @@ namespace SOLRANOR
                         swchAutoRefresh.Visibility = ViewStates.Gone;
                         rlListChild.SetPadding(3, 0, 0,25);
                         txtListChild.SetPadding(40, 15, 7, 15);
-                        paramsEditText.LeftMargin = 0;
+                        txtListChildLayoutParams.LeftMargin = 0;
 
                         try
                         {
@@ -166,8 +166,8 @@ namespace SOLRANOR
                         seekBarTextSize.Visibility = ViewStates.Gone;
                         swchAutoRefresh.Visibility = ViewStates.Gone;
                         txtListChild.SetPadding(40, 15, 7, 15);
-                        paramsEditText.LeftMargin = 0;
-                        paramsEditText.TopMargin = 0;
+                        txtListChildLayoutParams.LeftMargin = 0;
+                        txtListChildLayoutParams.TopMargin = 0;
                         txtListChild.Clickable = true;
                     }
                     break;
@@ -178,8 +178,8 @@ namespace SOLRANOR
                     {
                         LblListItemDelete.Visibility = ViewStates.Gone;
                         txtListChild.SetPadding(40, 15, 7, 15);
-                        paramsEditText.LeftMargin = 0;
-                        paramsEditText.TopMargin = 0;
+                        txtListChildLayoutParams.LeftMargin = 0;
+                        txtListChildLayoutParams.TopMargin = 0;
                     }
                     else if (childText != "" && childText != "Empty")
                     {
@@ -190,8 +190,8 @@ namespace SOLRANOR
 
                         LblListItemDelete.Visibility = ViewStates.Visible;
                         txtListChild.SetPadding(40, 15, 7, 15);
-                        paramsEditText.LeftMargin = 0;
-                        paramsEditText.TopMargin = 0;
+                        txtListChildLayoutParams.LeftMargin = 0;
+                        txtListChildLayoutParams.TopMargin = 0;
                         LblListItemDelete.ContentDescription = childText + "*" + url;
                         childText = CapitalizeFirstLetter(childText);
                     }
@@ -204,8 +204,8 @@ namespace SOLRANOR
                         swchAutoRefresh.Visibility = ViewStates.Gone;
                         LblListItemDelete.Visibility = ViewStates.Gone;
                         txtListChild.SetPadding(40, 15, 7, 15);
-                        paramsEditText.LeftMargin = ConvertPixelsToDp(25f);
-                        paramsEditText.TopMargin = 0;
+                        txtListChildLayoutParams.LeftMargin = ConvertPixelsToDp(25f);
+                        txtListChildLayoutParams.TopMargin = 0;
                     }
                     if (childText == "Empty")
                     {
@@ -214,8 +214,8 @@ namespace SOLRANOR
                         swchAutoRefresh.Visibility = ViewStates.Gone;
                         LblListItemDelete.Visibility = ViewStates.Gone;
                         txtListChild.SetPadding(40, 15, 7, 15);
-                        paramsEditText.LeftMargin = ConvertPixelsToDp(25f);
-                        paramsEditText.TopMargin = 0;
+                        txtListChildLayoutParams.LeftMargin = ConvertPixelsToDp(25f);
+                        txtListChildLayoutParams.TopMargin = 0;
                     }
                     else
                     {
@@ -230,8 +230,8 @@ namespace SOLRANOR
                         swchAutoRefresh.Visibility = ViewStates.Gone;
                         LblListItemDelete.Visibility = ViewStates.Gone;
                         txtListChild.SetPadding(40, 15, 7, 15);
-                        paramsEditText.LeftMargin = ConvertPixelsToDp(25f);
-                        paramsEditText.TopMargin = 0;
+                        txtListChildLayoutParams.LeftMargin = ConvertPixelsToDp(25f);
+                        txtListChildLayoutParams.TopMargin = 0;
                     }
                     break;
                 default:
@@ -239,8 +239,8 @@ namespace SOLRANOR
                     swchAutoRefresh.Visibility = ViewStates.Gone;
                     LblListItemDelete.Visibility = ViewStates.Gone;
                     txtListChild.SetPadding(40, 15, 7, 15);
-                    paramsEditText.LeftMargin = 100;
-                    paramsEditText.TopMargin = 0;
+                    txtListChildLayoutParams.LeftMargin = 100;
+                    txtListChildLayoutParams.TopMargin = 0;
                     break;
             }
             txtListChild.Click += delegate
@@ -442,12 +442,12 @@ namespace SOLRANOR
                             intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
                             intent.PutExtra("MyData", strUrl);
                             intent.PutExtra("SchoolUrlData", _SchoolUrl);
-                            string strAllowCategoryAndArchieveClick = "0";
+                            string strCategoryId = "0";
                             if (((TextView)txtListChild).ContentDescription != "")
                             {
-                                strAllowCategoryAndArchieveClick = ((TextView)txtListChild).ContentDescription.Trim().ToString();
+                                strCategoryId = ((TextView)txtListChild).ContentDescription.Trim().ToString();
                             }
-                            intent.PutExtra("CategoryId", strAllowCategoryAndArchieveClick);
+                            intent.PutExtra("CategoryId", strCategoryId);
                             intent.SetFlags(ActivityFlags.NewTask);
                             Android.App.Application.Context.StartActivity(intent);
                         }
@@ -968,8 +968,8 @@ namespace SOLRANOR
                     intdata = 1;
                     var documentsDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
                     var filePath = System.IO.Path.Combine(documentsDirectory, "client_logo.png");
-                    bool blnBacckup = System.IO.File.Exists(filePath);
-                    if (blnBacckup)
+                    bool blnLogoExists = System.IO.File.Exists(filePath);
+                    if (blnLogoExists)
                     {
                         System.IO.File.Delete(filePath);
                     }
