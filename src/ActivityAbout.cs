@@ -266,7 +266,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string strUrl = Convert.ToString(_SH101Settings.InsertUserProfileUrl + "?IMEI=" + IMEI + "&DisplayTextSize=" + DisplayTextSize.ToString() + "&IsAutoRefresh=" + IsAutoRefresh.ToString() + "&AppID=" + _SH101Settings.AppId);
+                    string strUrl = _SH101Settings.InsertUserProfileUrl + "?IMEI=" + IMEI + "&DisplayTextSize=" + DisplayTextSize.ToString() + "&IsAutoRefresh=" + IsAutoRefresh.ToString() + "&AppID=" + _SH101Settings.AppId;
                     string UploadString = client.UploadString(strUrl, "POST", "");
                     strResponse = UploadString.ToString();
                     if (strResponse == "" || strResponse == "0")
@@ -384,7 +384,7 @@ namespace SOLRANOR
                     }
                     else if (i == -1)
                     {
-                        seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+                        seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
                         AlertDialog.Builder builder = new AlertDialog.Builder(this);
                         builder.SetTitle("Error");
                         builder.SetMessage("No internet connection. Make sure wifi or cellular data is turned on, then try again");
@@ -394,7 +394,7 @@ namespace SOLRANOR
                     }
                     else
                     {
-                        seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+                        seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
                     }
                     _progressDialog.Hide();
                 });
@@ -536,7 +536,7 @@ namespace SOLRANOR
                 try
                 {
 
-                    string strUrl = Convert.ToString(_SH101Settings.ResetMobUser + "?IMEI=" + DeviceId + "&AppID=" + _SH101Settings.AppId);
+                    string strUrl = _SH101Settings.ResetMobUser + "?IMEI=" + DeviceId + "&AppID=" + _SH101Settings.AppId;
                     string UploadString = client.UploadString(strUrl, "POST", "");
                     strResponse = UploadString.ToString();
 
@@ -713,7 +713,7 @@ namespace SOLRANOR
             seekBarTextSize.SetAdapter(list);
             seekBarTextSize.SetColor(Color.ParseColor("#28b7ea"));
             seekBarTextSize.SetBackgroundResource(Resource.Color.ListItemChildBackgroundColor);
-            seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+            seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
             seekBarTextSize.ProgressChanged += SeekBarTextSize_ProgressChanged;
 
 
@@ -831,7 +831,7 @@ namespace SOLRANOR
                 try
                 {
 
-                    string strUrl = Convert.ToString(_SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId);
+                    string strUrl = _SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId;
                     string UploadString = client.UploadString(strUrl, "POST", "");
                     strResponse = UploadString.ToString();
 
@@ -1034,7 +1034,7 @@ namespace SOLRANOR
                         tvChildItemFavorites.Gravity = GravityFlags.Left;
                         tvChildItemFavorites.SetPadding(Convert.ToInt32(pxFromDp(this, 15)), Convert.ToInt32(pxFromDp(this, 5)), Convert.ToInt32(pxFromDp(this, 7)), Convert.ToInt32(pxFromDp(this, 5)));
                         tvChildItemFavorites.SetWidth(Convert.ToInt32(pxFromDp(this, 240)));
-                        tvChildItemFavorites.Id = Convert.ToInt32(0);
+                        tvChildItemFavorites.Id = 0;
                         tvChildItemFavorites.TextSize = 17;
                         tvChildItemFavorites.SetTextColor(Color.ParseColor("#a9a9b3"));
                         tvChildItemFavorites.ContentDescription = "";
@@ -1061,7 +1061,7 @@ namespace SOLRANOR
                     tvChildItemFavorites.Gravity = GravityFlags.Left;
                     tvChildItemFavorites.SetPadding(Convert.ToInt32(pxFromDp(this, 15)), Convert.ToInt32(pxFromDp(this, 5)), Convert.ToInt32(pxFromDp(this, 7)), Convert.ToInt32(pxFromDp(this, 5)));
                     tvChildItemFavorites.SetWidth(Convert.ToInt32(pxFromDp(this, 240)));
-                    tvChildItemFavorites.Id = Convert.ToInt32(0);
+                    tvChildItemFavorites.Id = 0;
                     tvChildItemFavorites.TextSize = 17;
                     tvChildItemFavorites.SetTextColor(Color.ParseColor("#a9a9b3"));
                     tvChildItemFavorites.ContentDescription = "";
@@ -1088,7 +1088,7 @@ namespace SOLRANOR
                 tvChildItemFavorites.Gravity = GravityFlags.Left;
                 tvChildItemFavorites.SetPadding(Convert.ToInt32(pxFromDp(this, 15)), Convert.ToInt32(pxFromDp(this, 5)), Convert.ToInt32(pxFromDp(this, 7)), Convert.ToInt32(pxFromDp(this, 5)));
                 tvChildItemFavorites.SetWidth(Convert.ToInt32(pxFromDp(this, 240)));
-                tvChildItemFavorites.Id = Convert.ToInt32(0);
+                tvChildItemFavorites.Id = 0;
                 tvChildItemFavorites.TextSize = 17;
                 tvChildItemFavorites.SetTextColor(Color.ParseColor("#a9a9b3"));
                 tvChildItemFavorites.ContentDescription = "";
@@ -1127,10 +1127,10 @@ namespace SOLRANOR
                         tvChildItemCategories.TextSize = 17;
                         tvChildItemCategories.SetTextColor(Color.ParseColor("#a9a9b3"));
                         var CategoryIdUrl = lstCategories[j].Split('~');
-                        tvChildItemCategories.Id = Convert.ToInt32(CategoryIdUrl[0].Trim().ToString());
+                        tvChildItemCategories.Id = Convert.ToInt32(CategoryIdUrl[0].Trim());
                         var CategoryNameUrl = CategoryIdUrl[1].Split('*');
                         tvChildItemCategories.Text = CategoryNameUrl[0].Replace("&amp;", "&");
-                        tvChildItemCategories.ContentDescription = Convert.ToString(CategoryNameUrl[1]);
+                        tvChildItemCategories.ContentDescription = CategoryNameUrl[1];
                         rlChildCategories.AddView(tvChildItemCategories);
 
                         row.AddView(rlChildCategories);
@@ -1174,7 +1174,7 @@ namespace SOLRANOR
                     tvChildItemCategories.Gravity = GravityFlags.Left;
                     tvChildItemCategories.SetPadding(Convert.ToInt32(pxFromDp(this, 15)), Convert.ToInt32(pxFromDp(this, 5)), Convert.ToInt32(pxFromDp(this, 7)), Convert.ToInt32(pxFromDp(this, 5)));
                     tvChildItemCategories.SetWidth(Convert.ToInt32(pxFromDp(this, 240)));
-                    tvChildItemCategories.Id = Convert.ToInt32(0);
+                    tvChildItemCategories.Id = 0;
                     tvChildItemCategories.TextSize = 17;
                     tvChildItemCategories.SetTextColor(Color.ParseColor("#a9a9b3"));
                     tvChildItemCategories.ContentDescription = "";
@@ -1322,7 +1322,7 @@ namespace SOLRANOR
                                             hideCategoryItems = _SH101Settings.GetListHidecategoryItems();
                                             if (!hideCategoryItems.Exists(x => x == responseArray.GetJSONObject(i).GetString("name").ToLower()))
                                             {
-                                                _ListCategary.Add(Convert.ToString(Str1));
+                                                _ListCategary.Add(Str1);
 
                                                 TableRow row = new TableRow(this);
                                                 row.ContentDescription = "trNavigationListSubChildCategories";
@@ -1340,7 +1340,7 @@ namespace SOLRANOR
                                                 tvChildItemCategories.SetTextColor(Color.ParseColor("#a9a9b3"));
                                                 tvChildItemCategories.Id = Convert.ToInt32(responseArray.GetJSONObject(i).GetString("id"));
                                                 tvChildItemCategories.Text = responseArray.GetJSONObject(i).GetString("name").Replace("&amp;", "&");
-                                                tvChildItemCategories.ContentDescription = Convert.ToString(responseArray.GetJSONObject(i).GetString("link"));
+                                                tvChildItemCategories.ContentDescription = responseArray.GetJSONObject(i).GetString("link");
                                                 rlChildCategories.AddView(tvChildItemCategories);
 
                                                 row.AddView(rlChildCategories);
@@ -1405,7 +1405,7 @@ namespace SOLRANOR
                         if (!hideCategoryItems.Exists(x => x == ds.Tables[0].Rows[i]["CategoryNameLowerCase"].ToString().ToLower()))
                         {
                             String Str = ds.Tables[0].Rows[i]["CategoryID"].ToString() + "~" + ds.Tables[0].Rows[i]["CategoryName"].ToString() + "*" + ds.Tables[0].Rows[i]["CategoryUrl"].ToString();
-                            _ListCategary.Add(Convert.ToString(Str));
+                            _ListCategary.Add(Str);
                         }
                     }
                 }

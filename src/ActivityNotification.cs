@@ -324,7 +324,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string url = Convert.ToString(_SH101Settings.InsertUserProfileUrl + "?IMEI=" + IMEI + "&DisplayTextSize=" + DisplayTextSize.ToString() + "&IsAutoRefresh=" + IsAutoRefresh.ToString() + "&AppID=" + _SH101Settings.AppId);
+                    string url = _SH101Settings.InsertUserProfileUrl + "?IMEI=" + IMEI + "&DisplayTextSize=" + DisplayTextSize.ToString() + "&IsAutoRefresh=" + IsAutoRefresh.ToString() + "&AppID=" + _SH101Settings.AppId;
                     var str = client.UploadString(url, "POST", "");
                     Return = str.ToString();
                 }
@@ -438,7 +438,7 @@ namespace SOLRANOR
                     }
                     else if (i == -1)
                     {
-                        seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+                        seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
 
                         Android.App.AlertDialog.Builder alert = new Android.App.AlertDialog.Builder(this);
                         alert.SetTitle("Error");
@@ -450,7 +450,7 @@ namespace SOLRANOR
                         alert.Show();
                     }
                     else
-                        seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+                        seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
                     _progressDialog.Hide();
                 });
 
@@ -595,7 +595,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string url = Convert.ToString(_SH101Settings.ResetMobUser + "?IMEI=" + DeviceId+ "&AppID=" + _SH101Settings.AppId);
+                    string url = _SH101Settings.ResetMobUser + "?IMEI=" + DeviceId+ "&AppID=" + _SH101Settings.AppId;
                     var str = client.UploadString(url, "POST", "");
                     Return = str.ToString();
                 }
@@ -780,7 +780,7 @@ namespace SOLRANOR
             seekBarTextSize.SetAdapter(list);
             seekBarTextSize.SetColor(Color.ParseColor("#28b7ea"));
             seekBarTextSize.SetBackgroundResource(Resource.Color.homeListItemColor);
-            seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+            seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
             seekBarTextSize.ProgressChanged += SeekBarTextSize_ProgressChanged;
 
             lblListItemAbout = FindViewById<TextView>(Resource.Id.lblListItemAbout);
@@ -904,7 +904,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string url = Convert.ToString(_SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId);
+                    string url = _SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId;
                     var str = client.UploadString(url, "POST", "");
                     Return = str.ToString();
                 }
@@ -1006,11 +1006,11 @@ namespace SOLRANOR
                             tvChildItemCategories.SetTextColor(Color.ParseColor("#a9a9b3"));
 
                             string[] CategoryIdUrl = lstCategories[i].Split('~');
-                            tvChildItemCategories.Id = System.Convert.ToInt32(CategoryIdUrl[0].Trim().ToString());
+                            tvChildItemCategories.Id = System.Convert.ToInt32(CategoryIdUrl[0].Trim());
 
                             string[] CategoryNameUrl = CategoryIdUrl[1].Split('*');
                             tvChildItemCategories.Text = CategoryNameUrl[0].Replace("&amp;", "&");
-                            tvChildItemCategories.ContentDescription = System.Convert.ToString(CategoryNameUrl[1]);
+                            tvChildItemCategories.ContentDescription = CategoryNameUrl[1];
                             rlChildCategories.AddView(tvChildItemCategories);
 
                             categoryRow.AddView(rlChildCategories);
@@ -1481,7 +1481,7 @@ namespace SOLRANOR
                                             _HideCatItems = _SH101Settings.GetListHidecategoryItems();
                                             if (!_HideCatItems.Exists(x => x == responseArray.GetJSONObject(i).GetString("name").ToLower()))
                                             {
-                                                _ListCategary.Add(Convert.ToString(categoryEntry));
+                                                _ListCategary.Add(categoryEntry);
                                                 TableRow categoryRow = new TableRow(this);
                                                 categoryRow.ContentDescription = "trNavigationListSubChildCategories";
                                                 categoryRow.SetBackgroundResource(Resource.Drawable.homeListItemColorChild);
@@ -1499,7 +1499,7 @@ namespace SOLRANOR
 
                                                 tvChildItemCategories.Id = System.Convert.ToInt32(responseArray.GetJSONObject(i).GetString("id"));
                                                 tvChildItemCategories.Text = responseArray.GetJSONObject(i).GetString("name").Replace("&amp;", "&");
-                                                tvChildItemCategories.ContentDescription = System.Convert.ToString(responseArray.GetJSONObject(i).GetString("link"));
+                                                tvChildItemCategories.ContentDescription = responseArray.GetJSONObject(i).GetString("link");
                                                 rlChildCategories.AddView(tvChildItemCategories);
 
                                                 categoryRow.AddView(rlChildCategories);
@@ -1651,7 +1651,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string url = Convert.ToString(_SH101Settings.InsertUserNotificationUrl + "?IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&IsNotification=" + IsNotification.ToString() + "&Active=" + Active.ToString() + "&FCMREGKEY=" + "" + "&AppID=" + _SH101Settings.AppId + "&AppType=" + _SH101Settings.AppType);
+                    string url = _SH101Settings.InsertUserNotificationUrl + "?IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&IsNotification=" + IsNotification.ToString() + "&Active=" + Active.ToString() + "&FCMREGKEY=" + "" + "&AppID=" + _SH101Settings.AppId + "&AppType=" + _SH101Settings.AppType;
                     var str = client.UploadString(url, "POST", "");
                     Return = str.ToString();
                 }
@@ -1742,7 +1742,7 @@ namespace SOLRANOR
                         _Token = prefs.GetString("fcm_key", "");
                     }
 
-                    string url = Convert.ToString(_SH101Settings.InsertUserNotificationUrl + "?IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&IsNotification=" + IsNotification.ToString() + "&Active=" + Active.ToString() + "&FCMREGKEY=" + _Token + "&AppID=" + _SH101Settings.AppId + "&AppType=" + _SH101Settings.AppType);
+                    string url = _SH101Settings.InsertUserNotificationUrl + "?IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&IsNotification=" + IsNotification.ToString() + "&Active=" + Active.ToString() + "&FCMREGKEY=" + _Token + "&AppID=" + _SH101Settings.AppId + "&AppType=" + _SH101Settings.AppType;
                     var str = client.UploadString(url, "POST", "");
                     Return = str.ToString();
                 }
@@ -1818,7 +1818,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string url = Convert.ToString(_SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + MobUserNotificationId.ToString() + "&IMEI=" + _DeviceId + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolUrl) + "&AppID=" + _SH101Settings.AppId);
+                    string url = _SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + MobUserNotificationId.ToString() + "&IMEI=" + _DeviceId + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolUrl) + "&AppID=" + _SH101Settings.AppId;
                     var str = client.UploadString(url, "POST", "");
                     Return = str.ToString();
                 }

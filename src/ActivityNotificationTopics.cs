@@ -447,7 +447,7 @@ namespace SOLRANOR
                                             }
                                             else
                                             {
-                                                _ListCategary.Add(Convert.ToString(categoryEntry));
+                                                _ListCategary.Add(categoryEntry);
                                             }
 
                                         }
@@ -597,7 +597,7 @@ namespace SOLRANOR
 
                     NotificationCategoriesdata m = new NotificationCategoriesdata();
                     m.CategoryID = Convert.ToInt32(arr[0]);
-                    m.CategoryName = Convert.ToString(arr2[0]);
+                    m.CategoryName = arr2[0];
                     NotificationCategoryList.Add(m);
                 }
 
@@ -605,7 +605,7 @@ namespace SOLRANOR
                 chkCategory.Gravity = GravityFlags.Right;
                 chkCategory.SetPadding(10, 0, 25, 0);
                 chkCategory.Text = "";
-                chkCategory.Id = Convert.ToInt32(arr[0].ToString());
+                chkCategory.Id = Convert.ToInt32(arr[0]);
 
                 chkCategory.Click += delegate {
 
@@ -654,7 +654,7 @@ namespace SOLRANOR
                 {
                     tr.SetBackgroundResource(Resource.Drawable.border_cat_t);
                 }
-                else if (i == Convert.ToInt32(_lstCategories.Count) - 1)
+                else if (i == _lstCategories.Count - 1)
                 {
                     tr.SetBackgroundResource(Resource.Drawable.border_cat_b);
                 }
@@ -730,7 +730,7 @@ namespace SOLRANOR
                 try
                 {
 
-                    string strQuery = Convert.ToString(_SH101Settings.InsertUserNotificationCategoryUrl + "?MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&CategoryID=" + CategoryID.ToString() + "&CategoryName=" + System.Uri.EscapeDataString(CategoryName) + "&IMEI=" + DeviceId + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&AppID=" + _SH101Settings.AppId);
+                    string strQuery = _SH101Settings.InsertUserNotificationCategoryUrl + "?MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&CategoryID=" + CategoryID.ToString() + "&CategoryName=" + System.Uri.EscapeDataString(CategoryName) + "&IMEI=" + DeviceId + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&AppID=" + _SH101Settings.AppId;
 
                     var JSONString = client.UploadString(strQuery, "POST", "");
                     _JSONString = Convert.ToString(JSONString);
@@ -801,10 +801,10 @@ namespace SOLRANOR
                 for (int i = 0; i < lstCategories.Count; i++)
                 {
                     DataRow dr = dt.NewRow();
-                    string[] arr = lstCategories[i].ToString().Split('~');
+                    string[] arr = lstCategories[i].Split('~');
                     dr["CategoryId"] = arr[0];
                     string[] arr2 = arr[1].Split('*');
-                    dr["CategortName"] = arr2[0].ToString();
+                    dr["CategortName"] = arr2[0];
 
                     dt.Rows.Add(dr);
                 }
@@ -824,7 +824,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string strQuery = Convert.ToString(_SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&AppID=" + _SH101Settings.AppId);
+                    string strQuery = _SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&AppID=" + _SH101Settings.AppId;
 
                     var JSONString = client.UploadString(strQuery, "POST", "");
                     _JSONString = Convert.ToString(JSONString);

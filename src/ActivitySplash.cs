@@ -601,7 +601,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string queryString = Convert.ToString(_SH101Settings.UpdateNotificationUrl +
+                    string queryString = _SH101Settings.UpdateNotificationUrl +
                                     "?Id=" + id.ToString() +
                                     "&SuccessMsg=" + System.Uri.EscapeDataString(SuccessMsg) +
                                     "&IsSend=" + IsSend +
@@ -611,8 +611,7 @@ namespace SOLRANOR
                                     "&ReachedTime=" + System.Uri.EscapeDataString(ReachedTime) +
                                     "&OpenedTime=" + System.Uri.EscapeDataString(OpenedTime) +
                                     "&DismissedTime=" + System.Uri.EscapeDataString(DismissedTime) +
-                                    "&guid=" + _GUID.ToString()
-                                    );
+                                    "&guid=" + _GUID;
 
                     var response = wb.UploadString(queryString, "POST", "");
 
@@ -865,10 +864,9 @@ namespace SOLRANOR
 
                 try
                 {
-                    string queryString = Convert.ToString(new SH101Settings().UpdateFCM +
+                    string queryString = new SH101Settings().UpdateFCM +
                                     "?OldFCMREGKEY=" + OldFcm +
-                                    "&NewFCMREGKEY=" + NewFcm
-                                    );
+                                    "&NewFCMREGKEY=" + NewFcm;
 
                     var response = wb.UploadString(queryString, "POST", "");
 

@@ -281,7 +281,7 @@ namespace SOLRANOR
 			{
 				try
 				{
-					string url = Convert.ToString(_SH101Settings.InsertUserProfileUrl + "?IMEI=" + IMEI + "&DisplayTextSize=" + DisplayTextSize + "&IsAutoRefresh=" + IsAutoRefresh + "&AppID=" +_SH101Settings.AppId);
+					string url = _SH101Settings.InsertUserProfileUrl + "?IMEI=" + IMEI + "&DisplayTextSize=" + DisplayTextSize + "&IsAutoRefresh=" + IsAutoRefresh + "&AppID=" +_SH101Settings.AppId;
                     String data = webClient.UploadString(url, "POST", "");
 					responseForSaveLocal = data.ToString();
 					if (responseForSaveLocal == "" || responseForSaveLocal == "0")
@@ -404,7 +404,7 @@ namespace SOLRANOR
                     }
                     else if (i == -1)
 					{
-                        seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+                        seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
                         AlertDialog.Builder builder = new Android.App.AlertDialog.Builder(this);
                         builder.SetTitle("Error");
                         builder.SetMessage("No internet connection. Make sure wifi or cellular data is turned on, then try again");
@@ -417,7 +417,7 @@ namespace SOLRANOR
                     }
 					else
 					{
-						seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+						seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
 					}
                     _progressDialog.Hide();
                 });
@@ -568,7 +568,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string url = Convert.ToString(_SH101Settings.ResetMobUser + "?IMEI=" + DeviceId + "&AppID=" +_SH101Settings.AppId);
+                    string url = _SH101Settings.ResetMobUser + "?IMEI=" + DeviceId + "&AppID=" +_SH101Settings.AppId;
                     String data = webClient.UploadString(url, "POST", "");
                     responseForSaveLocal = data.ToString();
                     if (responseForSaveLocal == "" || responseForSaveLocal == "0")
@@ -766,11 +766,11 @@ namespace SOLRANOR
 
             
 
-            seekBarTextSize.SetAdapter((IList<string>)list);
+            seekBarTextSize.SetAdapter(list);
 
             seekBarTextSize.SetColor(Color.ParseColor("#28b7ea"));
             seekBarTextSize.SetBackgroundResource(Resource.Color.sndsettinglistback);
-            seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+            seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
             seekBarTextSize.ProgressChanged += SeekBarTextSize_ProgressChanged;
             lblListItemAbout = FindViewById<TextView>(Resource.Id.lblListItemAbout);
             rlListItemAbout = FindViewById<RelativeLayout>(Resource.Id.rlListItemAbout);
@@ -894,7 +894,7 @@ namespace SOLRANOR
                 try
                 {
 			
-                    string url = Convert.ToString(_SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId);
+                    string url = _SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId;
                     String data = webClient.UploadString(url, "POST", "");
                     responseForSaveLocal = data.ToString();
                     if (responseForSaveLocal == "" || responseForSaveLocal == "0")
@@ -1205,11 +1205,11 @@ namespace SOLRANOR
                         tvChildItemCategories.TextSize = 17f;
                         tvChildItemCategories.SetTextColor(Android.Graphics.Color.ParseColor("#a9a9b3"));
                         string[] CategoryIdUrl = lstCategories[J].Split('~');
-                        tvChildItemCategories.Id = Convert.ToInt32((CategoryIdUrl[0].Trim()).ToString());
+                        tvChildItemCategories.Id = Convert.ToInt32(CategoryIdUrl[0].Trim());
 
                         string[] CategoryNameUrl = CategoryIdUrl[1].Split('*');
                         tvChildItemCategories.Text = CategoryNameUrl[0].Replace("&amp;", "&");
-                        tvChildItemCategories.ContentDescription = Convert.ToString(CategoryNameUrl[1]);
+                        tvChildItemCategories.ContentDescription = CategoryNameUrl[1];
                         rlChildCategories.AddView(tvChildItemCategories);
                         trNavigationListSubChildsCategories.AddView(rlChildCategories);
 
@@ -1425,7 +1425,7 @@ namespace SOLRANOR
 
                                             if (!(hideCategoryItems.Exists(x => x == responseArray.GetJSONObject(i).GetString("name").ToLower())))
                                             {
-                                                _ListCategary.Add(Convert.ToString(s));
+                                                _ListCategary.Add(s);
 
                                                 TableRow trNavigationListSubChildsCategories = new TableRow(this);
                                                 trNavigationListSubChildsCategories.ContentDescription = "trNavigationListSubChildCategories";
@@ -1444,7 +1444,7 @@ namespace SOLRANOR
 
                                                 tvChildItemCategories.Id = Convert.ToInt32(responseArray.GetJSONObject(i).GetString("id"));
                                                 tvChildItemCategories.Text = responseArray.GetJSONObject(i).GetString("name").Replace("&amp;", "&");
-                                                tvChildItemCategories.ContentDescription = Convert.ToString(responseArray.GetJSONObject(i).GetString("link"));
+                                                tvChildItemCategories.ContentDescription = responseArray.GetJSONObject(i).GetString("link");
                                                 rlChildCategories.AddView(tvChildItemCategories);
                                                 trNavigationListSubChildsCategories.AddView(rlChildCategories);
 

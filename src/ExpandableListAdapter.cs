@@ -150,7 +150,7 @@ namespace SOLRANOR
 
                         try
                         {
-                            seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+                            seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
                             swchAutoRefresh.Checked = Convert.ToBoolean(Convert.ToInt32(IsAutoRefresh));
                         }
                         catch (Exception)
@@ -186,7 +186,7 @@ namespace SOLRANOR
                         char[] separatorstr = { '*', };
                         string[] strSplitArr = childText.Split(separatorstr);
                         childText = strSplitArr[0];
-                        url = Convert.ToString(strSplitArr[1]);
+                        url = strSplitArr[1];
 
                         LblListItemDelete.Visibility = ViewStates.Visible;
                         txtListChild.SetPadding(40, 15, 7, 15);
@@ -221,11 +221,11 @@ namespace SOLRANOR
                     {
                         char[] separatorCategoryStr = { '~', };
                         string[] strCategorySplitArr = childText.Split(separatorCategoryStr);
-                        txtListChild.ContentDescription = strCategorySplitArr[0].Trim().ToString();
+                        txtListChild.ContentDescription = strCategorySplitArr[0].Trim();
                         char[] separatorstr = { '*', };
                         string[] strSplitArr = strCategorySplitArr[1].Split(separatorstr);
                         childText = strSplitArr[0].Replace("&amp;","&");
-                        url = Convert.ToString(strSplitArr[1]);
+                        url = strSplitArr[1];
                         seekBarTextSize.Visibility = ViewStates.Gone;
                         swchAutoRefresh.Visibility = ViewStates.Gone;
                         LblListItemDelete.Visibility = ViewStates.Gone;
@@ -443,9 +443,9 @@ namespace SOLRANOR
                             intent.PutExtra("MyData", strUrl);
                             intent.PutExtra("SchoolUrlData", _SchoolUrl);
                             string strCategoryId = "0";
-                            if (((TextView)txtListChild).ContentDescription != "")
+                            if (txtListChild.ContentDescription != "")
                             {
-                                strCategoryId = ((TextView)txtListChild).ContentDescription.Trim().ToString();
+                                strCategoryId = txtListChild.ContentDescription.Trim();
                             }
                             intent.PutExtra("CategoryId", strCategoryId);
                             intent.SetFlags(ActivityFlags.NewTask);
@@ -586,7 +586,7 @@ namespace SOLRANOR
                 string theText = LblListItemDelete.ContentDescription;
                 char[] separatorstr = { '*', };
                 string[] strSplitArr = theText.Split(separatorstr);
-                url = Convert.ToString(strSplitArr[1]);
+                url = strSplitArr[1];
 
 
                 _progressDialog.Show();
@@ -611,11 +611,11 @@ namespace SOLRANOR
                                 if (strCurrentUrl.Contains(_SH101Settings.DisplTextSizePrefix))
                                 {
                                     strCurrentUrl = strCurrentUrl.Replace(_SH101Settings.DisplTextSizePrefix, "");
-                                    strCurrentUrl = strCurrentUrl.Remove(strCurrentUrl.Substring(0).Length - 1);
+                                    strCurrentUrl = strCurrentUrl.Remove(strCurrentUrl.Length - 1);
                                     string strDisplaySize = strCurrentUrl.Substring(strCurrentUrl.Length - 1);
                                     if (strDisplaySize == "-")
                                     {
-                                        strCurrentUrl = strCurrentUrl.Remove(strCurrentUrl.Substring(0).Length - 1);
+                                        strCurrentUrl = strCurrentUrl.Remove(strCurrentUrl.Length - 1);
                                     }
                                 }
                                 if (url == strCurrentUrl)
@@ -742,7 +742,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string strQuery = System.Convert.ToString(_SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "" + "&" + "FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId);
+                    string strQuery = _SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "" + "&" + "FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId;
                     var strResult = client.UploadString(strQuery, "POST", "");
                     strDataFromHttp = strResult.ToString();
                 }
@@ -818,7 +818,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string strQuery = System.Convert.ToString(_SH101Settings.InsertUserProfileUrl + "?IMEI=" + IMEI + "" + "&" + "DisplayTextSize=" + DisplayTextSize.ToString() + "" + "&" + "IsAutoRefresh=" + IsAutoRefresh.ToString() + "&AppID=" + _SH101Settings.AppId);
+                    string strQuery = _SH101Settings.InsertUserProfileUrl + "?IMEI=" + IMEI + "" + "&" + "DisplayTextSize=" + DisplayTextSize.ToString() + "" + "&" + "IsAutoRefresh=" + IsAutoRefresh.ToString() + "&AppID=" + _SH101Settings.AppId;
                     var strResult = client.UploadString(strQuery, "POST", "");
                     strDataFromHttp = strResult.ToString();
                 }
@@ -927,7 +927,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    string strQuery = System.Convert.ToString(_SH101Settings.ResetMobUser + "?IMEI=" + DeviceId + "&AppID=" + _SH101Settings.AppId);
+                    string strQuery = _SH101Settings.ResetMobUser + "?IMEI=" + DeviceId + "&AppID=" + _SH101Settings.AppId;
                     var strResult = client.UploadString(strQuery, "POST", "");
                     strDataFromHttp = strResult.ToString();
                 }

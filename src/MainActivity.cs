@@ -476,7 +476,7 @@ namespace SOLRANOR
             {
                 try
                 {
-                    if (txtUseMyLocation.Text.ToString() != "")
+                    if (txtUseMyLocation.Text != "")
                     {
                         Go();
                     }
@@ -637,11 +637,11 @@ namespace SOLRANOR
                 try
                 {
                     // The values travel in the query string; the POST body itself is empty.
-                    var URI = Convert.ToString(_SH101Settings.InsertUserProfileUrl
+                    var URI = _SH101Settings.InsertUserProfileUrl
                                                + "?IMEI=" + IMEI
                                                + "&DisplayTextSize=" + DisplayTextSize.ToString()
                                                + "&IsAutoRefresh=" + IsAutoRefresh.ToString()
-                                               + "&AppID=" + _SH101Settings.AppId);
+                                               + "&AppID=" + _SH101Settings.AppId;
 
                     // UploadString blocks until the reply arrives or the client gives up with a
                     // WebException.
@@ -801,7 +801,7 @@ namespace SOLRANOR
                     {
                         // The bar is moved back to the last saved size: FindIndex of "0" in list
                         // gives position 2. A size missing from list gives -1.
-                        int ProgressValue2 = seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+                        int ProgressValue2 = seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
 
                         var builder = new AlertDialog.Builder(this);
                         builder.SetTitle("Error");
@@ -814,7 +814,7 @@ namespace SOLRANOR
                     }
                     else
                     {
-                        int ProgressValue2 = seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+                        int ProgressValue2 = seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
                     }
                     // Runs on every outcome so the dialog never stays up.
                     _progressDialog.Hide();
@@ -1020,9 +1020,9 @@ namespace SOLRANOR
 
 				try
 				{
-					var URI = Convert.ToString(_SH101Settings.ResetMobUser
+					var URI = _SH101Settings.ResetMobUser
 											   + "?IMEI=" + DeviceId
-											   + "&AppID=" + _SH101Settings.AppId);
+											   + "&AppID=" + _SH101Settings.AppId;
 
 					string HtmlResult = wc.UploadString(URI, "POST", "");
 					response = HtmlResult.ToString();
@@ -1122,7 +1122,7 @@ namespace SOLRANOR
 						{
 							int resetResult = 0;
 							resetResult = ResetMobUser(_DeviceId);
-                            RunOnUiThread((Action)(() =>
+                            RunOnUiThread(() =>
 							{
 								// Hidden before the result dialog is built so the two don't
 								// overlap.
@@ -1175,7 +1175,7 @@ namespace SOLRANOR
 
 									Toast.MakeText(this, "Error : Try again", ToastLength.Short).Show();
 								}
-							}));
+							});
 						}).Start();
 					});
 					builder.SetNegativeButton("Cancel", (s, i) =>
@@ -1240,7 +1240,7 @@ namespace SOLRANOR
             // The saved size is restored before the handler is attached, so setting the initial
             // position doesn't trigger a save. With DisplayTextSize "0" the bar starts at position
             // 2.
-            seekBarTextSize.Progress = Convert.ToInt32(list.FindIndex(x => x.ToString() == DisplayTextSize));
+            seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
             seekBarTextSize.ProgressChanged += SeekBarTextSize_ProgressChanged;
 
             lblListItemAbout = FindViewById<TextView>(Resource.Id.lblListItemAbout);
@@ -1605,11 +1605,11 @@ namespace SOLRANOR
                         // non-numeric id or a missing '~' or '*' throws here.
                         char[] delimiter1 = new char[] { '~' };
                         string[] arr1 = lstCategories[i].Split(delimiter1);
-                        tvChildItemCategories.Id = Convert.ToInt32(((string)arr1[0].Trim()).ToString());
+                        tvChildItemCategories.Id = Convert.ToInt32(arr1[0].Trim());
                         char[] delimiter2 = new char[] { '*' };
                         string[] arr2 = arr1[1].Split(delimiter2);
                         tvChildItemCategories.Text = arr2[0].Replace("&amp;", "&");
-                        tvChildItemCategories.ContentDescription = Convert.ToString(arr2[1]);
+                        tvChildItemCategories.ContentDescription = arr2[1];
                         rlChildCategories.AddView(tvChildItemCategories);
                         tableRowNT.AddView(rlChildCategories);
                         tbNavigationListChildCategories.AddView(tableRowNT);
@@ -1694,10 +1694,10 @@ namespace SOLRANOR
                 {
                     // The server call names the favourite by device and article URL, while the
                     // local delete also matches the school URL.
-                    var URI = Convert.ToString(_SH101Settings.DeleteUserFavorites
+                    var URI = _SH101Settings.DeleteUserFavorites
                                                + "?IMEI=" + DeviceId
                                                + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL)
-                                               + "&AppID=" + _SH101Settings.AppId);
+                                               + "&AppID=" + _SH101Settings.AppId;
 
                     string HtmlResult = wc.UploadString(URI, "POST", "");
                     response = HtmlResult.ToString();
@@ -2044,7 +2044,7 @@ namespace SOLRANOR
                                             // lower-cased name.
                                             if (!hideCategoryItems.Exists(x => x == categoryNameLowerCase))
                                             {
-                                                _ListCategary.Add(Convert.ToString(categoryItem));
+                                                _ListCategary.Add(categoryItem);
 
                                                 TableRow tableRowNT = new TableRow(this);
                                                 tableRowNT.ContentDescription = "trNavigationListSubChildCategories";
@@ -2063,7 +2063,7 @@ namespace SOLRANOR
                                                 // behave the same whichever path built them.
                                                 tvChildItemCategories.Id = Convert.ToInt32(category.GetString("id"));
                                                 tvChildItemCategories.Text = category.GetString("name").Replace("&amp;", "&");
-                                                tvChildItemCategories.ContentDescription = Convert.ToString(category.GetString("link"));
+                                                tvChildItemCategories.ContentDescription = category.GetString("link");
                                                 rlChildCategories.AddView(tvChildItemCategories);
                                                 tableRowNT.AddView(rlChildCategories);
                                                 tbNavigationListChildCategories.AddView(tableRowNT);
@@ -2313,8 +2313,8 @@ namespace SOLRANOR
                         txtUseMyLocation.SetSingleLine();
                         // The URL goes into the hint rather than the text, and Go reads it back
                         // from there.
-                        txtUseMyLocation.Hint = Convert.ToString(schoolArray.GetJSONObject(i).GetString("SchoolURL"));
-                        txtUseMyLocation.Text = Convert.ToString(schoolArray.GetJSONObject(i).GetString("SchoolName"));
+                        txtUseMyLocation.Hint = schoolArray.GetJSONObject(i).GetString("SchoolURL");
+                        txtUseMyLocation.Text = schoolArray.GetJSONObject(i).GetString("SchoolName");
                     }
 
                     TableRow tableRow = new TableRow(this);
@@ -2494,13 +2494,13 @@ namespace SOLRANOR
                 {
                     try
                     {
-                        var URI = Convert.ToString(_SH101Settings.InsertUserNotificationUrl
+                        var URI = _SH101Settings.InsertUserNotificationUrl
                                                    + "?IMEI=" + IMEI
                                                    + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL)
                                                    + "&IsNotification=" + IsNotification.ToString()
                                                    + "&Active=" + Active.ToString()
                                                    + "&FCMREGKEY=&AppID=" + _SH101Settings.AppId
-                                                   + "&AppType=" + _SH101Settings.AppType);
+                                                   + "&AppType=" + _SH101Settings.AppType;
 
                         string HtmlResult = wc.UploadString(URI, "POST", "");
                         response = HtmlResult.ToString();
@@ -2593,7 +2593,7 @@ namespace SOLRANOR
                 string logoResponse = wc.DownloadString(_SH101Settings.GetSchoolLogoUrl + System.Uri.EscapeDataString(SchoolURL));
                 // The reply is a JSON string, so removing every double quote leaves the bare
                 // address.
-                string logoUrl = logoResponse.Replace("\"", "").ToString();
+                string logoUrl = logoResponse.Replace("\"", "");
                 if (logoUrl != "" && logoUrl != "0")
                 {
                     imageBitmap = _SH101Settings.GetImageBitmapFromUrl(logoUrl);
@@ -2738,13 +2738,13 @@ namespace SOLRANOR
                         int i = 0;
                         // IsNotification 0 and Active 1 are sent, so this school becomes the
                         // device's only active one.
-                        i = InsertMobUserNotification(_DeviceId, Convert.ToString(txtUseMyLocation.Hint), 0, 1);
+                        i = InsertMobUserNotification(_DeviceId, txtUseMyLocation.Hint, 0, 1);
 
                         RunOnUiThread(() =>
                         {
                             if (i > 0)
                             {
-                                string _tv1Hint = Convert.ToString(txtUseMyLocation.Hint);
+                                string _tv1Hint = txtUseMyLocation.Hint;
                                 var intent1 = new Intent(this, typeof(ActivityNotification));
                                 intent1.PutExtra("MyData", _tv1Hint);
                                 StartActivity(intent1);
@@ -2831,7 +2831,7 @@ namespace SOLRANOR
                     new Thread(() =>
                     {
                         int i = 0;
-                        i = InsertMobUserNotification(_DeviceId, Convert.ToString(SelectedSchoolUrl), 0, 1);
+                        i = InsertMobUserNotification(_DeviceId, SelectedSchoolUrl, 0, 1);
 
                         RunOnUiThread(() =>
                         {
@@ -2841,9 +2841,9 @@ namespace SOLRANOR
                                 // The category URL is the school URL with the settings suffix
                                 // appended; the download refreshes tbl_Category and the category
                                 // rows in the background while the next screen opens.
-                                lstCategories = SaveCategiesLocal(Convert.ToString(Convert.ToString(SelectedSchoolUrl) + _SH101Settings.SchoolCategaryUrl));
+                                lstCategories = SaveCategiesLocal(SelectedSchoolUrl + _SH101Settings.SchoolCategaryUrl);
 
-                                string _tv1Hint = Convert.ToString(SelectedSchoolUrl);
+                                string _tv1Hint = SelectedSchoolUrl;
                                 var intent1 = new Intent(this, typeof(ActivityNotification));
                                 intent1.PutExtra("MyData", _tv1Hint);
                                 StartActivity(intent1);

@@ -113,8 +113,8 @@ namespace SOLRANOR
                 try
                 {
                     SH101Settings SH101Settings = new SH101Settings();
-                    string uri = Convert.ToString(SH101Settings.UpdateFCM +
-                                    "?OldFCMREGKEY=" + OldFcm + "&NewFCMREGKEY=" + NewFcm);
+                    string uri = SH101Settings.UpdateFCM +
+                                    "?OldFCMREGKEY=" + OldFcm + "&NewFCMREGKEY=" + NewFcm;
 
                     string strResponse = Client.UploadString(uri, "POST", "");
                     result = (strResponse.ToString());
