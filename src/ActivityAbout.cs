@@ -267,8 +267,7 @@ namespace SOLRANOR
                 try
                 {
                     string strUrl = _SH101Settings.InsertUserProfileUrl + "?IMEI=" + IMEI + "&DisplayTextSize=" + DisplayTextSize.ToString() + "&IsAutoRefresh=" + IsAutoRefresh.ToString() + "&AppID=" + _SH101Settings.AppId;
-                    string UploadString = client.UploadString(strUrl, "POST", "");
-                    strResponse = UploadString.ToString();
+                    strResponse = client.UploadString(strUrl, "POST", "");
                     if (strResponse == "" || strResponse == "0")
                     {
                     }
@@ -537,8 +536,7 @@ namespace SOLRANOR
                 {
 
                     string strUrl = _SH101Settings.ResetMobUser + "?IMEI=" + DeviceId + "&AppID=" + _SH101Settings.AppId;
-                    string UploadString = client.UploadString(strUrl, "POST", "");
-                    strResponse = UploadString.ToString();
+                    strResponse = client.UploadString(strUrl, "POST", "");
 
                     if (strResponse == "" || strResponse == "0")
                     {
@@ -832,8 +830,7 @@ namespace SOLRANOR
                 {
 
                     string strUrl = _SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId;
-                    string UploadString = client.UploadString(strUrl, "POST", "");
-                    strResponse = UploadString.ToString();
+                    strResponse = client.UploadString(strUrl, "POST", "");
 
                     if (strResponse == "" || strResponse == "0")
                     {
@@ -1277,8 +1274,7 @@ namespace SOLRANOR
                 {
                     try
                     {
-                        var result = client.DownloadString(url);
-                        str = result.ToString();
+                        str = client.DownloadString(url);
                         str = "{\"results\":" + str + "}";
                         new JSONObject(str).GetJSONArray("results");
                     }

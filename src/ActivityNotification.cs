@@ -325,8 +325,7 @@ namespace SOLRANOR
                 try
                 {
                     string url = _SH101Settings.InsertUserProfileUrl + "?IMEI=" + IMEI + "&DisplayTextSize=" + DisplayTextSize.ToString() + "&IsAutoRefresh=" + IsAutoRefresh.ToString() + "&AppID=" + _SH101Settings.AppId;
-                    var str = client.UploadString(url, "POST", "");
-                    Return = str.ToString();
+                    Return = client.UploadString(url, "POST", "");
                 }
                 catch (WebException exception)
                 {
@@ -596,8 +595,7 @@ namespace SOLRANOR
                 try
                 {
                     string url = _SH101Settings.ResetMobUser + "?IMEI=" + DeviceId+ "&AppID=" + _SH101Settings.AppId;
-                    var str = client.UploadString(url, "POST", "");
-                    Return = str.ToString();
+                    Return = client.UploadString(url, "POST", "");
                 }
                 catch (WebException exception)
                 {
@@ -905,8 +903,7 @@ namespace SOLRANOR
                 try
                 {
                     string url = _SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId;
-                    var str = client.UploadString(url, "POST", "");
-                    Return = str.ToString();
+                    Return = client.UploadString(url, "POST", "");
                 }
                 catch (WebException exception)
                 {
@@ -1432,8 +1429,7 @@ namespace SOLRANOR
                 {
                     try
                     {
-                        var str2 = client.DownloadString(url);
-                        str = str2.ToString();
+                        str = client.DownloadString(url);
                         str = "{\"results\":" + str + "}";
                         new JSONObject(str).GetJSONArray("results");
                     }
@@ -1652,8 +1648,7 @@ namespace SOLRANOR
                 try
                 {
                     string url = _SH101Settings.InsertUserNotificationUrl + "?IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&IsNotification=" + IsNotification.ToString() + "&Active=" + Active.ToString() + "&FCMREGKEY=" + "" + "&AppID=" + _SH101Settings.AppId + "&AppType=" + _SH101Settings.AppType;
-                    var str = client.UploadString(url, "POST", "");
-                    Return = str.ToString();
+                    Return = client.UploadString(url, "POST", "");
                 }
                 catch (WebException exception)
                 {
@@ -1743,8 +1738,7 @@ namespace SOLRANOR
                     }
 
                     string url = _SH101Settings.InsertUserNotificationUrl + "?IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&IsNotification=" + IsNotification.ToString() + "&Active=" + Active.ToString() + "&FCMREGKEY=" + _Token + "&AppID=" + _SH101Settings.AppId + "&AppType=" + _SH101Settings.AppType;
-                    var str = client.UploadString(url, "POST", "");
-                    Return = str.ToString();
+                    Return = client.UploadString(url, "POST", "");
                 }
                 catch (WebException exception)
                 {
@@ -1819,8 +1813,7 @@ namespace SOLRANOR
                 try
                 {
                     string url = _SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + MobUserNotificationId.ToString() + "&IMEI=" + _DeviceId + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolUrl) + "&AppID=" + _SH101Settings.AppId;
-                    var str = client.UploadString(url, "POST", "");
-                    Return = str.ToString();
+                    Return = client.UploadString(url, "POST", "");
                 }
                 catch (WebException exception)
                 {

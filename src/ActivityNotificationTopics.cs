@@ -394,8 +394,7 @@ namespace SOLRANOR
                     try
                     {
                         System.Threading.Thread.Sleep(1000);
-                        var JSONString = client.DownloadString(url);
-                        str = Convert.ToString(JSONString);
+                        str = client.DownloadString(url);
 
                         str = "{\"results\":" + str + "}";
                         new JSONObject(str).GetJSONArray("results");
@@ -732,8 +731,7 @@ namespace SOLRANOR
 
                     string strQuery = _SH101Settings.InsertUserNotificationCategoryUrl + "?MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&CategoryID=" + CategoryID.ToString() + "&CategoryName=" + System.Uri.EscapeDataString(CategoryName) + "&IMEI=" + DeviceId + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&AppID=" + _SH101Settings.AppId;
 
-                    var JSONString = client.UploadString(strQuery, "POST", "");
-                    _JSONString = Convert.ToString(JSONString);
+                    _JSONString = client.UploadString(strQuery, "POST", "");
 
                     if (_JSONString == "" || _JSONString == "0")
                     {
@@ -826,8 +824,7 @@ namespace SOLRANOR
                 {
                     string strQuery = _SH101Settings.DeleteUserNotificationCategoryUrl + "?_MobUserNotification_ID=" + MobUserNotification_ID.ToString() + "&IMEI=" + IMEI + "&SchoolURL=" + System.Uri.EscapeDataString(SchoolURL) + "&AppID=" + _SH101Settings.AppId;
 
-                    var JSONString = client.UploadString(strQuery, "POST", "");
-                    _JSONString = Convert.ToString(JSONString);
+                    _JSONString = client.UploadString(strQuery, "POST", "");
 
                     if (_JSONString == "" || _JSONString == "0")
                     {

@@ -155,7 +155,6 @@ namespace SOLRANOR
 
             SqliteConnection conn = new SqliteConnection("Data Source=" + dbPath);
 
-            var createStatement = "Created new database at " + dbPath;
             new System.Threading.Thread(new ThreadStart(delegate
             {
                 System.Threading.Thread.Sleep(500);
@@ -184,8 +183,7 @@ namespace SOLRANOR
                                            ",OpenedTime CURRENT_TIMESTAMP " +
                                            ",DismissedTime CURRENT_TIMESTAMP, " +
                                            "AppID INT, GUID VARCHAR);";
-                            var DBTable = 0;
-                            DBTable = CreateTable(conn, sql6);
+                            CreateTable(conn, sql6);
                         }
                         else
                         {
@@ -613,11 +611,10 @@ namespace SOLRANOR
                                     "&DismissedTime=" + System.Uri.EscapeDataString(DismissedTime) +
                                     "&guid=" + _GUID;
 
-                    var response = wb.UploadString(queryString, "POST", "");
+                    webResult = wb.UploadString(queryString, "POST", "");
 
 
 
-                    webResult = response.ToString();
                     if (webResult == "" || webResult == "0")
                     {
                         return;
@@ -639,7 +636,6 @@ namespace SOLRANOR
                 }
                 catch (WebException e)
                 {
-                    string status = e.Status.ToString();
                     if (e.Status.ToString() == "ConnectFailure")
                     {
                         webResult = "ConnectFailure";
@@ -868,9 +864,8 @@ namespace SOLRANOR
                                     "?OldFCMREGKEY=" + OldFcm +
                                     "&NewFCMREGKEY=" + NewFcm;
 
-                    var response = wb.UploadString(queryString, "POST", "");
+                    webResult = wb.UploadString(queryString, "POST", "");
 
-                    webResult = response.ToString();
                     if (webResult == "3")
                     {
                         return 3;

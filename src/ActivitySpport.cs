@@ -282,8 +282,7 @@ namespace SOLRANOR
 				try
 				{
 					string url = _SH101Settings.InsertUserProfileUrl + "?IMEI=" + IMEI + "&DisplayTextSize=" + DisplayTextSize + "&IsAutoRefresh=" + IsAutoRefresh + "&AppID=" +_SH101Settings.AppId;
-                    String data = webClient.UploadString(url, "POST", "");
-					responseForSaveLocal = data.ToString();
+                    responseForSaveLocal = webClient.UploadString(url, "POST", "");
 					if (responseForSaveLocal == "" || responseForSaveLocal == "0")
 					{
 
@@ -569,8 +568,7 @@ namespace SOLRANOR
                 try
                 {
                     string url = _SH101Settings.ResetMobUser + "?IMEI=" + DeviceId + "&AppID=" +_SH101Settings.AppId;
-                    String data = webClient.UploadString(url, "POST", "");
-                    responseForSaveLocal = data.ToString();
+                    responseForSaveLocal = webClient.UploadString(url, "POST", "");
                     if (responseForSaveLocal == "" || responseForSaveLocal == "0")
                     {
 
@@ -895,8 +893,7 @@ namespace SOLRANOR
                 {
 			
                     string url = _SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId;
-                    String data = webClient.UploadString(url, "POST", "");
-                    responseForSaveLocal = data.ToString();
+                    responseForSaveLocal = webClient.UploadString(url, "POST", "");
                     if (responseForSaveLocal == "" || responseForSaveLocal == "0")
                     {
 
@@ -1375,8 +1372,7 @@ namespace SOLRANOR
                 {
                     try
                     {
-                        String data = webClient.DownloadString(url);
-                        str = data.ToString();
+                        str = webClient.DownloadString(url);
                         str = "{\"results\":" + str + "}";
                         new JSONObject(str).GetJSONArray("results");
                     }

@@ -743,8 +743,7 @@ namespace SOLRANOR
                 try
                 {
                     string strQuery = _SH101Settings.DeleteUserFavorites + "?IMEI=" + DeviceId + "" + "&" + "FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL) + "&AppID=" + _SH101Settings.AppId;
-                    var strResult = client.UploadString(strQuery, "POST", "");
-                    strDataFromHttp = strResult.ToString();
+                    strDataFromHttp = client.UploadString(strQuery, "POST", "");
                 }
                 catch (WebException ex)
                 {
@@ -819,8 +818,7 @@ namespace SOLRANOR
                 try
                 {
                     string strQuery = _SH101Settings.InsertUserProfileUrl + "?IMEI=" + IMEI + "" + "&" + "DisplayTextSize=" + DisplayTextSize.ToString() + "" + "&" + "IsAutoRefresh=" + IsAutoRefresh.ToString() + "&AppID=" + _SH101Settings.AppId;
-                    var strResult = client.UploadString(strQuery, "POST", "");
-                    strDataFromHttp = strResult.ToString();
+                    strDataFromHttp = client.UploadString(strQuery, "POST", "");
                 }
                 catch (WebException ex)
                 {
@@ -928,8 +926,7 @@ namespace SOLRANOR
                 try
                 {
                     string strQuery = _SH101Settings.ResetMobUser + "?IMEI=" + DeviceId + "&AppID=" + _SH101Settings.AppId;
-                    var strResult = client.UploadString(strQuery, "POST", "");
-                    strDataFromHttp = strResult.ToString();
+                    strDataFromHttp = client.UploadString(strQuery, "POST", "");
                 }
                 catch (WebException ex)
                 {

@@ -645,8 +645,7 @@ namespace SOLRANOR
 
                     // UploadString blocks until the reply arrives or the client gives up with a
                     // WebException.
-                    string HtmlResult = wc.UploadString(URI, "POST", "");
-                    response = HtmlResult.ToString();
+                    response = wc.UploadString(URI, "POST", "");
                 }
                 catch (WebException e)
                 {
@@ -1024,8 +1023,7 @@ namespace SOLRANOR
 											   + "?IMEI=" + DeviceId
 											   + "&AppID=" + _SH101Settings.AppId;
 
-					string HtmlResult = wc.UploadString(URI, "POST", "");
-					response = HtmlResult.ToString();
+					response = wc.UploadString(URI, "POST", "");
 				}
 				catch (WebException e)
 				{
@@ -1699,8 +1697,7 @@ namespace SOLRANOR
                                                + "&FavoriteArticleURL=" + System.Uri.EscapeDataString(FavoriteArticleURL)
                                                + "&AppID=" + _SH101Settings.AppId;
 
-                    string HtmlResult = wc.UploadString(URI, "POST", "");
-                    response = HtmlResult.ToString();
+                    response = wc.UploadString(URI, "POST", "");
                 }
                 catch (WebException e)
                 {
@@ -1974,8 +1971,7 @@ namespace SOLRANOR
                 {
                     try
                     {
-                        string categoryResponse = wc.DownloadString(url);
-                        str = categoryResponse.ToString();
+                        str = wc.DownloadString(url);
                         // The reply is a bare JSON array; wrapping it as the value of results lets
                         // Org.Json read it through a JSONObject.
                         str = "{\"results\":" + str + "}";
@@ -2254,8 +2250,7 @@ namespace SOLRANOR
                             // The school query is the settings prefix, the postal code and the
                             // settings suffix joined directly.
                             string schoolUrl = _SH101Settings.GetSchoolByLocationUrl + zipCode + _SH101Settings.GetSchoolByLocationRadious;
-                            string schoolResponse = wc.DownloadString(schoolUrl);
-                            schools = schoolResponse.ToString();
+                            schools = wc.DownloadString(schoolUrl);
                             // The school JSON is kept as a raw string; BindSchoolNames parses it.
                             if (schools != "")
                             {
@@ -2502,8 +2497,7 @@ namespace SOLRANOR
                                                    + "&FCMREGKEY=&AppID=" + _SH101Settings.AppId
                                                    + "&AppType=" + _SH101Settings.AppType;
 
-                        string HtmlResult = wc.UploadString(URI, "POST", "");
-                        response = HtmlResult.ToString();
+                        response = wc.UploadString(URI, "POST", "");
                     }
                     catch (WebException e)
                     {

@@ -116,8 +116,7 @@ namespace SOLRANOR
                     string uri = SH101Settings.UpdateFCM +
                                     "?OldFCMREGKEY=" + OldFcm + "&NewFCMREGKEY=" + NewFcm;
 
-                    string strResponse = Client.UploadString(uri, "POST", "");
-                    result = (strResponse.ToString());
+                    result = Client.UploadString(uri, "POST", "");
 
                     if ((result == "3"))
                     {
