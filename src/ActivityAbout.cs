@@ -110,7 +110,6 @@ namespace SOLRANOR
             llLoader = FindViewById<LinearLayout>(Resource.Id.llLoader);
             llLoader.Click += LlLoader_Click;
 
-            Android.Support.V7.Widget.Toolbar toolbar1 = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
             SupportActionBar.SetHomeButtonEnabled(true);
             SupportActionBar.SetDisplayShowTitleEnabled(false);
             SupportActionBar.SetHomeAsUpIndicator(Resource.Drawable.ua_ic_all);
@@ -121,9 +120,8 @@ namespace SOLRANOR
                                 Resource.Color.accent_material_dark,
                                 Resource.Color.accent_material_light1);
 
-            toolbar1.InflateMenu(Resource.Menu.dots);
+            toolbar.InflateMenu(Resource.Menu.dots);
             List<string> lstCategories = new List<string>();
-            Bitmap resizedBitmap = null;
             refresher.Refreshing = true;
             new System.Threading.Thread(new System.Threading.ThreadStart(() =>
             {
@@ -1038,7 +1036,6 @@ namespace SOLRANOR
                         tvChildItemFavorites.Text = "Empty";
                         rlChildFavorites.AddView(tvChildItemFavorites);
 
-                        TextView tvChildItemDeleteFavorites = new TextView(this);
 
                         row.AddView(rlChildFavorites);
                         childFavorites.AddView(row);
@@ -1065,7 +1062,6 @@ namespace SOLRANOR
                     tvChildItemFavorites.Text = "Empty";
                     rlChildFavorites.AddView(tvChildItemFavorites);
 
-                    TextView tvChildItemDeleteFavorites = new TextView(this);
 
                     row.AddView(rlChildFavorites);
                     childFavorites.AddView(row);
@@ -1092,7 +1088,6 @@ namespace SOLRANOR
                 tvChildItemFavorites.Text = "Empty";
                 rlChildFavorites.AddView(tvChildItemFavorites);
 
-                TextView tvChildItemDeleteFavorites = new TextView(this);
 
                 row.AddView(rlChildFavorites);
                 childFavorites.AddView(row);
@@ -1178,7 +1173,6 @@ namespace SOLRANOR
                     tvChildItemCategories.Text = "Empty";
                     rlChildCategories.AddView(tvChildItemCategories);
 
-                    TextView tvChildItemCategories1 = new TextView(this);
                     row.AddView(rlChildCategories);
                     childCategories.AddView(row);
                 }

@@ -100,7 +100,6 @@ namespace SOLRANOR
 
             var toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
             SetSupportActionBar(toolbar);
-            Android.Support.V7.Widget.Toolbar myToolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
             SupportActionBar.SetHomeButtonEnabled(true);
             SupportActionBar.SetDisplayShowTitleEnabled(false);
             SupportActionBar.SetHomeAsUpIndicator(Resource.Drawable.icon_arrow_right);
@@ -108,15 +107,14 @@ namespace SOLRANOR
             refresher.Enabled = false;
             refresher.SetColorScheme(Resource.Color.blue, Resource.Color.orange, Resource.Color.gray, Resource.Color.green);
 
-            myToolbar.InflateMenu(Resource.Xml.opentoolbar_menu);
+            toolbar.InflateMenu(Resource.Xml.opentoolbar_menu);
 
             string path2 = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "client_logo.png");
             bool _exists = System.IO.File.Exists(path2);
             if (_exists)
             {
                 // Decode the image into an Android Bitmap
-                var path = path2;
-                Bitmap bitmap = BitmapFactory.DecodeFile(path);
+                Bitmap bitmap = BitmapFactory.DecodeFile(path2);
                 imgClientPortalLogo.SetImageBitmap(bitmap);
             }
             else
@@ -483,9 +481,9 @@ namespace SOLRANOR
                     subject = _SH101Settings.AppSharingTitle;
                     var intent = new Intent(Android.Content.Intent.ActionSend);
                     intent.SetType("text/plain");
-                    var tt = _SH101Settings.AppSharingLink;
+                    var link = _SH101Settings.AppSharingLink;
                     intent.PutExtra(Android.Content.Intent.ExtraSubject, subject);
-                    intent.PutExtra(Android.Content.Intent.ExtraText, tt);
+                    intent.PutExtra(Android.Content.Intent.ExtraText, link);
                     var chooserIntent = Intent.CreateChooser(intent, "Share via");
                     chooserIntent.SetFlags(ActivityFlags.NewTask);
                     Application.Context.StartActivity(chooserIntent);
@@ -1060,7 +1058,6 @@ namespace SOLRANOR
                         tvChildItemCategories.Text = "Empty";
                         rlChildCategories.AddView(tvChildItemCategories);
 
-                        TextView tvSubChildItemFavorites = new TextView(this);
                         categoryRow.AddView(rlChildCategories);
                         tableLayoutCategoriesList.AddView(categoryRow);
                     }
@@ -1086,7 +1083,6 @@ namespace SOLRANOR
                     tvChildItemCategories.Text = "Empty";
                     rlChildCategories.AddView(tvChildItemCategories);
 
-                    TextView tvSubChildItemFavorites = new TextView(this);
                     categoryRow.AddView(rlChildCategories);
                     tableLayoutCategoriesList.AddView(categoryRow);
                 }
@@ -1226,7 +1222,6 @@ namespace SOLRANOR
                             tvChildItemFavorites.Text = "Empty";
                             rlChildFavorites.AddView(tvChildItemFavorites);
 
-                            TextView tvSubChildItemFavorites = new TextView(this);
                             favoriteRow.AddView(rlChildFavorites);
                             tableLayoutFavoritesList.AddView(favoriteRow);
                         }
@@ -1252,7 +1247,6 @@ namespace SOLRANOR
                         tvChildItemFavorites.Text = "Empty";
                         rlChildFavorites.AddView(tvChildItemFavorites);
 
-                        TextView tvSubChildItemFavorites = new TextView(this);
                         favoriteRow.AddView(rlChildFavorites);
                         tableLayoutFavoritesList.AddView(favoriteRow);
                     }
@@ -1278,7 +1272,6 @@ namespace SOLRANOR
                     tvChildItemFavorites.Text = "Empty";
                     rlChildFavorites.AddView(tvChildItemFavorites);
 
-                    TextView tvSubChildItemFavorites = new TextView(this);
                     favoriteRow.AddView(rlChildFavorites);
                     tableLayoutFavoritesList.AddView(favoriteRow);
                 }
@@ -1304,7 +1297,6 @@ namespace SOLRANOR
                 tvChildItemFavorites.Text = "Empty";
                 rlChildFavorites.AddView(tvChildItemFavorites);
 
-                TextView tvSubChildItemFavorites = new TextView(this);
                 favoriteRow.AddView(rlChildFavorites);
                 tableLayoutFavoritesList.AddView(favoriteRow);
             }

@@ -113,7 +113,6 @@ namespace SOLRANOR
             Android.Support.V7.Widget.Toolbar toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolBarmain);
 
             SetSupportActionBar(toolbar);
-            var ab = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolBarmain);
             SupportActionBar.SetHomeButtonEnabled(true);
             SupportActionBar.SetDisplayShowTitleEnabled(false);
             SupportActionBar.SetHomeAsUpIndicator(Resource.Drawable.menu);
@@ -123,7 +122,7 @@ namespace SOLRANOR
             refresher.SetColorScheme(Resource.Color.swipred, Resource.Color.swipeblue, Resource.Color.swipeyellow, Resource.Color.swipegreen);
 
 
-            ab.InflateMenu(Resource.Menu.MyFavoriteMenu);
+            toolbar.InflateMenu(Resource.Menu.MyFavoriteMenu);
 
 
             string localPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "client_logo.png");
@@ -630,10 +629,6 @@ namespace SOLRANOR
                         {
                             if (chkCategory.Id == Convert.ToInt32(dt.Rows[_i]["CategoryId"].ToString()))
                             {
-                                NotificationCategoriesdata m = new NotificationCategoriesdata();
-                                m.CategoryID = Convert.ToInt32(dt.Rows[_i]["CategoryId"].ToString());
-                                m.CategoryName = dt.Rows[_i]["CategortName"].ToString();
-
                                 int index = NotificationCategoryList.FindIndex(x => x.CategoryID == Convert.ToInt32(dt.Rows[_i]["CategoryId"].ToString()));
                                 NotificationCategoryList.RemoveAt(index);
                             }

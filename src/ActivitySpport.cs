@@ -105,9 +105,8 @@ namespace SOLRANOR
             llLoader = FindViewById<LinearLayout>(Resource.Id.llLoader);
             llLoader.Click += LlLoader_Click;
             
-            Android.Support.V7.Widget.Toolbar mToolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
-            SetSupportActionBar(mToolbar);
-            Android.Support.V7.Widget.Toolbar toolbar = (Android.Support.V7.Widget.Toolbar)FindViewById(Resource.Id.toolbar);
+            Android.Support.V7.Widget.Toolbar toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
+            SetSupportActionBar(toolbar);
             SupportActionBar.SetHomeButtonEnabled(true);
             SupportActionBar.SetDisplayShowTitleEnabled(false);
             SupportActionBar.SetHomeAsUpIndicator(Resource.Drawable.menu);
@@ -121,7 +120,6 @@ namespace SOLRANOR
 
             List<string> lstCategories = new List<string>();
 
-            Android.Graphics.Bitmap bitmap = null;
             refresher.Refreshing = true;
             new Thread(new ThreadStart(delegate
             {
@@ -1113,7 +1111,6 @@ namespace SOLRANOR
                         tvChildItemFavorites.Text = "Empty";
                         rlChildFavorites.AddView(tvChildItemFavorites);
 
-                        TextView tvChildItemDeleteFavorites = new TextView(this);
                         trNavigationListSubChildsFavorites.AddView(rlChildFavorites);
 
                         trTableLayout2.AddView(trNavigationListSubChildsFavorites);
@@ -1140,7 +1137,6 @@ namespace SOLRANOR
                     tvChildItemFavorites.Text = "Empty";
                     rlChildFavorites.AddView(tvChildItemFavorites);
 
-                    TextView tvChildItemDeleteFavorites = new TextView(this);
                     trNavigationListSubChildsFavorites.AddView(rlChildFavorites);
 
                     trTableLayout2.AddView(trNavigationListSubChildsFavorites);
@@ -1168,7 +1164,6 @@ namespace SOLRANOR
                 tvChildItemFavorites.Text = "Empty";
                 rlChildFavorites.AddView(tvChildItemFavorites);
 
-                TextView tvChildItemDeleteFavorites = new TextView(this);
                 trNavigationListSubChildsFavorites.AddView(rlChildFavorites);
 
                 trTableLayout2.AddView(trNavigationListSubChildsFavorites);
@@ -1260,7 +1255,6 @@ namespace SOLRANOR
                     tvChildItemCategories.Text = "Empty";
                     rlChildCategories.AddView(tvChildItemCategories);
 
-                    TextView tvChildItemDelCategories = new TextView(this);
                     trNavigationListSubChildsCategories.AddView(rlChildCategories);
                     trTableLayout3.AddView(trNavigationListSubChildsCategories);
                 }
@@ -1386,8 +1380,7 @@ namespace SOLRANOR
                 {
                     if (str != "")
                     {
-                        var responseData = str;
-                        JSONObject responseJsonObject = new JSONObject(responseData);
+                        JSONObject responseJsonObject = new JSONObject(str);
 
                         JSONArray responseArray = responseJsonObject.GetJSONArray("results");
 

@@ -104,8 +104,7 @@ namespace SOLRANOR
         }
         private int ConvertPixelsToDp(float pixelValue)
         {
-            int dp = (int)((pixelValue) / _context.Resources.DisplayMetrics.Density);
-            return dp;
+            return (int)((pixelValue) / _context.Resources.DisplayMetrics.Density);
         }
         public override Android.Views.View GetChildView(int groupPosition, int childPosition,
            bool isLastChild, Android.Views.View convertView, Android.Views.ViewGroup parent)
@@ -245,7 +244,6 @@ namespace SOLRANOR
             }
             txtListChild.Click += delegate
             {
-                string FullvalueChilName = ((TextView)txtListChild).ContentDescription;
                 if (headerTitle == "SETTINGS")
                 {
                     
@@ -417,11 +415,10 @@ namespace SOLRANOR
                     {
                         rlListChild.SetBackgroundResource(Resource.Color.toolbar_menu);
                         txtListChild.SetBackgroundResource(Resource.Color.toolbar_menu);
-                        string strUrl = url;
                         Intent intent = new Intent(_context, typeof(ActivityWebView));
                         intent.PutExtra("DisplayTextSize", DisplayTextSize);
                         intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                        intent.PutExtra("MyData", strUrl);
+                        intent.PutExtra("MyData", url);
                         intent.PutExtra("SchoolUrlData", _SchoolUrl);
                         intent.SetFlags(ActivityFlags.NewTask);
                         _context.Finish();
@@ -436,11 +433,10 @@ namespace SOLRANOR
                         {
                             rlListChild.SetBackgroundResource(Resource.Color.toolbar_menu);
                             txtListChild.SetBackgroundResource(Resource.Color.toolbar_menu);
-                            string strUrl = url;
                             Intent intent = new Intent(_context, typeof(ActivityWebView));
                             intent.PutExtra("DisplayTextSize", DisplayTextSize);
                             intent.PutExtra("IsAutoRefresh", IsAutoRefresh);
-                            intent.PutExtra("MyData", strUrl);
+                            intent.PutExtra("MyData", url);
                             intent.PutExtra("SchoolUrlData", _SchoolUrl);
                             string strCategoryId = "0";
                             if (txtListChild.ContentDescription != "")

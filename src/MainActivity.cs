@@ -275,7 +275,6 @@ namespace SOLRANOR
 
             global::Android.Support.V7.Widget.Toolbar toolbar = FindViewById<global::Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
             SetSupportActionBar(toolbar);
-            var toolbar1 = FindViewById<global::Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);
             SupportActionBar.SetHomeButtonEnabled(true);
             
             SupportActionBar.SetDisplayShowTitleEnabled(false);
@@ -285,7 +284,7 @@ namespace SOLRANOR
 
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 
-			toolbar1.InflateMenu(Resource.Menu.home);
+			toolbar.InflateMenu(Resource.Menu.home);
 
 			// lstCategories has not been assigned yet at this point, so the categories section is
 			// built with its Empty row; SelectSchool and the category download rebuild those rows
@@ -420,12 +419,6 @@ namespace SOLRANOR
         public void OnRefresh()
         {
             refresher.Refreshing = false;
-
-            string _SchoolUrl = SchoolUrl;
-            var intent1 = new Intent(this, typeof(MainActivity));
-            intent1.PutExtra("IsAutoRefresh", IsAutoRefresh);
-            intent1.PutExtra("SchoolUrlData", _SchoolUrl);
-            intent1.PutExtra("MyData", _SchoolUrl);
 
             GetLocation();
         }
@@ -800,7 +793,7 @@ namespace SOLRANOR
                     {
                         // The bar is moved back to the last saved size: FindIndex of "0" in list
                         // gives position 2. A size missing from list gives -1.
-                        int ProgressValue2 = seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
+                        seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
 
                         var builder = new AlertDialog.Builder(this);
                         builder.SetTitle("Error");
@@ -813,7 +806,7 @@ namespace SOLRANOR
                     }
                     else
                     {
-                        int ProgressValue2 = seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
+                        seekBarTextSize.Progress = list.FindIndex(x => x == DisplayTextSize);
                     }
                     // Runs on every outcome so the dialog never stays up.
                     _progressDialog.Hide();
@@ -854,14 +847,13 @@ namespace SOLRANOR
 
                 RunOnUiThread(() =>
                 {
-                    String final = "";
-                    final = _SH101Settings.AppSharingTitle;
+                    var subject = _SH101Settings.AppSharingTitle;
                     var shareIntent = new Intent();
                     shareIntent.SetType("text/plain");
                     shareIntent.SetAction(Intent.ActionSend);
                     var link = _SH101Settings.AppSharingLink;
 
-                    shareIntent.PutExtra(Intent.ExtraSubject, final);
+                    shareIntent.PutExtra(Intent.ExtraSubject, subject);
                     shareIntent.PutExtra(Intent.ExtraText, link);
                     // CreateChooser always shows the app picker; NewTask is needed because it is
                     // started through the application context.
@@ -2738,9 +2730,8 @@ namespace SOLRANOR
                         {
                             if (i > 0)
                             {
-                                string _tv1Hint = txtUseMyLocation.Hint;
                                 var intent1 = new Intent(this, typeof(ActivityNotification));
-                                intent1.PutExtra("MyData", _tv1Hint);
+                                intent1.PutExtra("MyData", txtUseMyLocation.Hint);
                                 StartActivity(intent1);
                                 CheckItemClick = 0;
                             }
@@ -2837,9 +2828,8 @@ namespace SOLRANOR
                                 // rows in the background while the next screen opens.
                                 lstCategories = SaveCategiesLocal(SelectedSchoolUrl + _SH101Settings.SchoolCategaryUrl);
 
-                                string _tv1Hint = SelectedSchoolUrl;
                                 var intent1 = new Intent(this, typeof(ActivityNotification));
-                                intent1.PutExtra("MyData", _tv1Hint);
+                                intent1.PutExtra("MyData", SelectedSchoolUrl);
                                 StartActivity(intent1);
                                 CheckItemClick = 0;
                             }
