@@ -33,16 +33,9 @@ namespace SOLRANOR
     using System.IO;
     using Android.Support.V4.Widget;
     using System.Net.Security;
-    using Switch = Android.Widget.Switch;
     using Infteh;
     using System.Data;
-    using JavaObject = Java.Interop.JavaObject;
     using ConfigChanges = Android.Content.PM.ConfigChanges;
-    using CancellationToken = System.Threading.CancellationToken;
-    using SqliteException = Mono.Data.Sqlite.SqliteException;
-    using WebException = System.Net.WebException;
-    using ListView = Android.Widget.ListView;
-    using Exception = System.Exception;
     using AlertDialog = Android.App.AlertDialog;
     using Newtonsoft.Json.Linq;
     using Plugin.Geolocator.Abstractions;
