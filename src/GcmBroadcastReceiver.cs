@@ -58,7 +58,6 @@ namespace SOLRANOR
             }
             catch (Exception ex)
             {
-                string exmsg = ex.Message;
                 _result = 0;
                 if (db_conn != null)
                 {

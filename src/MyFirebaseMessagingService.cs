@@ -113,7 +113,6 @@ namespace SOLRANOR
             }
             catch (Exception ee)
             {
-                var ss = ee.Message;
                 result = 0;
                 if (dbcon != null)
                 {
